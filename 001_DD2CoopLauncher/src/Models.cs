@@ -3,7 +3,7 @@ namespace DD2CoopLauncher;
 /// <summary>
 /// Ok comes first, so an unset field reads as Ok.
 /// </summary>
-public enum IntegrityStatus { Ok, Missing, Mismatch, Unknown, Disabled }
+public enum IntegrityStatus { Ok, Missing, Different, Unknown, Disabled }
 
 // Where the game process is, as the launcher sees it right now.
 public enum GamePresence { NotRunning, Starting, Running }
@@ -12,6 +12,6 @@ public enum CoopModState
 {
     Enabled,
     Disabled,
-    Absent,
+    NotInstalled,
     Unknown
 }

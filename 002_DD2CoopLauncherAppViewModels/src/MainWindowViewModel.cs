@@ -934,12 +934,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         bool hadProblem = VersionProblem;
         VersionBannerVisible = rep.IsProblem;
         VersionProblem = rep.IsProblem;
-        VersionIsError = rep.Verdict == VersionVerdict.Error;
+        VersionIsError = rep.Verdict == VersionVerdict.Mismatch;
         VersionHeadline = rep.Headline;
         VersionDetail = rep.Detail;
         VersionLines = string.Join("\n", rep.Lines.ToArray());
-        VersionOkText = rep.Verdict == VersionVerdict.Ok ? rep.Headline : "";
-        VersionOkVisible = rep.Verdict == VersionVerdict.Ok;
+        VersionOkText = rep.Verdict == VersionVerdict.Match ? rep.Headline : "";
+        VersionOkVisible = rep.Verdict == VersionVerdict.Match;
         OnPropertyChanged(nameof(VersionBannerBackground));
         OnPropertyChanged(nameof(VersionBannerBorder));
         OnPropertyChanged(nameof(VersionBannerBrush));

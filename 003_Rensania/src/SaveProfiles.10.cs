@@ -138,7 +138,7 @@ public sealed partial class SaveProfiles
                 GuestHashes = candidate.GuestHashes,
                 Files = checkpoint.Files, Artifacts = checkpoint.Artifacts
             });
-        var manifest = ReadManagedArtifact(path).Manifest;
+        var manifest = ReadManagedArtifact(path).Value;
         if (!IsOwnedCharacterCheckpoint(manifest))
             throw new InvalidDataException("Owned publication collides with a guest checkpoint.");
         CheckCharacterCheckpoint(manifest, character, id, false, checkpoint);
@@ -149,7 +149,7 @@ public sealed partial class SaveProfiles
         string id, ClosedCampaignCheckpoint checkpoint)
     {
         var artifact = ReadManagedArtifact(Path.Combine(OwnedCampaignSessionDirectory(id), "publication.json"));
-        var plan = artifact.Manifest;
+        var plan = artifact.Value;
         // Exactly eleven top-level fields are accepted, which rejects any extra or missing field a
         // differently shaped plan might carry.
         if (plan.EnumerateObject().Count() != 11)
@@ -171,7 +171,7 @@ public sealed partial class SaveProfiles
         var observed = ReadManagedArtifact(Path.Combine(ProfileDirectory(CaptureJson.String(request, "CandidateId")), "capture", "owned-campaign.json"));
         if (!observed.Bytes.SequenceEqual(previousWorld))
             throw new InvalidDataException("Publication changed its original owned world.");
-        var previousManifest = observed.Manifest;
+        var previousManifest = observed.Value;
         var nextWorld = JsonSerializer.Deserialize<JsonElement>(DecodePublicationBytes(plan, "NextWorld")!);
         var nextRevision = CaptureJson.Integer(nextWorld, "Revision");
         // The upper bound 9007199254740991 is 2^53−1, the largest integer exactly representable as
@@ -193,9 +193,9 @@ public sealed partial class SaveProfiles
         expectedWorld["SnapshotSha256"] = bundle.ManifestSha256;
         CampaignColdComparison.Same(nextWorld, JsonSerializer.SerializeToElement(expectedWorld), "owned publication world");
         var nextCharacter = ReadManagedArtifact(CharacterCheckpointPath(character, id));
-        if (!IsOwnedCharacterCheckpoint(nextCharacter.Manifest))
+        if (!IsOwnedCharacterCheckpoint(nextCharacter.Value))
             throw new InvalidDataException("Publication requires an owned character checkpoint.");
-        CheckCharacterCheckpoint(nextCharacter.Manifest, character, id, false, checkpoint);
+        CheckCharacterCheckpoint(nextCharacter.Value, character, id, false, checkpoint);
         CampaignColdComparison.Same(
             JsonSerializer.Deserialize<JsonElement>(DecodePublicationBytes(plan, "NextCharacter")!),
             JsonSerializer.SerializeToElement(new { Schema = 1, CharacterId = character, CheckpointId = id, ManifestSha256 = PublicationHash(nextCharacter.Bytes) }),
@@ -238,7 +238,7 @@ public sealed partial class SaveProfiles
         string directory, string id, byte[] plan)
     {
         var completion =
-            ReadManagedArtifact(Path.Combine(directory, "publication-complete.json")).Manifest;
+            ReadManagedArtifact(Path.Combine(directory, "publication-complete.json")).Value;
         // Exactly five fields are allowed; PlanSha256 binds the completion to one exact plan, and
         // a CompletedUtc earlier than the plan's CreatedUtc is rejected.
         if (completion.EnumerateObject().Count() != 5)
@@ -322,7 +322,7 @@ public sealed partial class SaveProfiles
     public JsonElement RecoverOwnedCampaignPublication(string ownerSteamId)
     {
         using var ignored = AcquireLaunchLease();
-        var pending = ReadManagedArtifact(OwnedPublicationPending).Manifest;
+        var pending = ReadManagedArtifact(OwnedPublicationPending).Value;
         var id = CaptureJson.String(pending, "Id");
         return FinishOwnedPublication(id, ownerSteamId,
             ReadClosedOwnedCampaignCheckpoint(id));
@@ -362,9 +362,9 @@ public sealed partial class SaveProfiles
             var artifact = ReadManagedArtifact(CharacterCheckpointPath(
                 candidate.GuestProfileId, candidate.GuestPersonalCheckpointId));
             RequireHash(candidate.GuestPersonalCheckpointSha256, PublicationHash(artifact.Bytes));
-            CheckCharacterCheckpoint(artifact.Manifest, candidate.GuestProfileId,
+            CheckCharacterCheckpoint(artifact.Value, candidate.GuestProfileId,
                 candidate.GuestPersonalCheckpointId, true, null);
-            characterSource = CharacterSaveDirectory(artifact.Manifest);
+            characterSource = CharacterSaveDirectory(artifact.Value);
         }
         else
         {
@@ -391,7 +391,7 @@ public sealed partial class SaveProfiles
                     "Owned publication plan changed during recovery.");
             if (fenced)
             {
-                var prepared = ReadManagedArtifact(OwnedPublicationPending).Manifest;
+                var prepared = ReadManagedArtifact(OwnedPublicationPending).Value;
                 if (prepared.EnumerateObject().Count() != 3)
                     throw new InvalidDataException("Pending publication changed.");
                 CaptureJson.Number(prepared, "Schema", 1);
@@ -480,7 +480,7 @@ public sealed partial class SaveProfiles
         var launch = ReadManagedArtifact(Path.Combine(directory, "launch.json"));
         RequireHash(CaptureJson.String(request, "OwnedSessionSha256"), LiveHostHash(session.Bytes));
         RequireHash(CaptureJson.String(request, "OwnedLaunchSha256"), LiveHostHash(launch.Bytes));
-        var source = session.Manifest;
+        var source = session.Value;
         CaptureJson.Number(source, "Schema", 1);
         CaptureJson.Text(source, "Kind", "dd2gether.owned-session");
         CaptureJson.Text(source, "State", "prepared");
@@ -508,16 +508,16 @@ public sealed partial class SaveProfiles
         if (CaptureJson.Integer(authority, "Revision") <= binding.Revision)
             throw new InvalidDataException(
                 "An owned live export must advance beyond its source revision.");
-        CaptureJson.Number(launch.Manifest, "Schema", 1);
-        CaptureJson.Text(launch.Manifest, "State", "armed");
-        CaptureJson.Text(launch.Manifest, "Nonce", CaptureJson.String(request, "Nonce"));
-        if (launch.Manifest.EnumerateObject().Count() != 4)
+        CaptureJson.Number(launch.Value, "Schema", 1);
+        CaptureJson.Text(launch.Value, "State", "armed");
+        CaptureJson.Text(launch.Value, "Nonce", CaptureJson.String(request, "Nonce"));
+        if (launch.Value.EnumerateObject().Count() != 4)
             throw new InvalidDataException("Owned launch fields differ.");
         // The launch record embeds the session, and the two must match exactly, so an armed launch
         // cannot point at a different prepared session.
         CampaignColdComparison.Same(
-            launch.Manifest.GetProperty("Session"), source, "owned live export launch");
-        return launch.Manifest;
+            launch.Value.GetProperty("Session"), source, "owned live export launch");
+        return launch.Value;
     }
 
     private static void RequireBoundLiveHostRequest(JsonElement request)

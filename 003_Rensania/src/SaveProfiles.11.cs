@@ -219,14 +219,14 @@ public sealed partial class SaveProfiles
         // A receipt that already exists makes this call a no-op.
         if (File.Exists(receipt)) return;
         var session = ReadManagedArtifact(Path.Combine(directory, "session.json"));
-        var closed = ReadManagedArtifact(Path.Combine(directory, "closed.json")).Document;
+        var closed = ReadManagedArtifact(Path.Combine(directory, "closed.json")).Value;
         // The closed record must report ContractsUnchanged as true, and its Id and Nonce must
         // match the session.
         CaptureJson.Member(closed, "ContractsUnchanged", System.Text.Json.JsonValueKind.True);
-        var id = CaptureJson.String(session.Document, "Id");
+        var id = CaptureJson.String(session.Value, "Id");
         CaptureJson.Text(closed, "Id", id);
-        CaptureJson.Text(closed, "Nonce", CaptureJson.String(session.Document, "Nonce"));
-        var runtime = ReadManagedArtifact(Path.Combine(directory, "runtime.json")).Document;
+        CaptureJson.Text(closed, "Nonce", CaptureJson.String(session.Value, "Nonce"));
+        var runtime = ReadManagedArtifact(Path.Combine(directory, "runtime.json")).Value;
         CaptureJson.Text(runtime, "Id", id);
         // Returning here writes no receipt, so every later call repeats the closed and runtime
         // checks and returns here again.
@@ -234,7 +234,7 @@ public sealed partial class SaveProfiles
         // Without a recorded Checkpoint, kind 4 is the starting pick.
         var checkpoint = runtime.TryGetProperty("Checkpoint", out var checkpointProperty) ? checkpointProperty.GetInt32() : 4;
         CaptureCheckpointFile(checkpoint);
-        var startedTime = CampaignCheckpointBundle.Timestamp(CaptureJson.String(session.Document, "CreatedUtc"));
+        var startedTime = CampaignCheckpointBundle.Timestamp(CaptureJson.String(session.Value, "CreatedUtc"));
         // A missing file reports the fixed earliest file time rather than throwing, so it loses
         // every comparison below.
         var savedTime = File.GetLastWriteTimeUtc(Path.Combine(directory, "save", CaptureCheckpointFile(checkpoint)));
@@ -264,7 +264,7 @@ public sealed partial class SaveProfiles
         {
             Schema = 1, Kind = "dd2gether.saved-files", Status = "saved",
             SourceId = id, SourceCheckpoint = checkpoint, RetainedId = retainedId,
-            Nonce = CaptureJson.String(session.Document, "Nonce"),
+            Nonce = CaptureJson.String(session.Value, "Nonce"),
             SessionHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(session.Bytes)),
             RuntimeHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(ReadManagedArtifact(Path.Combine(directory, "launch.json")).Bytes)),
             Files = retainedFiles
@@ -390,8 +390,8 @@ public sealed partial class SaveProfiles
             // those reads fail.
             profile.HasCoopSave = File.Exists(latest);
             if (!profile.HasCoopSave) return null;
-            var id = CaptureJson.String(ReadManagedArtifact(latest).Document, "Id");
-            var receipt = ReadManagedArtifact(CharacterCheckpointPath(profile.Id, id)).Document;
+            var id = CaptureJson.String(ReadManagedArtifact(latest).Value, "Id");
+            var receipt = ReadManagedArtifact(CharacterCheckpointPath(profile.Id, id)).Value;
             // Co-op saves are always read as slot 1.
             return GameplaySaveTime(CharacterSaveDirectory(receipt), 1);
         });

@@ -25,7 +25,7 @@ public sealed partial class SaveProfiles
         return ReadCatalog(directory, (id) =>
         {
             string path = Path.Combine(directory, id);
-            JsonElement document = ReadManagedArtifact(Path.Combine(path, "backup.json")).Document;
+            JsonElement document = ReadManagedArtifact(Path.Combine(path, "backup.json")).Value;
             CaptureJson.Text(document, "CampaignId", campaignId);
             CaptureJson.Text(document, "Id", Path.GetFileName(path));
             CampaignCheckpointBundle.Timestamp(CaptureJson.String(document, "CreatedUtc"));
@@ -43,7 +43,7 @@ public sealed partial class SaveProfiles
         string directory = CampaignBackupDirectory(campaignId, publicationId);
         if (Directory.Exists(directory))
         {
-            JsonElement existing = ReadManagedArtifact(Path.Combine(directory, "backup.json")).Document;
+            JsonElement existing = ReadManagedArtifact(Path.Combine(directory, "backup.json")).Value;
             CaptureJson.Text(existing, "Id", publicationId);
             CaptureJson.Text(existing, "CampaignId", campaignId);
             CaptureJson.Text(existing, "CharacterId", characterId);
@@ -63,7 +63,7 @@ public sealed partial class SaveProfiles
         if (character != null)
         {
             string previousCharacter = CaptureJson.String(JsonSerializer.Deserialize<JsonElement>(character), "Id");
-            JsonElement sourceDocument = ReadManagedArtifact(CharacterCheckpointPath(characterId, previousCharacter)).Document;
+            JsonElement sourceDocument = ReadManagedArtifact(CharacterCheckpointPath(characterId, previousCharacter)).Value;
             characterSave = CharacterSaveDirectory(sourceDocument);
             string campaignState = Path.Combine(IsOwnedCharacterCheckpoint(sourceDocument) ? OwnedCampaignSessionDirectory(previousCharacter) : ManagedSessionDirectory(previousCharacter), "saved-files.json");
             if (File.Exists(campaignState))
@@ -135,7 +135,7 @@ public sealed partial class SaveProfiles
             throw new InvalidOperationException("Recover the unfinished session before restoring a backup.");
         }
         string directory = CampaignBackupDirectory(campaignId, backupId);
-        JsonElement record = ReadManagedArtifact(Path.Combine(directory, "backup.json")).Document;
+        JsonElement record = ReadManagedArtifact(Path.Combine(directory, "backup.json")).Value;
         CaptureJson.Text(record, "CampaignId", campaignId);
         CaptureJson.Text(record, "Id", backupId);
         CaptureJson.Text(record, "OwnerSteamId", account);
@@ -504,7 +504,7 @@ public sealed partial class SaveProfiles
         {
             return fallback;
         }
-        JsonElement characterCheckpoint = ReadManagedArtifact(CharacterCheckpointPath(job.GuestProfileId, job.GuestPersonalCheckpointId)).Document;
+        JsonElement characterCheckpoint = ReadManagedArtifact(CharacterCheckpointPath(job.GuestProfileId, job.GuestPersonalCheckpointId)).Value;
         string progression = Path.Combine(IsOwnedCharacterCheckpoint(characterCheckpoint) ? OwnedCampaignSessionDirectory(job.GuestPersonalCheckpointId) : ManagedSessionDirectory(job.GuestPersonalCheckpointId), "saved-files.json");
         if (!File.Exists(progression))
         {

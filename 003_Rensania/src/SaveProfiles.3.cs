@@ -23,16 +23,16 @@ public sealed partial class SaveProfiles {
         // The ownership check runs only when an account is demanded; without one, whatever
         // character source is current is accepted.
         if (requiredCharacterAccount != null)
-            ValidateOwnedCampaignAccount(source.Path, source.Credentials, requiredCharacterAccount);
+            ValidateOwnedCampaignAccount(source.Root, source.Hashes, requiredCharacterAccount);
         // A character checkpoint is carried along only when the source has a selected character;
         // otherwise null is passed and the copy proceeds without one.
-        byte[] character = source.Character is { } selected
+        byte[] character = source.Campaign is { } selected
             ? ReadManagedArtifact(CharacterCheckpointPath(guestProfileId, CaptureJson.String(selected, "Id"))).Bytes
             : null;
         var manifest = verified.Manifest;
-        return CopyCampaignCandidate(source.Path, Path.Combine(verified.DirectoryPath, "save"), guestProfileId,
+        return CopyCampaignCandidate(source.Root, Path.Combine(verified.DirectoryPath, "save"), guestProfileId,
             CaptureJson.String(manifest, "CampaignId"), CaptureJson.String(manifest, "HostSteamId"),
-            manifest.GetProperty("Checkpoint").GetInt32(), name, source.Credentials, null,
+            manifest.GetProperty("Checkpoint").GetInt32(), name, source.Hashes, null,
             null, null, verified.ReadManifest(), character,
             verified.HasStory ? verified.ReadStory() : null);
     }
@@ -397,7 +397,7 @@ public sealed partial class SaveProfiles {
                 RequireNoOwnedPublication();
                 ownedSession = CaptureJson.String(root, "session_id");
                 observerDirectory = OwnedCampaignSessionDirectory(ownedSession);
-                var launch = ReadManagedArtifact(Path.Combine(observerDirectory, "launch.json")).Element;
+                var launch = ReadManagedArtifact(Path.Combine(observerDirectory, "launch.json")).Value;
                 CaptureJson.Number(launch, "Schema", 1);
                 CaptureJson.Text(launch, "State", "armed");
                 CaptureJson.Text(launch, "Nonce", nonce);
@@ -458,7 +458,7 @@ public sealed partial class SaveProfiles {
             () => {
                 // Polling returns null when an owned runtime may surrender, when the host process
                 // changed, or when the request file was altered since it was written.
-                if ((owned != null && OwnedRuntimeMaySurrender(owned.Status())) || processIdentity() != before)
+                if ((owned != null && OwnedRuntimeMaySurrender(owned.Observe())) || processIdentity() != before)
                     return null;
                 if (!FixedEqual(ReadHostProbeFile(request), requestBytes)) return null;
                 using var answer = CaptureJson.Parse(ReadHostProbeFile(response, liveResponse: true));

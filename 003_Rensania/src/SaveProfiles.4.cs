@@ -67,7 +67,7 @@ public sealed partial class SaveProfiles
         var original = ReadManagedArtifact(requestPath);
         // The prepared request must still equal the session.json on disk before a publisher record
         // is written.
-        CampaignColdComparison.Same(original.Element, request, "play publisher session");
+        CampaignColdComparison.Same(original.Value, request, "play publisher session");
         string publisherPath = Path.Combine(directory, "play-publisher.json");
         RejectLinks(publisherPath);
         // Either permit file means play evidence already exists, and a fresh publisher must not be
@@ -426,7 +426,7 @@ public sealed partial class SaveProfiles
         // kept and blocks this one.
         if (File.Exists(CampaignSaveRecoveryPath))
         {
-            var existing = JsonSerializer.Deserialize<CampaignSaveRecovery>(ReadManagedArtifact(CampaignSaveRecoveryPath).Element);
+            var existing = JsonSerializer.Deserialize<CampaignSaveRecovery>(ReadManagedArtifact(CampaignSaveRecoveryPath).Value);
             if (existing!.Id == recovery.Id
                 && existing.Nonce == recovery.Nonce)
                 return;
@@ -441,7 +441,7 @@ public sealed partial class SaveProfiles
         using var lease = AcquireLaunchLease();
         // A missing record means recovery is already complete, so this returns without error.
         if (!File.Exists(CampaignSaveRecoveryPath)) return;
-        var recovery = JsonSerializer.Deserialize<CampaignSaveRecovery>(ReadManagedArtifact(CampaignSaveRecoveryPath).Element)!;
+        var recovery = JsonSerializer.Deserialize<CampaignSaveRecovery>(ReadManagedArtifact(CampaignSaveRecoveryPath).Value)!;
         if (recovery.Id != id)
             throw new InvalidOperationException("Another session owns pending save recovery.");
         // The game must be closed before the record is removed.
@@ -470,7 +470,7 @@ public sealed partial class SaveProfiles
         // Without a recovery record there is nothing to publish, and false is returned.
         if (!HasPendingCampaignSaveRecovery) return false;
         _requireClosed();
-        var recovery = JsonSerializer.Deserialize<CampaignSaveRecovery>(ReadManagedArtifact(CampaignSaveRecoveryPath).Element)!;
+        var recovery = JsonSerializer.Deserialize<CampaignSaveRecovery>(ReadManagedArtifact(CampaignSaveRecoveryPath).Value)!;
         // Saves are recovered only under the account that started the session.
         if (recovery.Account != account)
             throw new InvalidOperationException(
@@ -487,8 +487,8 @@ public sealed partial class SaveProfiles
             RequireHash(recovery.SessionSha256, Convert.ToHexString(SHA256.HashData(session.Bytes)));
             RequireHash(recovery.LaunchSha256, Convert.ToHexString(SHA256.HashData(evidence.Bytes)));
             RequireHash(recovery.PublisherSha256, Convert.ToHexString(SHA256.HashData(ReadManagedArtifact(Path.Combine(directory, "play-publisher.json")).Bytes)));
-            CaptureJson.Text(session.Element, "Id", recovery.Id);
-            CaptureJson.Text(session.Element, "Nonce", recovery.Nonce);
+            CaptureJson.Text(session.Value, "Id", recovery.Id);
+            CaptureJson.Text(session.Value, "Nonce", recovery.Nonce);
             string closePath = Path.Combine(directory, "closed.json");
             // An existing closure is kept, so repeating recovery does not overwrite the first
             // close record.
@@ -511,7 +511,7 @@ public sealed partial class SaveProfiles
                 // Owned sessions record CharacterId and guest sessions record GuestProfileId,
                 // copied from session.json.
                 closure![recovery.Owned ? "CharacterId" : "GuestProfileId"] =
-                    CaptureJson.String(session.Element, recovery.Owned ? "CharacterId" : "GuestProfileId");
+                    CaptureJson.String(session.Value, recovery.Owned ? "CharacterId" : "GuestProfileId");
                 if (recovery.Owned)
                     closure["Kind"] = "dd2gether.owned-session-closure";
                 // This is checked again right before writing, so a game started since the first

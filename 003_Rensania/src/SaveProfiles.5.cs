@@ -509,7 +509,7 @@ public sealed partial class SaveProfiles
         if (CaptureJson.String(request, "ProcessIdentity") != HostProcessIdentity())
             throw new InvalidOperationException("The prepared host game is no longer running.");
         using JsonDocument session = CaptureJson.Parse(
-            ReadHostProbeFile(SessionFile, allowHardLinks: false));
+            ReadHostProbeFile(SessionFile));
         CheckLiveHostRouting(request, session.RootElement);
         WriteAtomic(Path.Combine(Root, "live_host_export.json"), new
         {
@@ -539,7 +539,7 @@ public sealed partial class SaveProfiles
             if (CaptureJson.String(request, "ProcessIdentity") != HostProcessIdentity())
                 return false;
             using JsonDocument session = CaptureJson.Parse(
-                ReadHostProbeFile(SessionFile, allowHardLinks: false));
+                ReadHostProbeFile(SessionFile));
             CheckLiveHostRouting(request, session.RootElement);
             return ReadStatus(CaptureJson.String(request, "Nonce"),
                        out string _) == "ready";

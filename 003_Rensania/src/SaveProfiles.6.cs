@@ -260,13 +260,13 @@ public sealed partial class SaveProfiles
         }
         else
         {
-            var description = ReadManagedArtifact(latest).value;
+            var description = ReadManagedArtifact(latest).Value;
             CaptureJson.Text(description, "GuestProfileId", job.GuestProfileId);
             CaptureJson.Text(description, "Id", job.GuestPersonalCheckpointId);
             RequireHash(CaptureJson.String(description, "ManifestSha256"), job.GuestPersonalCheckpointSha256!);
             var checkpoint = ReadManagedArtifact(CharacterCheckpointPath(job.GuestProfileId, job.GuestPersonalCheckpointId));
-            RequireHash(job.GuestPersonalCheckpointSha256!, Convert.ToHexString(SHA256.HashData(checkpoint.bytes)));
-            source = CharacterSaveDirectory(checkpoint.value);
+            RequireHash(job.GuestPersonalCheckpointSha256!, Convert.ToHexString(SHA256.HashData(checkpoint.Bytes)));
+            source = CharacterSaveDirectory(checkpoint.Value);
         }
         // Whichever source is chosen, its verified hashes must equal those the job recorded during
         // guest preparation.
@@ -365,7 +365,7 @@ public sealed partial class SaveProfiles
         // The session keeps a byte-for-byte copy of the completion record it was activated
         // against.
         File.WriteAllBytes(Path.Combine(ManagedSessionDirectory(sessionId), "composition.json"),
-            ReadManagedArtifact(Path.Combine(ProfileDirectory(candidate), "live-completion.json")).bytes);
+            ReadManagedArtifact(Path.Combine(ProfileDirectory(candidate), "live-completion.json")).Bytes);
         var authority = PrepareManagedCampaignLaunchUnderLease(sessionId, publisher, authorize, true);
         var started = new ManagedCampaignRuntime(this, authority, routing.PreviousRouting, false, candidate);
         // Ownership of the worker moves to the runtime before the session record is written. The
@@ -441,7 +441,7 @@ public sealed partial class SaveProfiles
         // The completion is re-read from disk so the session copy and CompositionSha256 use
         // exactly the stored bytes.
         var completed = ReadManagedArtifact(completionPath);
-        File.WriteAllBytes(Path.Combine(target, "composition.json"), completed.bytes);
+        File.WriteAllBytes(Path.Combine(target, "composition.json"), completed.Bytes);
         var session = JsonSerializer.SerializeToElement(new
         {
             Schema = 1,
@@ -456,7 +456,7 @@ public sealed partial class SaveProfiles
             Revision = 0,
             Checkpoint = 4,
             Mount = GameMount.ForGame(Path.Combine(target, "save")),
-            CompositionSha256 = Convert.ToHexString(SHA256.HashData(completed.bytes)),
+            CompositionSha256 = Convert.ToHexString(SHA256.HashData(completed.Bytes)),
             Files = files
         });
         WriteAtomic(Path.Combine(target, "session.json"), session);
@@ -467,7 +467,7 @@ public sealed partial class SaveProfiles
         var path = Path.Combine(ProfileDirectory(candidateId), "live-completion.json");
         RejectLinks(path);
         if (!File.Exists(path)) { return GetCompletedCampaignVerification(candidateId); }
-        var value = ReadManagedArtifact(path).value;
+        var value = ReadManagedArtifact(path).Value;
         CaptureJson.Number(value, "Schema", 1);
         CaptureJson.Text(value, "State", "live_composed");
         CaptureJson.Text(value, "CandidateId", candidateId);

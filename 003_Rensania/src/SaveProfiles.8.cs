@@ -114,7 +114,7 @@ public sealed partial class SaveProfiles
         RejectLinks(routing);
         // The blocked record is written only once. Later calls keep the routing captured before
         // launches were first blocked.
-        if (!File.Exists(routing) || CaptureJson.String(ReadManagedArtifact(routing).Json, "State") != "blocked")
+        if (!File.Exists(routing) || CaptureJson.String(ReadManagedArtifact(routing).Value, "State") != "blocked")
         {
             _requireClosed();
             WriteAtomic(routing, new { Schema = 1, State = "blocked", Routing = active is null ? null : Convert.ToBase64String(active), UpdatedAt = DateTime.UtcNow.ToString("O") });
@@ -139,7 +139,7 @@ public sealed partial class SaveProfiles
         // A durable record decides on its own. Without one, any leftover snapshot means a finish
         // may still be needed.
         return File.Exists(recorded)
-            ? CaptureJson.String(ReadManagedArtifact(recorded).Json, "State") == "blocked"
+            ? CaptureJson.String(ReadManagedArtifact(recorded).Value, "State") == "blocked"
             : MigrationRoutingSnapshots().Length > 0;
     }
 
@@ -166,7 +166,7 @@ public sealed partial class SaveProfiles
         string label;
         if (File.Exists(recorded))
         {
-            var recordedRecord = ReadManagedArtifact(recorded).Json;
+            var recordedRecord = ReadManagedArtifact(recorded).Value;
             CaptureJson.Number(recordedRecord, "Schema", 1);
             var encoded = recordedRecord.GetProperty("Routing").ValueKind == JsonValueKind.Null
                 ? null : CaptureJson.String(recordedRecord, "Routing");

@@ -42,8 +42,8 @@ public sealed partial class SaveProfiles
         var read = ReadManagedArtifact(metadata);
         // The hash covers the exact stored bytes, so even a formatting-only rewrite of the receipt
         // fails here before any field is read.
-        RequireHash(binding.OwnershipSha256, Convert.ToHexString(SHA256.HashData(read.bytes)));
-        var record = read.root;
+        RequireHash(binding.OwnershipSha256, Convert.ToHexString(SHA256.HashData(read.Bytes)));
+        var record = read.Value;
         // The record CreateOwnedCampaign writes has exactly nine members (Schema, Kind, Id, Name,
         // OwnerSteamId, SourceProfileId, CreatedUtc, Revision, SnapshotSha256), so any added or
         // missing member is rejected rather than ignored.
@@ -78,7 +78,7 @@ public sealed partial class SaveProfiles
             OwnedCampaignDirectory(binding.CampaignId), "campaign.json"));
         // The campaign seed's bytes must hash to the ownership hash recorded at capture time.
         RequireHash(binding.OwnershipSha256,
-            Convert.ToHexString(SHA256.HashData(seed.bytes)));
+            Convert.ToHexString(SHA256.HashData(seed.Bytes)));
         var pointerFile = Path.Combine(
             CharacterCheckpointDirectory(job.GuestProfileId), "latest.json");
         RejectLinks(pointerFile);
@@ -91,7 +91,7 @@ public sealed partial class SaveProfiles
         }
         else
         {
-            var pointer = ReadManagedArtifact(pointerFile).root;
+            var pointer = ReadManagedArtifact(pointerFile).Value;
             // The pointer holds exactly four members: Schema, GuestProfileId, Id and
             // ManifestSha256.
             if (pointer.EnumerateObject().Count() != 4)
@@ -223,7 +223,7 @@ public sealed partial class SaveProfiles
         var original = ReadManagedArtifact(requestPath);
         // The raw session file must match the validated request, so the publisher is bound to the
         // bytes actually on disk.
-        CampaignColdComparison.Same(original.root, request, "owned play publisher session");
+        CampaignColdComparison.Same(original.Value, request, "owned play publisher session");
         var captureBinding = JsonSerializer.Deserialize<OwnedCampaignCaptureBinding>(
             request.GetProperty("Binding"));
         var job = GetCampaignAdoption(CaptureJson.String(request, "CandidateId"));
@@ -248,7 +248,7 @@ public sealed partial class SaveProfiles
             Schema = 1,
             SessionId = sessionId,
             Nonce = binding.Nonce,
-            RequestSha256 = Convert.ToHexString(SHA256.HashData(original.bytes))
+            RequestSha256 = Convert.ToHexString(SHA256.HashData(original.Bytes))
         }, Json);
         using (var file = new FileStream(
             publisherPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -270,7 +270,7 @@ public sealed partial class SaveProfiles
                     var current = ReadManagedArtifact(requestPath);
                     // Byte-for-byte comparison with the request captured when the writer was
                     // created; any change, even whitespace, aborts.
-                    if (!current.bytes.AsSpan().SequenceEqual(original.bytes))
+                    if (!current.Bytes.AsSpan().SequenceEqual(original.Bytes))
                         throw new InvalidOperationException("The private session changed before play permission.");
                     // The Host claim bytes are read first so they can be written back unchanged
                     // before the Guest permit is published.
@@ -284,7 +284,7 @@ public sealed partial class SaveProfiles
                             "confirmation.json"))
                         : ReadBoundHostCheckpoint(directory, job);
                     var guestCharacter = File.ReadAllBytes(
-                        Path.Combine(CharacterDirectory(CaptureJson.String(current.root, "CharacterId")),
+                        Path.Combine(CharacterDirectory(CaptureJson.String(current.Value, "CharacterId")),
                             "character.json"));
                     var checkpoint = Path.Combine(directory, "checkpoint");
                     if (Directory.Exists(checkpoint) || File.Exists(checkpoint))
@@ -306,7 +306,7 @@ public sealed partial class SaveProfiles
                                 "checkpoint", "checkpoint.json"));
                     // The projection file's hash must equal the one recorded in the capture
                     // binding.
-                    RequireHash(captureBinding.ProjectionSha256,
+                    RequireHash(captureBinding.SnapshotSha256,
                         Convert.ToHexString(SHA256.HashData(projectionBytes)));
                     using (var file = new FileStream(
                         Path.Combine(checkpoint, "capture-authority.json"), FileMode.CreateNew,
@@ -317,7 +317,7 @@ public sealed partial class SaveProfiles
                             Schema = 3,
                             Kind = "owned_campaign",
                             Projection = captureBinding,
-                            Candidate = CaptureJson.String(current.root, "CandidateId"),
+                            Candidate = CaptureJson.String(current.Value, "CandidateId"),
                             NativeUnit = 0,
                             OwnerSha256 = Convert.ToHexString(SHA256.HashData(ownerRecord)),
                             JobSha256 = job.Sha256,
@@ -338,8 +338,8 @@ public sealed partial class SaveProfiles
                     {
                         Schema = 1,
                         Outcome = "armed",
-                        CharacterId = CaptureJson.String(current.root, "CharacterId"),
-                        SessionId = binding.Id,
+                        CharacterId = CaptureJson.String(current.Value, "CharacterId"),
+                        SessionId = binding.SessionId,
                         Nonce = binding.Nonce
                     };
                     var permit = JsonSerializer.SerializeToElement(new
@@ -355,11 +355,11 @@ public sealed partial class SaveProfiles
                         CaptureId = captureBinding.CaptureId,
                         CampaignId = captureBinding.CampaignId,
                         Revision = captureBinding.Revision,
-                        ProjectionSha256 = captureBinding.ProjectionSha256,
+                        ProjectionSha256 = captureBinding.SnapshotSha256,
                         OwnershipSha256 = captureBinding.OwnershipSha256,
-                        CandidateId = CaptureJson.String(current.root, "CandidateId"),
+                        CandidateId = CaptureJson.String(current.Value, "CandidateId"),
                         HostArmed = hostArmed,
-                        Request = current.root
+                        Request = current.Value
                     });
                     // The detailed backup permit is written atomically first; play-permit.json,
                     // created with CreateNew, is written last, so its presence implies the backup
@@ -385,17 +385,17 @@ public sealed partial class SaveProfiles
                         OwnerSteamId = ownerSteamId,
                         CaptureId = captureBinding.CaptureId,
                         CampaignId = captureBinding.CampaignId,
-                        ProjectionSha256 = captureBinding.ProjectionSha256,
+                        ProjectionSha256 = captureBinding.SnapshotSha256,
                         OwnershipSha256 = captureBinding.OwnershipSha256,
-                        CandidateId = CaptureJson.String(current.root, "CandidateId"),
-                        SessionId = binding.Id,
+                        CandidateId = CaptureJson.String(current.Value, "CandidateId"),
+                        SessionId = binding.SessionId,
                         Nonce = binding.Nonce,
                         NativeUnit = nativeUnit,
                         HostArmed = hostArmed,
                         AuthorityUtcTicks = authorityTicks,
                         EvidenceUtcTicks = evidenceTicks,
-                        PublisherSha256 = CaptureJson.String(current.root, "CandidateId"),
-                        OriginalUnitSha256 = captureBinding.ProjectionSha256
+                        PublisherSha256 = CaptureJson.String(current.Value, "CandidateId"),
+                        OriginalUnitSha256 = captureBinding.SnapshotSha256
                     });
                 }
                 catch
@@ -524,7 +524,7 @@ public sealed partial class SaveProfiles
         return ReadCatalog(OwnedCampaignsDirectory, id =>
             {
                 var campaign = ReadManagedArtifact(
-                    Path.Combine(OwnedCampaignDirectory(id), "campaign.json")).root;
+                    Path.Combine(OwnedCampaignDirectory(id), "campaign.json")).Value;
                 CaptureJson.Number(campaign, "Schema", 1);
                 CaptureJson.Text(campaign, "Kind", "dd2gether.owned-campaign");
                 CaptureJson.Text(campaign, "Id", id);
@@ -544,7 +544,7 @@ public sealed partial class SaveProfiles
     {
         ReadCampaignSteamId(ownerSteamId);
         var campaign = ReadManagedArtifact(
-            Path.Combine(directory, "campaign.json")).root;
+            Path.Combine(directory, "campaign.json")).Value;
         // Nine members, matching the record written by CreateOwnedCampaign.
         if (campaign.EnumerateObject().Count() != 9)
             throw new InvalidDataException("Unsupported owned campaign record.");
@@ -660,7 +660,7 @@ public sealed partial class SaveProfiles
             throw new IOException("Owned session directory is occupied by a file.");
         var read = ReadManagedArtifact(Path.Combine(ProfileDirectory(candidateId),
             "verification", "completion.json"));
-        CampaignColdComparison.Same(read.root, completed, "owned session completion source");
+        CampaignColdComparison.Same(read.Value, completed, "owned session completion source");
         var result = completed.GetProperty("Result");
         var files = result.GetProperty("Files");
         var hashes = files.EnumerateObject().ToDictionary(
@@ -681,7 +681,7 @@ public sealed partial class SaveProfiles
         using (var file = new FileStream(Path.Combine(staging, "composition.json"),
             FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
-            file.Write(read.bytes);
+            file.Write(read.Bytes);
             file.Flush(true);
         }
         var session = JsonSerializer.SerializeToElement(new
@@ -699,7 +699,7 @@ public sealed partial class SaveProfiles
             Checkpoint = 4,
             Mount = GameMount.ForGame(Path.Combine(directory, "save")),
             CompletionSha256 = Convert.ToHexString(
-                SHA256.HashData(read.bytes)),
+                SHA256.HashData(read.Bytes)),
             Files = files
         });
         WriteAtomic(Path.Combine(staging, "session.json"), session);
@@ -719,7 +719,7 @@ public sealed partial class SaveProfiles
     {
         var directory = OwnedCampaignSessionDirectory(sessionId);
         var session = ReadManagedArtifact(
-            Path.Combine(directory, "session.json")).root;
+            Path.Combine(directory, "session.json")).Value;
         var requestedBinding = JsonSerializer.Deserialize<
             OwnedCampaignCaptureBinding>(CaptureJson.Member(
                 session, "Binding", JsonValueKind.Object));
@@ -782,7 +782,7 @@ public sealed partial class SaveProfiles
         string directory, string id, JsonElement completed)
     {
         var session = ReadManagedArtifact(
-            Path.Combine(directory, "session.json")).root;
+            Path.Combine(directory, "session.json")).Value;
         // Fourteen members, matching the record PrepareOwnedCampaignSession writes.
         if (session.EnumerateObject().Count() != 14)
             throw new InvalidDataException("Unsupported owned session preparation.");
@@ -819,9 +819,9 @@ public sealed partial class SaveProfiles
         CaptureJson.Text(session, "CharacterId", local.Plan.GuestProfileId);
         var read = ReadManagedArtifact(Path.Combine(directory, "composition.json"));
         RequireHash(CaptureJson.String(session, "CompletionSha256"),
-            Convert.ToHexString(SHA256.HashData(read.bytes)));
+            Convert.ToHexString(SHA256.HashData(read.Bytes)));
         CampaignColdComparison.Same(
-            read.root, completed, "owned session composition receipt");
+            read.Value, completed, "owned session composition receipt");
         CampaignColdComparison.Same(
             session.GetProperty("Files"), completed.GetProperty("Result").GetProperty("Files"),
             "owned session source files");

@@ -1,0 +1,7 @@
+-- PLACEHOLDER written for this project. It is not the real game-side helper: its content runs
+-- inside the game (REFramework Lua in DD2), which can't run here. The game stand-in in stubs/DD2
+-- plays its part.
+--
+-- Its part: the campaign files under reframework/data/dd2gether: the capture exports, the handoff
+-- and arrival receipts, the managed and owned session records, the live host export and the
+-- presence and story probe answers.

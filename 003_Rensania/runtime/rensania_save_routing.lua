@@ -1,0 +1,7 @@
+-- PLACEHOLDER written for this project. It is not the real game-side helper: its content runs
+-- inside the game (REFramework Lua in DD2), which can't run here. The game stand-in in stubs/DD2
+-- plays its part.
+--
+-- Its part: read reframework/data/dd2gether/save_session.json at start and again while the game
+-- runs, send the game's native save reads and writes to the folder the routing names (solo,
+-- profile, blocked and the campaign modes) and report in save_status.json.
