@@ -25,6 +25,12 @@ public static class Program
             Console.Error.WriteLine("[DD2] Steam is not running (STEAM_STUB_ID is not set).");
             return 1;
         }
+        // The co-op mod is loaded when its entry scripts stand in reframework/autorun at start (the
+        // launcher's co-op switch parks them to switch it off); then it talks to the launcher.
+        string autorun = Path.Combine(gameRoot, "reframework", "autorun");
+        using var stop = new CancellationTokenSource();
+        if (new[] { "coop_controller.lua", "coop_tick_toggles.lua", "coop_save_profile.lua" }.Any(name => File.Exists(Path.Combine(autorun, name))))
+            _ = ModSocket.RunAsync(line => Console.WriteLine("[DD2] " + line), stop.Token);
         return new Game(gameRoot, steamId).Run();
     }
 }
