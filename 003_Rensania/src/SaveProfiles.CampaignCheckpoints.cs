@@ -808,7 +808,7 @@ public sealed partial class SaveProfiles
                 {
                     Sha256 = copied[file],
                     Bytes = new FileInfo(path).Length,
-                    ModifiedUtc = File.GetLastWriteTimeUtc(path)
+                    LastWriteUtc = File.GetLastWriteTimeUtc(path)
                         .ToString("O")
                 });
         }
@@ -819,7 +819,7 @@ public sealed partial class SaveProfiles
                 Schema = 1,
                 Kind =
                     "dd2gether.campaign-checkpoint",
-                CheckpointId = Guid
+                Id = Guid
                     .NewGuid()
                     .ToString("N"),
                 CampaignId = campaignId,
