@@ -332,16 +332,16 @@ public sealed class ManagedCampaignRuntime
         {
             Schema = 1,
             State = "closed",
-            SessionId,
+            Id = SessionId,
             Nonce,
             GuestProfileId,
             SessionSha256 = _requestHash,
             LaunchSha256 = _launchHash,
-            ExitedProcessGroup = process.ProcessIdentity,
-            CleanCloseConfirmed = clean,
-            process.Exit,
+            ProcessIdentity = process.ProcessIdentity,
+            ContractsUnchanged = clean,
+            NativeProcessExit = process.Exit,
             Error = error,
-            ClosedAtUtc = DateTime.UtcNow.ToString("O"),
+            ClosedUtc = DateTime.UtcNow.ToString("O"),
         })!;
         if (_ownedCampaign)
         {

@@ -89,14 +89,14 @@ public sealed partial class SaveProfiles
                 throw new InvalidDataException("Owned checkpoint changed during world preparation.");
             var files = UnitZeroFiles.ToDictionary(name => name, name => (object)new
             {
-                SHA256 = copied[name],
-                Length = new FileInfo(Path.Combine(stage, "save", name)).Length,
+                Sha256 = copied[name],
+                Bytes = new FileInfo(Path.Combine(stage, "save", name)).Length,
                 LastWriteUtc = File.GetLastWriteTimeUtc(Path.Combine(stage, "save", name)).ToString("O")
             });
             WriteAtomic(Path.Combine(stage, "manifest.json"), new
             {
                 Schema = 1, Kind = "dd2gether.campaign-checkpoint", Id = Guid.NewGuid().ToString("N"),
-                ParentId = id, SourceProfileId = CaptureJson.String(previous, "SourceProfileId"),
+                CampaignId = id, SourceProfileId = CaptureJson.String(previous, "SourceProfileId"),
                 HostSteamId = CaptureJson.String(previous, "OwnerSteamId"), Revision = revision,
                 Checkpoint = checkpoint.Checkpoint, CreatedUtc = DateTime.UtcNow.ToString("O"), Files = files
             });
@@ -129,13 +129,13 @@ public sealed partial class SaveProfiles
             WriteAtomic(path, new
             {
                 Schema = 2, Kind = "dd2gether.owned-character-checkpoint", State = "personal_checkpoint",
-                Id = id, CharacterId = character, Nonce = CaptureJson.String(request, "Nonce"),
+                Id = id, GuestProfileId = character, Nonce = CaptureJson.String(request, "Nonce"),
                 CampaignId = CaptureJson.String(request.GetProperty("Binding"), "CampaignId"),
-                OwnerSteamId = CaptureJson.String(request.GetProperty("Binding"), "OwnerSteamId"),
+                GuestSteamId = CaptureJson.String(request.GetProperty("Binding"), "OwnerSteamId"),
                 CreatedUtc = DateTime.UtcNow.ToString("O"),
-                GuestPersonalCheckpointId = candidate.GuestPersonalCheckpointId,
-                GuestPersonalCheckpointSha256 = candidate.GuestPersonalCheckpointSha256,
-                GuestHashes = candidate.GuestHashes,
+                PreviousId = candidate.GuestPersonalCheckpointId,
+                PreviousSha256 = candidate.GuestPersonalCheckpointSha256,
+                SourceHashes = candidate.GuestHashes,
                 Files = checkpoint.Files, Artifacts = checkpoint.Artifacts
             });
         var manifest = ReadManagedArtifact(path).Value;
@@ -198,7 +198,7 @@ public sealed partial class SaveProfiles
         CheckCharacterCheckpoint(nextCharacter.Value, character, id, false, checkpoint);
         CampaignColdComparison.Same(
             JsonSerializer.Deserialize<JsonElement>(DecodePublicationBytes(plan, "NextCharacter")!),
-            JsonSerializer.SerializeToElement(new { Schema = 1, CharacterId = character, CheckpointId = id, ManifestSha256 = PublicationHash(nextCharacter.Bytes) }),
+            JsonSerializer.SerializeToElement(new { Schema = 1, GuestProfileId = character, Id = id, ManifestSha256 = PublicationHash(nextCharacter.Bytes) }),
             "owned publication character pointer");
         var candidate = GetCampaignAdoption(CaptureJson.String(request, "CandidateId"));
         var previousCharacter = DecodePublicationBytes(plan, "PreviousCharacter", true);
@@ -212,8 +212,8 @@ public sealed partial class SaveProfiles
         {
             if (previousCharacter is null) throw new InvalidDataException("Publication omitted its previous character pointer.");
             CampaignColdComparison.Same(JsonSerializer.Deserialize<JsonElement>(previousCharacter),
-                JsonSerializer.SerializeToElement(new { Schema = 1, CharacterId = character,
-                    CheckpointId = candidate.GuestPersonalCheckpointId, ManifestSha256 = candidate.GuestPersonalCheckpointSha256 }),
+                JsonSerializer.SerializeToElement(new { Schema = 1, GuestProfileId = character,
+                    Id = candidate.GuestPersonalCheckpointId, ManifestSha256 = candidate.GuestPersonalCheckpointSha256 }),
                 "owned publication predecessor pointer");
         }
         return (plan, artifact.Bytes);
@@ -310,8 +310,8 @@ public sealed partial class SaveProfiles
                     JsonSerializer.SerializeToUtf8Bytes(new
                     {
                         Schema = 1,
-                        CharacterId = character,
-                        CheckpointId = id,
+                        GuestProfileId = character,
+                        Id = id,
                         ManifestSha256 = PublicationHash(nextCharacter.Bytes)
                     }, Json))
             });

@@ -257,16 +257,16 @@ public sealed partial class SaveProfiles
         var retainedHashes = CopyVerifiedSet(Path.Combine(directory, "save"), saved);
         RequireUnitZero(retainedHashes);
         var retainedFiles = retainedHashes.ToDictionary(static pair => pair.Key,
-            pair => new { Bytes = new FileInfo(Path.Combine(saved, pair.Key)).Length, pair.Value });
+            pair => new { Bytes = new FileInfo(Path.Combine(saved, pair.Key)).Length, Sha256 = pair.Value });
         // The receipt is written last, so its presence at the early return above means the
         // retained copy was finished.
         WriteAtomic(receipt, new
         {
-            Schema = 1, Kind = "dd2gether.saved-files", Status = "saved",
-            SourceId = id, SourceCheckpoint = checkpoint, RetainedId = retainedId,
+            Schema = 1, Kind = "dd2gether.saved-files", State = "saved",
+            Id = id, Checkpoint = checkpoint, RetainedId = retainedId,
             Nonce = CaptureJson.String(session.Value, "Nonce"),
-            SessionHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(session.Bytes)),
-            RuntimeHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(ReadManagedArtifact(Path.Combine(directory, "launch.json")).Bytes)),
+            SessionSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(session.Bytes)),
+            LaunchSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(ReadManagedArtifact(Path.Combine(directory, "launch.json")).Bytes)),
             Files = retainedFiles
         });
     }

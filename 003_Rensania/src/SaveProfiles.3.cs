@@ -197,8 +197,8 @@ public sealed partial class SaveProfiles {
         var activation = JsonSerializer.SerializeToElement(new {
             Schema = 1,
             State = "armed",
-            CaptureId = Guid.NewGuid().ToString("N"),
-            Campaign = current,
+            Id = Guid.NewGuid().ToString("N"),
+            Preparation = current,
             AutomaticContinue = automaticContinue
         });
         RequireCapturePlanningSession(captured, capture);
@@ -367,7 +367,7 @@ public sealed partial class SaveProfiles {
 
     /// <summary>
     /// Writes a challenge request file for the host game and returns a probe. The probe's callbacks
-    /// later read the response, check identity and liveness, and clean up.
+    /// later read the response and check identity and liveness.
     /// </summary>
     internal CampaignHostProbe BeginCampaignHostProbe(string profileId, string nonce,
         Func<string> processIdentity, Func<long> elapsedMilliseconds,
@@ -437,36 +437,23 @@ public sealed partial class SaveProfiles {
         byte[] requestBytes = ReadHostProbeFile(request);
         using (var requested = CaptureJson.Parse(requestBytes))
             CheckHostProbeIdentity(requested.RootElement, challenge, profileId, nonce, response: false, schema: schema);
-        long gameLoadId = 0;
-        return new CampaignHostProbe(challenge, profileId, nonce, before,
-            () => elapsedMilliseconds() - challengeStarted,
-            () => {
-                // Cleanup deletes the request, response and session files. For bound loads it
-                // removes the claim only if it still matches byte for byte the claim read at
-                // start.
-                foreach (string path in new[] { request, response, routingBytes is null ? null : SessionFile }.Where(
-                    path => path != null)) {
-                    RejectLinks(path);
-                    if (File.Exists(path)) File.Delete(path);
-                }
-                byte[] claim = boundLoad ? ReadHostProbeFile(claimPath) : null;
-                bool match = boundLoad ? claim != null && FixedEqual(claim, expectedClaim) :
-                    File.Exists(claimPath);
-                if (match) { RejectLinks(claimPath); File.Delete(claimPath); }
-                return match;
-            },
-            () => {
+        Func<long?> poll = () => {
                 // Polling returns null when an owned runtime may surrender, when the host process
                 // changed, or when the request file was altered since it was written.
-                if ((owned != null && OwnedRuntimeMaySurrender(owned.Observe())) || processIdentity() != before)
+                var observation = owned?.Observe();
+                if ((observation != null && OwnedRuntimeMaySurrender(observation)) || processIdentity() != before)
                     return null;
                 if (!FixedEqual(ReadHostProbeFile(request), requestBytes)) return null;
                 using var answer = CaptureJson.Parse(ReadHostProbeFile(response, liveResponse: true));
                 var value = answer.RootElement;
                 CheckHostProbeIdentity(value, challenge, profileId, nonce, response: true, schema: schema);
-                // gameLoadId is always 0 here; a true Playing yields 0, and false yields null.
-                return value.GetProperty("Playing").GetBoolean() ? gameLoadId : (long?)null;
-            },
+                // A true Playing yields the owned session's gameplay load (0 outside one), and
+                // false yields null.
+                return value.GetProperty("Playing").GetBoolean() ? observation?.GameLoadId ?? 0 : (long?)null;
+            };
+        return new CampaignHostProbe(challenge, profileId, nonce, before,
+            () => elapsedMilliseconds() - challengeStarted,
+            () => poll() != null, poll,
             mount, ownedSession);
     }
 

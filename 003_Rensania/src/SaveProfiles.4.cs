@@ -505,8 +505,8 @@ public sealed partial class SaveProfiles
                     ProcessIdentity = recovery.ProcessIdentity,
                     GameExited = true,
                     ExitCode = (string?)null,
-                    ClosedAt = DateTime.UtcNow.ToString("O"),
-                    Verified = true
+                    ClosedUtc = DateTime.UtcNow.ToString("O"),
+                    ContractsUnchanged = true
                 });
                 // Owned sessions record CharacterId and guest sessions record GuestProfileId,
                 // copied from session.json.

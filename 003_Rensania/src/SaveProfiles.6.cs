@@ -450,13 +450,13 @@ public sealed partial class SaveProfiles
             Id = sessionId,
             Nonce = process.Nonce,
             CandidateId = candidateId,
-            GuestProfileId = launch.Plan.GuestProfileId,
+            CharacterId = launch.Plan.GuestProfileId,
             Binding = binding,
             CreatedUtc = DateTime.UtcNow.ToString("O"),
-            Revision = 0,
+            NativeUnit = 0,
             Checkpoint = 4,
             Mount = GameMount.ForGame(Path.Combine(target, "save")),
-            CompositionSha256 = Convert.ToHexString(SHA256.HashData(completed.Bytes)),
+            CompletionSha256 = Convert.ToHexString(SHA256.HashData(completed.Bytes)),
             Files = files
         });
         WriteAtomic(Path.Combine(target, "session.json"), session);
@@ -583,13 +583,13 @@ public sealed partial class SaveProfiles
         {
             WriteAtomic(SessionFile, new
             {
-                Schema = 1,
-                Kind = "campaign",
-                GuestProfileId = CaptureJson.String(session, "GuestProfileId"),
-                SessionId = id,
-                Nonce = CaptureJson.String(session, "Nonce"),
-                Mount = CaptureJson.String(session, "Mount"),
-                Files = UnitZeroFiles
+                schema = 1,
+                mode = "campaign",
+                profile_id = CaptureJson.String(session, "GuestProfileId"),
+                session_id = id,
+                nonce = CaptureJson.String(session, "Nonce"),
+                mount = CaptureJson.String(session, "Mount"),
+                files = UnitZeroFiles
             });
             permit.RequireCurrent();
             return authority;

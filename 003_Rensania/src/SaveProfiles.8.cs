@@ -68,16 +68,16 @@ public sealed partial class SaveProfiles
             checkpoint = JsonSerializer.SerializeToElement(new
             {
                 Schema = 1,
-                Kind = "personal_checkpoint",
+                State = "personal_checkpoint",
                 Id = id,
-                ProfileId = profileId,
+                GuestProfileId = profileId,
                 Nonce = CaptureJson.String(request, "Nonce"),
                 CampaignId = CaptureJson.String(request, "CampaignId"),
                 GuestSteamId = CaptureJson.String(request.GetProperty("Binding").GetProperty("Host"), "GuestSteamId"),
-                CreatedAt = DateTime.UtcNow.ToString("O"),
+                CreatedUtc = DateTime.UtcNow.ToString("O"),
                 PreviousId = previousId,
                 PreviousSha256 = previousSha256,
-                Hashes = job.GuestHashes,
+                SourceHashes = job.GuestHashes,
                 closed.Files,
                 closed.Artifacts,
             });
@@ -94,9 +94,9 @@ public sealed partial class SaveProfiles
         WriteAtomic(Path.Combine(CharacterCheckpointDirectory(profileId), "latest.json"), new
         {
             Schema = 1,
-            ProfileId = profileId,
+            GuestProfileId = profileId,
             Id = id,
-            Sha256 = Convert.ToHexString(SHA256.HashData(ReadManagedArtifact(path).Item1)),
+            ManifestSha256 = Convert.ToHexString(SHA256.HashData(ReadManagedArtifact(path).Item1)),
         });
         return checkpoint;
     }

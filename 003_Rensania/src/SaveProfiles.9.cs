@@ -188,13 +188,13 @@ public sealed partial class SaveProfiles
         {
             WriteAtomic(SessionFile, new
             {
-                Schema = 1,
-                Kind = "owned_campaign",
-                CharacterId = CaptureJson.String(session, "CharacterId"),
-                SessionId = sessionId,
-                Nonce = hostBinding.Nonce,
-                Mount = CaptureJson.String(session, "Mount"),
-                ProjectedSessionNonces = UnitZeroFiles
+                schema = 1,
+                mode = "owned_campaign",
+                profile_id = CaptureJson.String(session, "CharacterId"),
+                session_id = sessionId,
+                nonce = hostBinding.Nonce,
+                mount = CaptureJson.String(session, "Mount"),
+                files = UnitZeroFiles
             });
             owner.RequireCurrent();
             return policy;
@@ -258,7 +258,7 @@ public sealed partial class SaveProfiles
         }
         return new OwnedCampaignPlayPermitWriter(
             directory, binding,
-            (nativeUnit, hostArmed, authorityTicks, evidenceTicks, beforePublish) =>
+            (sequence, active, issued, expires, requireCurrent) =>
         {
             // The transaction lock serializes permit publication with other work under the same
             // lock.
@@ -266,81 +266,35 @@ public sealed partial class SaveProfiles
             {
                 try
                 {
-                    SaveAccountReader.QuietWriteWindowUnderLease(_requireClosed);
                     var current = ReadManagedArtifact(requestPath);
                     // Byte-for-byte comparison with the request captured when the writer was
                     // created; any change, even whitespace, aborts.
                     if (!current.Bytes.AsSpan().SequenceEqual(original.Bytes))
                         throw new InvalidOperationException("The private session changed before play permission.");
-                    // The Host claim bytes are read first so they can be written back unchanged
-                    // before the Guest permit is published.
-                    var hostAuthority = File.ReadAllBytes(
-                        Path.Combine(directory, "host_play_claim.json"));
-                    // Owner evidence comes from the campaign's confirmation for local-owner
+                    // Owner evidence comes from the campaign's ownership record for local-owner
                     // captures, otherwise from the bound Host checkpoint.
                     var ownerRecord = captureBinding!.Kind == "local_owner"
                         ? File.ReadAllBytes(Path.Combine(
                             OwnedCampaignDirectory(captureBinding.CampaignId),
-                            "confirmation.json"))
+                            "campaign.json"))
                         : ReadBoundHostCheckpoint(directory, job);
-                    var guestCharacter = File.ReadAllBytes(
-                        Path.Combine(CharacterDirectory(CaptureJson.String(current.Value, "CharacterId")),
-                            "character.json"));
-                    var checkpoint = Path.Combine(directory, "checkpoint");
-                    if (Directory.Exists(checkpoint) || File.Exists(checkpoint))
-                        throw new InvalidOperationException("Stage 3 work already entered the private session.");
-                    var save = Path.Combine(checkpoint, "save");
-                    Directory.CreateDirectory(save);
-                    var projection = captureBinding.Kind == "local_owner"
-                        ? CopyVerifiedSet(Path.Combine(
-                                OwnedCampaignDirectory(captureBinding.CampaignId), "save"), save)
-                        : CopyVerifiedSet(Path.Combine(
-                                ProfileDirectory(job.HostProfileId), "checkpoint", "save"), save);
-                    // The copied save set must be exactly the unit-zero files.
-                    RequireUnitZero(projection);
-                    var projectionBytes = File.ReadAllBytes(
-                        captureBinding.Kind == "local_owner"
-                            ? Path.Combine(OwnedCampaignDirectory(captureBinding.CampaignId),
-                                "capture.json")
-                            : Path.Combine(ProfileDirectory(job.HostProfileId),
-                                "checkpoint", "checkpoint.json"));
-                    // The projection file's hash must equal the one recorded in the capture
-                    // binding.
-                    RequireHash(captureBinding.SnapshotSha256,
-                        Convert.ToHexString(SHA256.HashData(projectionBytes)));
-                    using (var file = new FileStream(
-                        Path.Combine(checkpoint, "capture-authority.json"), FileMode.CreateNew,
-                        FileAccess.Write, FileShare.None))
-                    {
-                        JsonSerializer.Serialize(file, new
-                        {
-                            Schema = 3,
-                            Kind = "owned_campaign",
-                            Projection = captureBinding,
-                            Candidate = CaptureJson.String(current.Value, "CandidateId"),
-                            NativeUnit = 0,
-                            OwnerSha256 = Convert.ToHexString(SHA256.HashData(ownerRecord)),
-                            JobSha256 = job.Sha256,
-                            CharacterSha256 = Convert.ToHexString(SHA256.HashData(guestCharacter))
-                        });
-                        file.Flush(true);
-                    }
-                    File.WriteAllBytes(
-                        Path.Combine(directory, "host_play_claim.json"), hostAuthority);
-                    if (Directory.Exists(checkpoint))
-                        Directory.Delete(checkpoint, true);
-                    else
-                        File.Delete(checkpoint);
-                    // The caller's hook runs after all verification and scratch cleanup but before
-                    // any permit file exists.
-                    beforePublish();
+                    // The ownership record must still be the one the capture was bound to.
+                    if (captureBinding.Kind == "local_owner")
+                        RequireHash(captureBinding.OwnershipSha256,
+                            Convert.ToHexString(SHA256.HashData(ownerRecord)));
+                    // The authority is checked after all verification but before any permit file
+                    // is written; a revocation carries none.
+                    requireCurrent?.Invoke();
                     var guest = new
                     {
                         Schema = 1,
-                        Outcome = "armed",
+                        State = active ? "active" : "revoked",
                         CharacterId = CaptureJson.String(current.Value, "CharacterId"),
                         SessionId = binding.SessionId,
-                        Nonce = binding.Nonce
+                        Nonce = binding.Nonce,
+                        Sequence = sequence,
+                        IssuedAtUnixUtc = issued,
+                        ExpiresAtUnixUtc = expires
                     };
                     var permit = JsonSerializer.SerializeToElement(new
                     {
@@ -349,7 +303,7 @@ public sealed partial class SaveProfiles
                         SessionId = guest.SessionId,
                         Nonce = guest.Nonce,
                         NativeSlot = 0,
-                        NativeUnit = nativeUnit,
+                        NativeUnit = 0,
                         Kind = "owned_campaign",
                         OwnerSteamId = ownerSteamId,
                         CaptureId = captureBinding.CaptureId,
@@ -358,30 +312,17 @@ public sealed partial class SaveProfiles
                         ProjectionSha256 = captureBinding.SnapshotSha256,
                         OwnershipSha256 = captureBinding.OwnershipSha256,
                         CandidateId = CaptureJson.String(current.Value, "CandidateId"),
-                        HostArmed = hostArmed,
+                        HostArmed = active,
                         Request = current.Value
                     });
-                    // The detailed backup permit is written atomically first; play-permit.json,
-                    // created with CreateNew, is written last, so its presence implies the backup
-                    // exists.
-                    WriteAtomic(Path.Combine(directory, "play-permit-backup.json"), permit);
-                    using (var file = new FileStream(
-                        Path.Combine(directory, "play-permit.json"), FileMode.CreateNew,
-                        FileAccess.Write, FileShare.None))
-                    {
-                        JsonSerializer.Serialize(file, guest);
-                        file.Flush(true);
-                    }
-                    // When the Host is not armed, the session directory's write time is set from
-                    // the caller's authority ticks.
-                    if (!hostArmed)
-                        File.SetLastWriteTimeUtc(directory, new DateTime(authorityTicks, DateTimeKind.Utc));
+                    // The detailed backup permit is written first and play-permit.json last, so
+                    // its presence implies the backup exists.
+                    WriteCampaignPermit(Path.Combine(directory, "play-permit-backup.json"), permit, active, expires);
+                    WriteCampaignPermit(Path.Combine(directory, "play-permit.json"), guest, active, expires);
                     WriteAtomic(Path.Combine(directory, "play-evidence.json"), new
                     {
                         Schema = 1,
-                        Kind = nativeUnit == 0
-                            ? "owned_campaign_direct_unit"
-                            : "owned_campaign_displaced_host",
+                        Kind = "owned_campaign_direct_unit",
                         OwnerSteamId = ownerSteamId,
                         CaptureId = captureBinding.CaptureId,
                         CampaignId = captureBinding.CampaignId,
@@ -390,30 +331,22 @@ public sealed partial class SaveProfiles
                         CandidateId = CaptureJson.String(current.Value, "CandidateId"),
                         SessionId = binding.SessionId,
                         Nonce = binding.Nonce,
-                        NativeUnit = nativeUnit,
-                        HostArmed = hostArmed,
-                        AuthorityUtcTicks = authorityTicks,
-                        EvidenceUtcTicks = evidenceTicks,
+                        NativeUnit = 0,
+                        HostArmed = active,
+                        IssuedAtUnixUtc = issued,
+                        ExpiresAtUnixUtc = expires,
                         PublisherSha256 = CaptureJson.String(current.Value, "CandidateId"),
                         OriginalUnitSha256 = captureBinding.SnapshotSha256
                     });
                 }
                 catch
                 {
-                    // The rollback removes permits, scratch checkpoint, Host claim and evidence so
-                    // that a failed attempt leaves no permission behind.
+                    // The rollback removes permits and evidence so that a failed attempt leaves no
+                    // permission behind.
                     if (File.Exists(Path.Combine(directory, "play-permit.json")))
                         File.Delete(Path.Combine(directory, "play-permit.json"));
                     if (File.Exists(Path.Combine(directory, "play-permit-backup.json")))
                         File.Delete(Path.Combine(directory, "play-permit-backup.json"));
-                    var checkpoint = Path.Combine(directory, "checkpoint");
-                    if (Directory.Exists(checkpoint))
-                        Directory.Delete(checkpoint, true);
-                    else if (File.Exists(checkpoint))
-                        File.Delete(checkpoint);
-                    var hostAuthority = Path.Combine(directory, "host_play_claim.json");
-                    if (File.Exists(hostAuthority))
-                        File.Delete(hostAuthority);
                     File.Delete(Path.Combine(directory, "play-evidence.json"));
                     throw;
                 }

@@ -36,7 +36,7 @@ public static class Program
 }
 
 /// <summary>The game loop: routing and control input are read every 100 ms.</summary>
-public sealed class Game(string gameRoot, ulong steamId)
+public sealed partial class Game(string gameRoot, ulong steamId)
 {
     private readonly string _dataRoot = Path.Combine(gameRoot, "reframework", "data", "dd2gether");
     private readonly string _control = Path.Combine(gameRoot, "control.txt");
@@ -56,6 +56,7 @@ public sealed class Game(string gameRoot, ulong steamId)
         while (true)
         {
             ReadRouting();
+            Campaign();
             WriteStatus();
             foreach (string line in TakeControlLines())
             {
@@ -84,6 +85,7 @@ public sealed class Game(string gameRoot, ulong steamId)
 
     private void Act(string line)
     {
+        if (CampaignAct(line)) return;
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         switch (words.FirstOrDefault())
         {
