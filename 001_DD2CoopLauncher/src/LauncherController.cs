@@ -416,9 +416,10 @@ public sealed partial class LauncherController
     }
 
     // Control messages: "ping N r|u" is answered with "pong N r|u" over the channel it came by
-    // (reliable or unreliable); a pong logs the round trip.
+    // (reliable or unreliable); a pong logs the round trip. JSON objects are campaign messages.
     void OnControl(CSteamID from, string text)
     {
+        if (text.StartsWith('{')) { OnCampaignMessage(from, text); return; }
         string[] parts = text.Split(' ');
         if (parts.Length != 3 || !long.TryParse(parts[1], out long nonce)) return;
         if (parts[0] == "ping") Send(from, ControlChannel, $"pong {nonce} {parts[2]}", parts[2] == "r");
@@ -492,8 +493,8 @@ public sealed partial class LauncherController
         }
     }
 
-    // One mod connection at a time: a new one replaces the old. Each line the mod sends goes to the
-    // other lobby members.
+    // One mod connection at a time: a new one replaces the old. While a campaign session plays, each
+    // line the mod sends goes to the other lobby members.
     async Task ServeModAsync(TcpClient client)
     {
         TcpClient? old;
@@ -528,7 +529,7 @@ public sealed partial class LauncherController
     {
         lock (_gate)
         {
-            if (_steam is null) return;
+            if (_steam is null || !_relaying) return;
             Guard("relay", () => { foreach (ulong member in _others) Send(new CSteamID(member), RelayChannel, line, true); });
         }
     }

@@ -38,7 +38,7 @@ public sealed partial class Game
             AnswerProbes(routing);
         }
         catch (Exception error) when (error is IOException or JsonException or InvalidOperationException or UnauthorizedAccessException
-            or InvalidDataException or FormatException or KeyNotFoundException or NullReferenceException)
+            or InvalidDataException or FormatException)
         {
             Log("campaign runtime: " + error.Message);
         }
@@ -80,7 +80,7 @@ public sealed partial class Game
             // The capture starts only while the launcher keeps its permit active.
             var permit = Read(Path.Combine(capture, "session-permit.json"));
             if (permit is null || Text(permit, "State") != "active" || Text(permit, "LaunchNonce") != Text(routing, "nonce") ||
-                permit["ExpiresUtcMs"]!.GetValue<long>() <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return;
+                (permit["ExpiresUtcMs"]?.GetValue<long>() ?? 0) <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return;
             Put(Path.Combine(capture, "claim.json"), With(CaptureIdentity(routing), "State", "claimed"));
             try { Export(routing, launch, capture); }
             catch (Exception error) when (error is IOException or InvalidDataException or ArgumentException)

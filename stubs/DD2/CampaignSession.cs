@@ -35,7 +35,7 @@ public sealed partial class Game
             // The session is taken only while the launcher keeps its play permit active.
             var permit = Read(Path.Combine(session, "play-permit.json"));
             if (permit is null || Text(permit, "State") != "active" || Text(permit, "Nonce") != Text(routing, "nonce") ||
-                permit["ExpiresAtUnixUtc"]!.GetValue<long>() <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return;
+                (permit["ExpiresAtUnixUtc"]?.GetValue<long>() ?? 0) <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return;
             if (owned)
                 Put(Path.Combine(session, "host_play_claim.json"), new JsonObject
                 {

@@ -57,6 +57,7 @@ public sealed partial class Game(string gameRoot, ulong steamId)
         {
             ReadRouting();
             Campaign();
+            LiveExport();
             WriteStatus();
             foreach (string line in TakeControlLines())
             {
@@ -85,7 +86,7 @@ public sealed partial class Game(string gameRoot, ulong steamId)
 
     private void Act(string line)
     {
-        if (CampaignAct(line)) return;
+        if (LiveExportAct(line) || CampaignAct(line)) return;
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         switch (words.FirstOrDefault())
         {

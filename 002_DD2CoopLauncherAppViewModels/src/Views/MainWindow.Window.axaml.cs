@@ -60,6 +60,7 @@ public partial class MainWindow : Window
                 Margin = new Thickness(16), Spacing = 16,
                 Children =
                 {
+                    new TextBlock { Text = title, FontWeight = FontWeight.SemiBold },
                     new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
                     new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { yes, no } }
                 }
