@@ -124,7 +124,7 @@ public sealed partial class LauncherController
         Log.Write($"[campaign] Joined the host's session {session.SessionId} as play {play.PlayId}.");
 
         string claim = Path.Combine(store.CampaignSessionsDirectory, play.PlayId, "claim.json");
-        bool disconnected = false, failed = false;
+        bool disconnected = false, failed = false, compared = false;
         string? error = null;
         ManagedCampaignObservation? reported = null;
         void Lapse()
@@ -168,6 +168,11 @@ public sealed partial class LauncherController
                     {
                         reported = native;
                         _relaying = native.State == "playing";
+                        if (native is { State: "playing", GameLoading: false } && link.Story is { } story && !compared)
+                        {
+                            compared = true;
+                            await CompareStoryAsync(store, candidate, session, runtime, link, story, () => !disconnected && !failed, token);
+                        }
                         Report(native.State != "starting" ? native.State : File.Exists(claim) ? "starting" : "launching", native: native);
                     }
                 }
@@ -190,6 +195,33 @@ public sealed partial class LauncherController
         store.CompleteCampaignSaveRecovery(play.PlayId);
         Log.Write($"[campaign] Guest session {play.PlayId} closed; {(published ? "the character's progress was saved" : "no new character checkpoint")}.");
         return new SelectedCampaignGuestResult(published);
+    }
+
+    // Quest progress comes from the host: once the guest's game plays, it compares the host's story
+    // with the one the campaign was composed from and takes over the host's progress. The host's
+    // grants are kept up meanwhile; a comparison that does not come to an end is only logged.
+    async Task CompareStoryAsync(SaveProfiles store, string candidate, CampaignHostSession session, ManagedCampaignRuntime runtime,
+        HostLink link, string host, Func<bool> active, CancellationToken token)
+    {
+        try
+        {
+            string baseline = store.GetCampaignAdoptionStory(candidate, session.SnapshotSha256).GetProperty("Canonical").GetString()!;
+            using var lease = runtime.AcquireStoryLease();
+            using var probe = runtime.BeginStoryComparison(baseline, host, active);
+            ManagedCampaignStoryObservation? seen = null;
+            while (seen is null && probe.RemainingMilliseconds > 0)
+            {
+                await Task.Delay(CampaignPoll, token);
+                link.Drain();
+                seen = probe.Read();
+            }
+            Log.Write(seen is null ? "[campaign] The game did not compare the host's quest progress."
+                : $"[campaign] Quest progress from the host: {seen.Comparison.GetProperty("counts")}.");
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or JsonException)
+        {
+            Log.Write("[campaign] The host's quest progress could not be compared: " + ex.Message);
+        }
     }
 
     // Receives the offered artifacts, each checked against the manifest as it completes, reporting
@@ -226,6 +258,8 @@ public sealed partial class LauncherController
         long _heard = Stopwatch.GetTimestamp(), _granted;
         long _grantMs;
         public string? PlayId;
+        // The host's quest progress, as observed with the offered world.
+        public volatile string? Story;
         // This join attempt, which names its campaign request.
         public readonly string Join = Guid.NewGuid().ToString("N");
 
@@ -244,7 +278,8 @@ public sealed partial class LauncherController
                     if (item.Message.Type == "play_grant" && item.Message.PlayId == PlayId && PlayId != null)
                         (_granted, _grantMs) = (_heard, Math.Min(3000, item.Message.RemainingMs));
                 }
-                if (item.Message.Type is not ("host_state" or "play_grant")) _rest.Enqueue(item.Message);
+                if (item.Message.Type == "story") Story = item.Message.Canonical;
+                else if (item.Message.Type is not ("host_state" or "play_grant")) _rest.Enqueue(item.Message);
             }
         }
 

@@ -20,6 +20,8 @@ namespace DD2CoopLauncher;
 //   guest -> host  play_request {JoinId, Binding}       the guest's composed play session
 //   host -> guest  play_grant {PlayId, RemainingMs}     about every second while the host's game plays
 //   host -> guest  play_deny {Reason}
+//   host -> guest  story {Sequence, Canonical, Sha256}   the host's quest progress observed with the
+//                  offered world, which the guest's game compares with its own once it plays
 public sealed partial class LauncherController
 {
     const int ChunkBytes = 48 * 1024;
@@ -46,6 +48,8 @@ public sealed partial class LauncherController
         public long RemainingMs { get; init; }
         public string? Stage { get; init; }
         public string? Reason { get; init; }
+        public long Sequence { get; init; }
+        public string? Canonical { get; init; }
     }
 
     static readonly JsonSerializerOptions CampaignWire = new() { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault };
@@ -82,7 +86,7 @@ public sealed partial class LauncherController
         public readonly Dictionary<ulong, string?> Requests = new();
         public readonly Dictionary<ulong, (CampaignHostSession Session, string? PlayId)> Admitted = new();
         public readonly CancellationTokenSource Stop = new();
-        public Task<CampaignCheckpointBundle>? Export;
+        public Task<(CampaignCheckpointBundle Bundle, CampaignHostStoryObservation? Story)>? Export;
         public volatile CampaignExportStatus? ExportStatus;
         public CampaignHostProbe? PlayProbe;
         public long LastBeat;
@@ -132,7 +136,7 @@ public sealed partial class LauncherController
             guests.Export = null;
             if (export.IsCompletedSuccessfully)
             {
-                foreach (ulong guest in guests.Waiting) Offer(guests, guest, export.Result);
+                foreach (ulong guest in guests.Waiting) Offer(guests, guest, export.Result.Bundle, export.Result.Story);
                 guests.Waiting.Clear();
             }
         }
@@ -183,8 +187,8 @@ public sealed partial class LauncherController
     }
 
     // Issues the guest its session for the published bundle and sends the bundle: the offer, then
-    // each artifact in chunks.
-    void Offer(GuestService guests, ulong guest, CampaignCheckpointBundle bundle)
+    // each artifact in chunks, then the host's story observed with it.
+    void Offer(GuestService guests, ulong guest, CampaignCheckpointBundle bundle, CampaignHostStoryObservation? story)
     {
         var hosted = guests.Hosted;
         var session = new CampaignHostSession(hosted.LobbyId.ToString(), hosted.OwnerSteamId, guest.ToString(),
@@ -206,13 +210,15 @@ public sealed partial class LauncherController
                         Sha256 = session.SnapshotSha256, Name = name, Offset = offset,
                         Data = Convert.ToBase64String(bytes, offset, Math.Min(ChunkBytes, bytes.Length - offset))
                     })) return;
+        if (story != null)
+            SendCampaign(guest, new CampaignMessage("story") { Sequence = story.Sequence, Canonical = story.Canonical, Sha256 = story.CanonicalSha256 });
     }
 
     // A live checkpoint of the host's current world: while the host's game plays, an export is
     // prepared and activated under its permit, the saves are copied when the game says they are
-    // ready, and the captured checkpoint is published. A try that fails is retried with a new
-    // export, its error shown meanwhile.
-    async Task<CampaignCheckpointBundle> ExportLiveCheckpoint(GuestService guests, CancellationToken token)
+    // ready, and the captured checkpoint is published, bound to the host's quest story as the game
+    // observes it then. A try that fails is retried with a new export, its error shown meanwhile.
+    async Task<(CampaignCheckpointBundle, CampaignHostStoryObservation?)> ExportLiveCheckpoint(GuestService guests, CancellationToken token)
     {
         var hosted = guests.Hosted;
         var store = hosted.Store;
@@ -261,7 +267,16 @@ public sealed partial class LauncherController
                     store.GetCapturedLiveHostCheckpoint(id);
                     var bundle = store.PublishLiveHostCheckpoint(id);
                     Log.Write($"[campaign] Published revision {revision} of the live campaign for guests.");
-                    return bundle;
+                    var binding = store.BindLiveHostCheckpoint(id, bundle);
+                    using var storyLease = store.AcquireCampaignHostStoryLease();
+                    var probe = store.BeginCampaignHostStoryProbe(binding, () => presence);
+                    CampaignHostStoryObservation? story = null;
+                    while (story is null && probe.RemainingMilliseconds > 0)
+                    {
+                        await Task.Delay(100, token);
+                        story = probe.Read();
+                    }
+                    return (bundle, story);
                 }
                 finally
                 {

@@ -206,7 +206,7 @@ public sealed partial class Game(string gameRoot, ulong steamId)
             ["mode"] = _routing.Mode ?? "solo",
             ["profile_id"] = _routing.ProfileId,
             ["nonce"] = _routing.Nonce,
-            ["state"] = blocked ? "blocked" : _slot == 0 ? "title" : "playing"
+            ["state"] = blocked ? "blocked" : _slot == 0 ? "title" : ExportReady() ? "ready" : "playing"
         };
         if (error != null) status["error"] = error;
         string text = JsonSerializer.Serialize(status);

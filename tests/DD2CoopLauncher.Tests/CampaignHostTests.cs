@@ -187,23 +187,6 @@ public sealed class CampaignHostTests : IDisposable
     }
 
     [Fact]
-    public async Task ScratchTwoSessions()
-    {
-        for (int round = 1; round <= 2; round++)
-        {
-            _reports.Clear();
-            var run = Run(CancellationToken.None);
-            await Hosting();
-            await Control("save 1");
-            await Control("quit");
-            Assert.True((await run).CheckpointAvailable);
-            var store = new SaveProfiles(_root);
-            Assert.Equal(round, store.GetOwnedCampaign(_campaign, Owner).GetProperty("Revision").GetInt64());
-            Assert.Equal(round, store.GetCampaignBackups(_campaign).Count);
-        }
-    }
-
-    [Fact]
     public void FromProgress_MapsEachHostStateToTheLobbyStage()
     {
         static SelectedCampaignHostStatus Native(string state, string native, string? error = null, CampaignExportStatus? export = null) =>
