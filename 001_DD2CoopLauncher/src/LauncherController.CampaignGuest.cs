@@ -131,7 +131,6 @@ public sealed partial class LauncherController
         {
             permit.Dispose();
             publisher.Revoke();
-            _relaying = false;
         }
         try
         {
@@ -167,7 +166,6 @@ public sealed partial class LauncherController
                         (native.State, native.Error, native.GameLoadId, native.GameLoading, native.Reason))
                     {
                         reported = native;
-                        _relaying = native.State == "playing";
                         if (native is { State: "playing", GameLoading: false } && link.Story is { } story && !compared)
                         {
                             compared = true;

@@ -27,8 +27,6 @@ public sealed partial class LauncherController
     const int ChunkBytes = 48 * 1024;
     // Requests go to the host's session, everything else to the guest's run.
     readonly ConcurrentQueue<(ulong From, CampaignMessage Message)> _hostInbox = new(), _guestInbox = new();
-    // The games' traffic is relayed only while a campaign session plays on this side.
-    volatile bool _relaying;
 
     sealed record CampaignMessage(string Type)
     {
@@ -80,10 +78,9 @@ public sealed partial class LauncherController
         public HostedCampaign Hosted => hosted;
         // The host's game session, which each guest binds its play to.
         public readonly string GameId = Guid.NewGuid().ToString("N");
-        public readonly HashSet<ulong> Waiting = new();
-        // The request each guest was last offered a world for, so its repeats are not answered twice.
-        public readonly Dictionary<ulong, string?> Answered = new();
-        public readonly Dictionary<ulong, string?> Requests = new();
+        // The guests waiting for the world, by their request, and the request each guest was last
+        // offered a world for, so its repeats are not answered twice.
+        public readonly Dictionary<ulong, string?> Waiting = new(), Answered = new();
         public readonly Dictionary<ulong, (CampaignHostSession Session, string? PlayId)> Admitted = new();
         public readonly CancellationTokenSource Stop = new();
         public Task<(CampaignCheckpointBundle Bundle, CampaignHostStoryObservation? Story)>? Export;
@@ -118,8 +115,7 @@ public sealed partial class LauncherController
             if (message.Type == "campaign_request")
             {
                 if (guests.Answered.TryGetValue(request.From, out var answered) && answered == message.Id) continue;
-                guests.Waiting.Add(request.From);
-                guests.Requests[request.From] = message.Id;
+                guests.Waiting[request.From] = message.Id;
                 if (!playing)
                     SendCampaign(request.From, new CampaignMessage("campaign_wait")
                     { Stage = native.State, Reason = "The host's game is not in the world yet." });
@@ -129,14 +125,15 @@ public sealed partial class LauncherController
                 guests.Admitted[request.From] = admitted with { PlayId = play.PlayId };
             else SendCampaign(request.From, new CampaignMessage("play_deny") { Reason = "The host did not offer this session to you." });
         }
-        guests.Waiting.IntersectWith(members);
+        foreach (ulong gone in guests.Waiting.Keys.Where(id => !members.Contains(id)).ToList()) guests.Waiting.Remove(gone);
         foreach (ulong gone in guests.Admitted.Keys.Where(id => !members.Contains(id)).ToList()) guests.Admitted.Remove(gone);
         if (guests.Export is { IsCompleted: true } export)
         {
             guests.Export = null;
             if (export.IsCompletedSuccessfully)
             {
-                foreach (ulong guest in guests.Waiting) Offer(guests, guest, export.Result.Bundle, export.Result.Story);
+                foreach (var (guest, requested) in guests.Waiting)
+                    if (Offer(guests, guest, export.Result.Bundle, export.Result.Story)) guests.Answered[guest] = requested;
                 guests.Waiting.Clear();
             }
         }
@@ -152,7 +149,6 @@ public sealed partial class LauncherController
                 SendCampaign(member, new CampaignMessage("host_state") { SessionId = hosted.SessionId, Revision = hosted.Revision });
             Grant(guests, playing);
         }
-        _relaying = playing && guests.Admitted.Values.Any(admitted => admitted.PlayId != null);
         hosted.Export = guests.Export is null ? null : guests.ExportStatus;
     }
 
@@ -163,7 +159,6 @@ public sealed partial class LauncherController
         if (_serving?.Hosted != hosted) return;
         _serving.Stop.Cancel();
         _serving = null;
-        _relaying = false;
     }
 
     // Grants play to the admitted guests while a fresh presence probe finds the host's game playing:
@@ -187,8 +182,9 @@ public sealed partial class LauncherController
     }
 
     // Issues the guest its session for the published bundle and sends the bundle: the offer, then
-    // each artifact in chunks, then the host's story observed with it.
-    void Offer(GuestService guests, ulong guest, CampaignCheckpointBundle bundle, CampaignHostStoryObservation? story)
+    // each artifact in chunks, then the host's story observed with it. False when the guest could
+    // not be reached.
+    bool Offer(GuestService guests, ulong guest, CampaignCheckpointBundle bundle, CampaignHostStoryObservation? story)
     {
         var hosted = guests.Hosted;
         var session = new CampaignHostSession(hosted.LobbyId.ToString(), hosted.OwnerSteamId, guest.ToString(),
@@ -200,17 +196,16 @@ public sealed partial class LauncherController
         if (!SendCampaign(guest, new CampaignMessage("campaign_offer")
             {
                 Session = session, Manifest = Convert.ToBase64String(bundle.ReadManifest()), GameId = guests.GameId
-            })) return;
+            })) return false;
         guests.Admitted[guest] = (session, null);
-        guests.Answered[guest] = guests.Requests.GetValueOrDefault(guest);
         foreach (var (name, bytes) in artifacts)
             for (int offset = 0; offset < bytes.Length; offset += ChunkBytes)
                 if (!SendCampaign(guest, new CampaignMessage("chunk")
                     {
                         Sha256 = session.SnapshotSha256, Name = name, Offset = offset,
                         Data = Convert.ToBase64String(bytes, offset, Math.Min(ChunkBytes, bytes.Length - offset))
-                    })) return;
-        if (story != null)
+                    })) return false;
+        return story is null ||
             SendCampaign(guest, new CampaignMessage("story") { Sequence = story.Sequence, Canonical = story.Canonical, Sha256 = story.CanonicalSha256 });
     }
 

@@ -493,8 +493,8 @@ public sealed partial class LauncherController
         }
     }
 
-    // One mod connection at a time: a new one replaces the old. While a campaign session plays, each
-    // line the mod sends goes to the other lobby members.
+    // One mod connection at a time: a new one replaces the old. Each line the mod sends goes to the
+    // other lobby members.
     async Task ServeModAsync(TcpClient client)
     {
         TcpClient? old;
@@ -529,7 +529,7 @@ public sealed partial class LauncherController
     {
         lock (_gate)
         {
-            if (_steam is null || !_relaying) return;
+            if (_steam is null) return;
             Guard("relay", () => { foreach (ulong member in _others) Send(new CSteamID(member), RelayChannel, line, true); });
         }
     }

@@ -109,7 +109,7 @@ public sealed partial class MainWindowViewModel
         // Keeps the same profile by Id if still listed, else the selected one, else the first. It
         // is null when there are no profiles.
         var source = Profiles.FirstOrDefault(profile => profile.Id == _campaignSourceProfile?.Id) ?? SelectedProfile ?? Profiles.FirstOrDefault();
-        SetField(ref _campaignSourceProfile, source);
+        SetField(ref _campaignSourceProfile, source, nameof(CampaignSourceProfile));
         NotifyCampaignAvailability();
     }
 

@@ -37,9 +37,6 @@ public sealed partial class SaveProfiles
     string OperationsDirectory => Path.Combine(Root, "operations");
     string CacheDirectory => Path.Combine(Root, "cache");
 
-    /// <summary>A character is its Character Profile; its folder holds that character's files.</summary>
-    string CharacterDirectory(string characterId) => ProfileDirectory(characterId);
-
     // Leases and routing
 
     /// <summary>

@@ -4,6 +4,9 @@
 // claims it, saves slot 4 and the system save into its mount, writes the quest story observed
 // around those saves and says the saves are ready to copy; it then leaves its saves alone until the
 // launcher's copy receipt (copied.json) is there, and completes the export naming that receipt.
+// While the export is active the game reports itself ready (save_status.json) and answers the
+// launcher's host story probe with its quest story. The guest's side of the story is in
+// CampaignGuestStory.cs.
 // Control input for the failures a real game can meet:
 //   interrupt-export   the next export is interrupted by a save while it is copied
 //   drift-export       the quest story changes while the next export saves
@@ -14,8 +17,8 @@ namespace DD2;
 public sealed partial class Game
 {
     // The export being served and the frames its receipts name; a failure armed for the next one.
-    private string? _exportId, _exportFailure;
-    private long _exportFrame;
+    private string? _exportId, _exportFailure, _storyChallenge;
+    private long _exportFrame, _storySequence;
 
     private bool LiveExportAct(string line)
     {
@@ -28,6 +31,7 @@ public sealed partial class Game
     // Called every loop.
     private void LiveExport()
     {
+        GuestStory();
         try
         {
             var marker = Read(Path.Combine(_dataRoot, "live_host_export.json"));
@@ -37,6 +41,7 @@ public sealed partial class Game
             string id = Text(marker, "Id");
             string export = Path.Combine(_dataRoot, "storage", "live_host_exports", id);
             if (!Directory.Exists(export)) export = Path.Combine(_dataRoot, "live_host_exports", id);
+            AnswerStoryProbe(routing);
             if (File.Exists(Path.Combine(export, "completion.json")) || File.Exists(Path.Combine(export, "failure.json"))) return;
             byte[] requestBytes = File.ReadAllBytes(Path.Combine(export, "request.json"));
             var request = JsonNode.Parse(requestBytes)!;
@@ -112,6 +117,28 @@ public sealed partial class Game
         {
             Log("host export: " + error.Message);
         }
+    }
+
+    // An activated export of this game's session: the game holds still for it.
+    private bool ExportReady()
+    {
+        var marker = Read(Path.Combine(_dataRoot, "live_host_export.json"));
+        return marker?["Nonce"]?.GetValue<string>() is { } nonce && nonce == _routing.Nonce;
+    }
+
+    // Each new story challenge for this game's profile and launch is answered once, with the quest
+    // story of the load it names.
+    private void AnswerStoryProbe(JsonObject routing)
+    {
+        var probe = Read(Path.Combine(_dataRoot, "campaign_story_probe.json"));
+        if (probe is null || Text(probe, "Challenge") == _storyChallenge || Text(probe, "ProfileId") != Text(routing, "profile_id") ||
+            Text(probe, "Nonce") != Text(routing, "nonce")) return;
+        _storyChallenge = Text(probe, "Challenge");
+        Put(Path.Combine(_dataRoot, "campaign_story_presence.json"), new JsonObject
+        {
+            ["Schema"] = 1, ["Challenge"] = _storyChallenge, ["ProfileId"] = Text(probe, "ProfileId"), ["Nonce"] = Text(probe, "Nonce"),
+            ["GameLoadId"] = probe["GameLoadId"]!.DeepClone(), ["Sequence"] = ++_storySequence, ["Canonical"] = Story()
+        });
     }
 
     // The quest story as the game's canonical text: the character's progress in this world.

@@ -194,8 +194,9 @@ public sealed partial class Game(string gameRoot, ulong steamId)
         catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException) { }
     }
 
-    // save_status.json: schema 1, mode, profile_id, nonce, state (title, playing or blocked) and the
-    // error of the last action that failed; rewritten only when it changes.
+    // save_status.json: schema 1, mode, profile_id, nonce, state (title, playing, ready while a live
+    // export is active, or blocked) and the error of the last action that failed; rewritten only
+    // when it changes.
     private void WriteStatus()
     {
         bool blocked = _routing.Mode == "blocked";

@@ -115,12 +115,13 @@ public sealed class CampaignGuestTests : IDisposable
 
     // The host as the guest meets it: a lobby, the offer of a checkpoint bundle of the host's
     // campaign (its manifest hash named in the session, or tampered), its artifacts (all, or the
-    // first chunk before the host leaves), the session's heartbeat and, once asked, play grants.
+    // first chunk before the host leaves), its quest story, the session's heartbeat and, once
+    // asked, play grants.
     sealed class FakeHost(SteamClient steam, CampaignCheckpointBundle bundle, string campaignId)
     {
         public readonly CSteamID Lobby = steam.CreateLobby(ELobbyType.Private, 4);
         public volatile bool Granting = true, Tamper, LeaveMidDownload;
-        public string? PlayId;
+        public string? PlayId, Story;
 
         public async Task Run(CancellationToken token)
         {
@@ -144,9 +145,13 @@ public sealed class CampaignGuestTests : IDisposable
                             for (int offset = 0; offset < bytes.Length; offset += 4096)
                             {
                                 Send(steam, Guest, new { Type = "chunk", Sha256 = hash, Name = name, Offset = offset, Data = Convert.ToBase64String(bytes, offset, Math.Min(4096, bytes.Length - offset)) });
-                                if (LeaveMidDownload) { steam.LeaveLobby(Lobby); return; }
+                                if (!LeaveMidDownload) continue;
+                                await Task.Delay(1000);
+                                steam.LeaveLobby(Lobby);
+                                return;
                             }
                         }
+                        if (Story != null) Send(steam, Guest, new { Type = "story", Sequence = 1, Canonical = Story });
                     }
                     else if (message["Type"]!.GetValue<string>() == "play_request" && message["JoinId"]?.GetValue<string>() == joinId)
                         PlayId = message["Binding"]!["PlayId"]!.GetValue<string>();
@@ -174,18 +179,81 @@ public sealed class CampaignGuestTests : IDisposable
             character, "Shared campaign", null, new Reports<SelectedCampaignGuestStatus>(_reports), default));
 
     [Fact]
-    public async Task GuestJob_DownloadsComposesPlaysUntilTheGrantsStop_AndKeepsTheCharacterProgress()
+    public async Task CampaignJob_TheHostServesItsLiveWorld_TheGuestJoinsAndPlaysUntilTheGrantsStop_AndKeepsItsProgress()
     {
+        // The host hosts its campaign in its game; a guest's launcher asks for the world and to play.
+        var (hostRoot, character, campaign) = Install(Host, "Hostess", true);
+        var host = Launcher(Host);
+        LobbySnapshot? lobby = null;
+        host.LobbyChanged += snapshot => lobby = snapshot;
+        host.Host(false, "", null);
+        var asking = Peer(Guest);
+        Assert.Equal(EChatRoomEnterResponse.Success, asking.JoinLobby(new CSteamID(lobby!.LobbyId)));
+        // The host's game is signed in to the host's account.
+        Environment.SetEnvironmentVariable("STEAM_STUB_ID", Host.ToString());
+        var hosting = _run = host.RunSelectedCampaignHostAsync(new InstallPaths(hostRoot, Path.Combine(_home, "exe"), null), character, campaign!,
+            "Vernworth run", null, new Reports<SelectedCampaignHostStatus>(_reports), default);
+        await Reported<SelectedCampaignHostStatus>(status => status.Composition?.State == "waiting_for_continue");
+        await Control(hostRoot, "continue");
+        await Reported<SelectedCampaignHostStatus>(status => status.State == "hosting" && status.Hosting?.Native?.State == "playing");
+        await Control(hostRoot, "interrupt-export");
+        Send(asking, Host, new { Type = "campaign_request", Id = "join-1" });
+        JsonObject? offer = null, story = null;
+        var chunks = new List<JsonObject>();
+        var grants = 0;
+        for (var watch = Stopwatch.StartNew(); grants == 0 && watch.Elapsed < TimeSpan.FromSeconds(60); await Task.Delay(100))
+            foreach (var message in Receive(asking))
+                switch (message["Type"]!.GetValue<string>())
+                {
+                    case "campaign_offer":
+                        offer = message;
+                        var issued = message["Session"].Deserialize<CampaignHostSession>()!;
+                        Send(asking, Host, new { Type = "play_request", JoinId = issued.JoinId, Binding = new CampaignPlaySession(issued, Guid.NewGuid().ToString("N"), message["GameId"]!.GetValue<string>()) });
+                        break;
+                    case "chunk": chunks.Add(message); break;
+                    case "story": story = message; break;
+                    case "play_grant": grants++; break;
+                }
+        Assert.True(grants > 0);
+        var session = offer!["Session"].Deserialize<CampaignHostSession>()!;
+        Assert.Equal((Guest.ToString(), Host.ToString(), campaign, 1L), (session.GuestSteamId, session.HostSteamId, session.CampaignId, session.Revision));
+        var manifest = CampaignCheckpointBundle.InspectManifest(Convert.FromBase64String(offer["Manifest"]!.GetValue<string>()), session.SnapshotSha256);
+        foreach (var name in CampaignCheckpointBundle.ArtifactNames(manifest))
+        {
+            byte[] bytes = chunks.Where(chunk => chunk["Name"]!.GetValue<string>() == name).SelectMany(chunk => Convert.FromBase64String(chunk["Data"]!.GetValue<string>())).ToArray();
+            Assert.Equal(CampaignCheckpointBundle.ArtifactFingerprint(manifest, name).GetProperty("Sha256").GetString(), Convert.ToHexString(SHA256.HashData(bytes)));
+        }
+        // The interrupted copy was shown with its error and retried; once offered, no export is pending.
+        var served = _reports.OfType<SelectedCampaignHostStatus>().Where(status => status.State == "hosting").ToList();
+        int failed = served.FindIndex(status => status.Hosting?.Export?.Error != null);
+        Assert.True(failed > 0 && served.Skip(failed).Any(status => status.Hosting?.Export is null));
+        await Control(hostRoot, "quit");
+        await hosting;
+        host.Stop();
+        asking.Dispose();
+
+        // The guest joins that world (one machine runs one game, so the host's launcher messages are
+        // sent by the test): download, composition at the title, play while granted.
         using var stop = new CancellationTokenSource();
-        var (controller, host, root, character, _) = JoinFakeHost(stop.Token);
-        var run = Join(controller, root, character);
+        var fake = new FakeHost(Peer(Host), new SaveProfiles(hostRoot).GetHostCampaignCheckpoint(campaign!, 1), campaign!)
+            { Story = story!["Canonical"]!.GetValue<string>() };
+        var (root, guestCharacter, _) = Install(Guest, "Wanderer", false);
+        var controller = Launcher(Guest);
+        controller.Join(fake.Lobby.m_SteamID);
+        _ = Task.Run(() => fake.Run(stop.Token));
+        var logged = new ConcurrentQueue<string>();
+        Log.OnLine += logged.Enqueue;
+        var run = Join(controller, root, guestCharacter);
         await Reported<SelectedCampaignGuestStatus>(status => status.Composition?.State == "waiting_for_continue");
         await Control(root, "continue");
         var playing = await Reported<SelectedCampaignGuestStatus>(status => status.State == "playing");
         Assert.True(playing.Native!.GameLoadId > 0);
+        for (int i = 0; i < 100 && !logged.Any(line => line.Contains("Quest progress from the host")); i++) await Task.Delay(100);
+        Log.OnLine -= logged.Enqueue;
+        Assert.Contains(logged, line => line.Contains("Quest progress from the host"));
         await Control(root, "title");
         await Reported<SelectedCampaignGuestStatus>(status => status.State == "at_title");
-        host.Granting = false;
+        fake.Granting = false;
         await Reported<SelectedCampaignGuestStatus>(status => status.State == "disconnected");
         await Control(root, "quit");
         Assert.True((await run).PersonalCaptureAvailable);
@@ -198,7 +266,7 @@ public sealed class CampaignGuestTests : IDisposable
         var download = _reports.OfType<SelectedCampaignGuestStatus>().Last(status => status.Download != null).Download!;
         Assert.True(download.ReceivedBytes == download.TotalBytes && download.TotalBytes > 0);
         var store = new SaveProfiles(root);
-        Assert.Equal(host.PlayId, store.GetLatestCharacterCheckpoint(character)!.Value.GetProperty("Id").GetString());
+        Assert.Equal(fake.PlayId, store.GetLatestCharacterCheckpoint(guestCharacter)!.Value.GetProperty("Id").GetString());
         Assert.False(store.HasPendingCampaignSaveRecovery);
         Assert.False(File.Exists(store.SessionFile));
     }
@@ -229,58 +297,5 @@ public sealed class CampaignGuestTests : IDisposable
         Assert.Contains(_reports.OfType<SelectedCampaignGuestStatus>(), status => status.State == "downloading_campaign");
         Assert.False(SaveProfiles.GameRunning());
         again.Cancel();
-    }
-
-    [Fact]
-    public async Task HostServing_ExportsTheLiveWorld_RetriesAnInterruptedCopy_OffersIt_AndGrantsPlay()
-    {
-        var (root, character, campaign) = Install(Host, "Hostess", true);
-        var host = Launcher(Host);
-        LobbySnapshot? lobby = null;
-        host.LobbyChanged += snapshot => lobby = snapshot;
-        host.Host(false, "", null);
-        var guest = Peer(Guest);
-        Assert.Equal(EChatRoomEnterResponse.Success, guest.JoinLobby(new CSteamID(lobby!.LobbyId)));
-        // The host's game is signed in to the host's account.
-        Environment.SetEnvironmentVariable("STEAM_STUB_ID", Host.ToString());
-        var run = _run = host.RunSelectedCampaignHostAsync(new InstallPaths(root, Path.Combine(_home, "exe"), null), character, campaign!,
-            "Vernworth run", null, new Reports<SelectedCampaignHostStatus>(_reports), default);
-        await Reported<SelectedCampaignHostStatus>(status => status.Composition?.State == "waiting_for_continue");
-        await Control(root, "continue");
-        await Reported<SelectedCampaignHostStatus>(status => status.State == "hosting" && status.Hosting?.Native?.State == "playing");
-        await Control(root, "interrupt-export");
-
-        Send(guest, Host, new { Type = "campaign_request", Id = "join-1" });
-        JsonObject? offer = null;
-        var chunks = new List<JsonObject>();
-        var grants = 0;
-        for (var watch = Stopwatch.StartNew(); grants == 0 && watch.Elapsed < TimeSpan.FromSeconds(60); await Task.Delay(100))
-            foreach (var message in Receive(guest))
-                switch (message["Type"]!.GetValue<string>())
-                {
-                    case "campaign_offer":
-                        offer = message;
-                        var session = message["Session"].Deserialize<CampaignHostSession>()!;
-                        Send(guest, Host, new { Type = "play_request", JoinId = session.JoinId, Binding = new CampaignPlaySession(session, Guid.NewGuid().ToString("N"), message["GameId"]!.GetValue<string>()) });
-                        break;
-                    case "chunk": chunks.Add(message); break;
-                    case "play_grant": grants++; break;
-                }
-        Assert.True(grants > 0);
-        var offered = offer!["Session"].Deserialize<CampaignHostSession>()!;
-        Assert.Equal((Guest.ToString(), Host.ToString(), campaign, 1L), (offered.GuestSteamId, offered.HostSteamId, offered.CampaignId, offered.Revision));
-        var manifest = CampaignCheckpointBundle.InspectManifest(Convert.FromBase64String(offer["Manifest"]!.GetValue<string>()), offered.SnapshotSha256);
-        foreach (var name in CampaignCheckpointBundle.ArtifactNames(manifest))
-        {
-            byte[] bytes = chunks.Where(chunk => chunk["Name"]!.GetValue<string>() == name).SelectMany(chunk => Convert.FromBase64String(chunk["Data"]!.GetValue<string>())).ToArray();
-            Assert.Equal(CampaignCheckpointBundle.ArtifactFingerprint(manifest, name).GetProperty("Sha256").GetString(), Convert.ToHexString(SHA256.HashData(bytes)));
-        }
-        // The interrupted copy was shown with its error and retried; once offered, no export is pending.
-        var hosting = _reports.OfType<SelectedCampaignHostStatus>().Where(status => status.State == "hosting").ToList();
-        int failed = hosting.FindIndex(status => status.Hosting?.Export?.Error != null);
-        Assert.True(failed > 0 && hosting.Skip(failed).Any(status => status.Hosting?.Export is null));
-
-        await Control(root, "quit");
-        await run;
     }
 }
