@@ -91,8 +91,13 @@ public sealed partial class LauncherController
         {
             using var watch = new Timer(_ =>
             {
-                link.Drain();
-                if (!link.Alive()) hostEnded.Cancel();
+                try
+                {
+                    link.Drain();
+                    if (!link.Alive()) hostEnded.Cancel();
+                }
+                // A last tick may come after the composition ended.
+                catch (ObjectDisposedException) { }
             }, null, CampaignPoll, CampaignPoll);
             try { arrival = await ComposeAsync(store, candidate, process, composition => Report("composing", composition), hostEnded.Token); }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)
