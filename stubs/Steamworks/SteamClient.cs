@@ -1,13 +1,14 @@
 // Stand-in for Steam, written for this project: Steam can't run here. It holds only what the
 // launcher calls, and does it between launcher processes on one machine through one shared folder
 // (STEAM_STUB_HUB, by default "steam-stub-hub" in the system temp folder):
-//   users/<id>.json              who is signed in (online while the process that wrote it lives)
+//   users/<id>.json              who is signed in (online while the process that wrote it holds users/<id>.lock)
 //   lobbies/<lobby>.json         owner, members in join order, capacity, type, lobby and member data
 //   invites/<id>/*.json          lobby invites waiting for that user
 //   messages/<id>/<channel>/*.msg  messages waiting for that user, named so they sort in send order
 // The signed-in user comes from STEAM_STUB_ID (SteamID64) and STEAM_STUB_NAME; with no id, Steam is
-// not running.
-using System.Diagnostics;
+// not running. Each setting is read from the environment, else from a NAME=value line of ~/.steam-stub,
+// which is read again at each sign-in attempt: writing the id there brings Steam up for a launcher
+// that is already waiting for it.
 using System.Text.Json;
 
 namespace Steamworks;
@@ -20,6 +21,7 @@ public sealed class SteamClient : IDisposable
     readonly string _hub;
     readonly Dictionary<int, Queue<(CSteamID From, byte[] Data)>> _inbox = new();
     long _lastStamp;
+    FileStream? _presence;
 
     SteamClient(string hub, CSteamID id, string name)
     {
@@ -35,27 +37,40 @@ public sealed class SteamClient : IDisposable
     /// numeric STEAM_STUB_ID).</summary>
     public static SteamClient? Init()
     {
-        string? idText = Environment.GetEnvironmentVariable("STEAM_STUB_ID");
+        string? idText = Setting("STEAM_STUB_ID");
         if (!ulong.TryParse(idText, out ulong id) || id == 0) return null;
-        string? hub = Environment.GetEnvironmentVariable("STEAM_STUB_HUB");
+        string? hub = Setting("STEAM_STUB_HUB");
         if (string.IsNullOrEmpty(hub)) hub = Path.Combine(Path.GetTempPath(), "steam-stub-hub");
-        string? name = Environment.GetEnvironmentVariable("STEAM_STUB_NAME");
+        string? name = Setting("STEAM_STUB_NAME");
         var client = new SteamClient(Path.GetFullPath(hub), new CSteamID(id), string.IsNullOrEmpty(name) ? idText! : name);
-        using var self = Process.GetCurrentProcess();
+        // Online while a process signed in as this user holds a shared lock: process ids can't tell it
+        // across process namespaces.
+        Directory.CreateDirectory(Path.Combine(client._hub, "users"));
+        client._presence = new FileStream(Path.ChangeExtension(client.UserPath(id), ".lock"), FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
         // Messages left from an earlier sign-in are not delivered to this one.
         string inbox = Path.Combine(client._hub, "messages", idText!);
         if (Directory.Exists(inbox)) Directory.Delete(inbox, true);
         client.WriteJson(client.UserPath(id), new UserRecord
         {
-            Name = client.PersonaName, Pid = self.Id, Started = self.StartTime.ToUniversalTime().Ticks
+            Name = client.PersonaName
         });
         return client;
+    }
+
+    static string? Setting(string name)
+    {
+        string? value = Environment.GetEnvironmentVariable(name);
+        string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".steam-stub");
+        if (!string.IsNullOrEmpty(value) || !File.Exists(file)) return value;
+        return File.ReadLines(file).Select(line => line.Split('=', 2))
+            .FirstOrDefault(pair => pair.Length == 2 && pair[0].Trim() == name)?[1].Trim();
     }
 
     /// <summary>Signs out: the user is no longer online, so lobbies drop them.</summary>
     public void Dispose()
     {
         try { File.Delete(UserPath(SteamId.m_SteamID)); } catch (IOException) { }
+        _presence?.Dispose();
     }
 
     // ---- friends ----
@@ -235,17 +250,15 @@ public sealed class SteamClient : IDisposable
 
     bool Online(ulong id)
     {
-        var user = ReadJson<UserRecord>(UserPath(id));
-        if (user is null) return false;
+        if (ReadJson<UserRecord>(UserPath(id)) is null) return false;
         try
         {
-            using var process = Process.GetProcessById(user.Pid);
-            // A reused process id is told apart by its start time.
-            return !process.HasExited
-                && Math.Abs(process.StartTime.ToUniversalTime().Ticks - user.Started) < TimeSpan.TicksPerSecond;
+            // An exclusive lock is refused while a signed-in process holds its lock, which goes with it.
+            using var probe = new FileStream(Path.ChangeExtension(UserPath(id), ".lock"), FileMode.Open, FileAccess.Read, FileShare.None);
+            return false;
         }
-        catch (ArgumentException) { return false; }
-        catch (InvalidOperationException) { return false; }
+        catch (FileNotFoundException) { return false; }
+        catch (IOException) { return true; }
     }
 
     // Reads a lobby with its members who are still online; members whose launcher is gone are dropped.
@@ -307,8 +320,6 @@ public sealed class SteamClient : IDisposable
     sealed class UserRecord
     {
         public string Name { get; set; } = "";
-        public int Pid { get; set; }
-        public long Started { get; set; }
     }
 
     sealed class LobbyRecord

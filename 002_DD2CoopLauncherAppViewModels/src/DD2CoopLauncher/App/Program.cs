@@ -83,8 +83,12 @@ internal static class Program
         }
 
         // Held in a static field so the mutex stays alive, and owned, for the whole run. It is
-        // taken only after the CLI modes, so those can run beside an open launcher.
-        _single = new System.Threading.Mutex(true, @"DD2CoopLauncher_SingleInstance", out var createdNew);
+        // taken only after the CLI modes, so those can run beside an open launcher. One per user: the
+        // name is keyed to the per-user folder and machine-wide (a plain name is per terminal session
+        // on Linux, and one session for every process namespace).
+        string user = Platform.UserDir(Environment.SpecialFolder.LocalApplicationData, ".local", "share") ?? "";
+        _single = new System.Threading.Mutex(true, @"Global\DD2CoopLauncher_SingleInstance_"
+            + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(user)))[..16], out var createdNew);
         if (!createdNew)
         {
             System.Console.WriteLine("DD2gether is already running on this machine.");
