@@ -20,7 +20,12 @@ public static class Program
     {
         // The game root is the folder holding the executable, as for the game itself.
         string gameRoot = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        if (!ulong.TryParse(Environment.GetEnvironmentVariable("STEAM_STUB_ID"), out ulong steamId))
+        // The signed-in account, from the Steam stand-in's settings: the environment, else ~/.steam-stub.
+        string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".steam-stub");
+        string? id = Environment.GetEnvironmentVariable("STEAM_STUB_ID");
+        if (string.IsNullOrEmpty(id) && File.Exists(settings))
+            id = File.ReadLines(settings).FirstOrDefault(line => line.StartsWith("STEAM_STUB_ID="))?["STEAM_STUB_ID=".Length..].Trim();
+        if (!ulong.TryParse(id, out ulong steamId))
         {
             Console.Error.WriteLine("[DD2] Steam is not running (STEAM_STUB_ID is not set).");
             return 1;
