@@ -85,7 +85,7 @@ public static class IntegrityChecker
 
         return new IntegrityReport
         {
-            Items = items, Payload = payload, PayloadVersion = payload?.Version, Paths = paths,
+            Items = items, Payload = payload, Paths = paths,
             CoopState = coopState, Dd2RootFound = root is not null, ReframeworkVersion = manifest?.ReframeworkVersion
         };
     }

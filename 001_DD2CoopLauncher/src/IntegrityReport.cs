@@ -17,7 +17,7 @@ public sealed class IntegrityReport
 {
     public IReadOnlyList<IntegrityItem> Items { get; init; } = new List<IntegrityItem>();
     public PayloadManifest? Payload { get; init; }
-    public string? PayloadVersion { get; init; }
+    public string? PayloadVersion => Payload?.Version;
     public InstallPaths? Paths { get; init; }
     public CoopModState CoopState { get; init; }
     public bool Dd2RootFound { get; init; }
@@ -27,17 +27,7 @@ public sealed class IntegrityReport
     public bool HasIssues => Dd2RootFound && IssueCount > 0;
     // Files that are missing or differ, over every item.
     public int IssueCount
-    {
-        get
-        {
-            int count = 0;
-            foreach (var item in Items)
-                if (item.Status is IntegrityStatus.Missing or IntegrityStatus.Different)
-                    foreach (var file in item.Files)
-                        if (file.Status is IntegrityStatus.Missing or IntegrityStatus.Different) count++;
-            return count;
-        }
-    }
+        => Items.Sum(item => item.Files.Count(file => file.Status is IntegrityStatus.Missing or IntegrityStatus.Different));
 }
 
 // One row of the file check. Files says, per file, where it belongs in the game folder, the hash

@@ -33,7 +33,7 @@ public static class ManifestGenerator
             {
                 string rel = Path.GetRelativePath(autorun, file).Replace('\\', '/');
                 // Dot segments (.git and friends) are not part of the mod, as in the payload.
-                if (!rel.Split('/').Any(seg => seg.StartsWith('.'))) rels.Add("reframework/autorun/" + rel);
+                if (!PayloadBuilder.HasDotSegment(rel)) rels.Add("reframework/autorun/" + rel);
             }
         foreach ((string name, _) in ProfileLauncher.ReadRuntimeFiles()) rels.Add("reframework/autorun/" + name);
         rels.AddRange(IntegrityChecker.SocketFiles);
@@ -43,7 +43,7 @@ public static class ManifestGenerator
         {
             string file = Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar));
             if (File.Exists(file))
-                manifest.Files.Add(new PayloadEntry { Path = rel, Sha256 = IntegrityChecker.Sha256(file), Size = new FileInfo(file).Length });
+                manifest.Files.Add(PayloadBuilder.Describe(rel, file));
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(paths.ManifestPath)!);

@@ -41,7 +41,7 @@ public static class ModVersion
         string modRoot = Path.Combine(autorun, PayloadBuilder.ModFolder);
         if (Directory.Exists(modRoot)) files.AddRange(Directory.EnumerateFiles(modRoot, "*.lua", SearchOption.AllDirectories));
         var scripts = files.Select(file => Path.GetRelativePath(autorun, file).Replace('\\', '/'))
-            .Where(rel => rel != $"{PayloadBuilder.ModFolder}/version.lua" && !rel.Split('/').Any(seg => seg.StartsWith('.')))
+            .Where(rel => rel != $"{PayloadBuilder.ModFolder}/version.lua" && !PayloadBuilder.HasDotSegment(rel))
             .Order(StringComparer.Ordinal).ToList();
         if (scripts.Count == 0) return "";
         var text = new StringBuilder();

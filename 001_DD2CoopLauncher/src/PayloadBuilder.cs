@@ -151,11 +151,11 @@ public static class PayloadBuilder
     /// <summary>
     /// Hash and size are read back from disk, so they reflect what was actually written.
     /// </summary>
-    private static PayloadEntry Describe(string rel, string dst)
+    internal static PayloadEntry Describe(string rel, string dst)
         => new() { Path = rel, Sha256 = IntegrityChecker.Sha256(dst),
             Size = new FileInfo(dst).Length };
 
-    private static bool HasDotSegment(string rel)
+    internal static bool HasDotSegment(string rel)
     {
         // Any segment starting with '.' excludes the file, including a file name such as ".x.lua".
         // Empty segments from doubled slashes are ignored.
