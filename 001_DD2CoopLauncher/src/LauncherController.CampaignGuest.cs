@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
-using DD2CoopLauncher.App.Services;
 using DD2CoopLauncher.Core;
 using Rensania;
 
@@ -37,12 +36,8 @@ public sealed partial class LauncherController
             ManagedCampaignObservation? native = null) => progress.Report(new SelectedCampaignGuestStatus(state, composition, download, native));
 
         Report("checking_selection");
-        ulong self = SelfSteamId;
-        if (self == 0) throw new InvalidOperationException("Steam is not running. Start Steam, then try again.");
-        if (paths.Dd2Root is null) throw new InvalidOperationException("Game folder not found — set it on the Files tab first.");
+        var store = CampaignStore(paths, characterId, out ulong self);
         string guest = self.ToString();
-        var store = new SaveProfiles(paths.Dd2Root);
-        if (store.Get(characterId).CoopRequirement is { } requirement) throw new InvalidOperationException(requirement);
         var lobby = CurrentLobby();
         if (!lobby.InLobby || lobby.MySlot <= 0) throw new InvalidOperationException("Join the host's lobby before joining the campaign.");
         var host = lobby.Members[0];
@@ -52,12 +47,7 @@ public sealed partial class LauncherController
         SaveProfiles.RequireGameClosed();
         if (store.HasPendingCampaignSaveRecovery)
             Log.Write($"[campaign] Recovered an earlier session first: {(store.RecoverCampaignSaves(guest) ? "its saves were kept" : "nothing to keep")}.");
-        store.FinishMigrationRouting();
-        using (store.AcquireLaunchLease())
-        {
-            var coop = CoopToggle.SetEnabled(paths, true, payload);
-            if (!coop.Ok) throw new InvalidOperationException(coop.Message);
-        }
+        EnableCoop(store, paths, payload);
         var link = new HostLink(this, host.SteamId, lobby.LobbyId);
         _guestInbox.Clear();
 
@@ -125,56 +115,45 @@ public sealed partial class LauncherController
         // Play is authorized for what is left of the host's last grant.
         CampaignPlayAuthorization Authorize() => CampaignPlayAuthorization.Observe(play, link.GrantRemaining);
         var runtime = store.ActivateLiveManagedCampaign(play.PlayId, publisher, Authorize, process, started.Routing).Runtime;
-        var permit = new CampaignHeartbeat(() => publisher.Write(Authorize()));
+        var permit = new CampaignHeartbeat(() => publisher.Write(Authorize()), publisher.Revoke);
         Log.Write($"[campaign] Joined the host's session {session.SessionId} as play {play.PlayId}.");
 
         string claim = Path.Combine(store.CampaignSessionsDirectory, play.PlayId, "claim.json");
-        bool disconnected = false, failed = false, compared = false;
+        // Once the host's session ended or the game failed, the play permit has lapsed.
+        bool lapsed = false, compared = false;
         string? error = null;
         ManagedCampaignObservation? reported = null;
-        void Lapse()
-        {
-            permit.Dispose();
-            publisher.Revoke();
-        }
         try
         {
             while (!process.HasExited)
             {
                 token.ThrowIfCancellationRequested();
                 link.Drain();
-                if (!disconnected && !failed && (permit.Failure != null || !link.Alive()))
+                if (!lapsed && (permit.Failure != null || !link.Alive()))
                 {
                     // The host left or stopped granting play: the play permit lapses.
-                    disconnected = true;
-                    Lapse();
+                    lapsed = true;
+                    permit.Dispose();
                     Log.Write("[campaign] The host's session ended; save and close the game.");
                     Report("disconnected");
                 }
-                if (!disconnected && !failed)
+                if (!lapsed)
                 {
-                    ManagedCampaignObservation native;
-                    try { native = runtime.Observe(); }
-                    catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or JsonException)
-                    {
-                        if (process.HasExited) break;
-                        native = Failed(ex.Message);
-                    }
+                    if (ObserveSession(runtime, process) is not { } native) break;
                     if (native.State == "failed")
                     {
-                        failed = true;
+                        lapsed = true;
                         error = native.Error ?? "The game reported a failure.";
-                        Lapse();
+                        permit.Dispose();
                         Report("failed", native: Failed(error));
                     }
-                    else if (reported is null || (reported.State, reported.Error, reported.GameLoadId, reported.GameLoading, reported.Reason) !=
-                        (native.State, native.Error, native.GameLoadId, native.GameLoading, native.Reason))
+                    else if (reported is null || !SameNative(reported, native))
                     {
                         reported = native;
                         if (native is { State: "playing", GameLoading: false } && link.Story is { } story && !compared)
                         {
                             compared = true;
-                            await CompareStoryAsync(store, candidate, session, runtime, link, story, () => !disconnected && !failed, token);
+                            await CompareStoryAsync(store, candidate, session, runtime, link, story, () => !lapsed, token);
                         }
                         Report(native.State != "starting" ? native.State : File.Exists(claim) ? "starting" : "launching", native: native);
                     }
@@ -184,18 +163,14 @@ public sealed partial class LauncherController
         }
         catch (OperationCanceledException)
         {
-            Lapse();
+            permit.Dispose();
             Log.Write($"[campaign] Guest session {play.PlayId} cancelled; its saves are kept once DD2 closes.");
             throw;
         }
-        Lapse();
+        permit.Dispose();
 
         Report("closing");
-        await runtime.RecordClosedAsync(process, error);
-        runtime.RestoreRouting();
-        bool published = runtime.HasSavedCheckpoint;
-        if (published) store.PublishManagedCharacterCheckpoint(play.PlayId);
-        store.CompleteCampaignSaveRecovery(play.PlayId);
+        bool published = await CloseSessionAsync(store, play.PlayId, runtime, process, error, () => store.PublishManagedCharacterCheckpoint(play.PlayId));
         Log.Write($"[campaign] Guest session {play.PlayId} closed; {(published ? "the character's progress was saved" : "no new character checkpoint")}.");
         return new SelectedCampaignGuestResult(published);
     }

@@ -35,12 +35,8 @@ public sealed partial class LauncherController
             => progress.Report(new SelectedCampaignHostStatus(state, composition, hosting));
 
         Report("checking_selection");
-        ulong self = SelfSteamId;
-        if (self == 0) throw new InvalidOperationException("Steam is not running. Start Steam, then try again.");
-        if (paths.Dd2Root is null) throw new InvalidOperationException("Game folder not found — set it on the Files tab first.");
+        var store = CampaignStore(paths, characterId, out ulong self);
         string owner = self.ToString();
-        var store = new SaveProfiles(paths.Dd2Root);
-        if (store.Get(characterId).CoopRequirement is { } requirement) throw new InvalidOperationException(requirement);
         if (!store.OwnedCampaigns(owner).Any(campaign => campaign.GetProperty("Id").GetString() == campaignId))
             throw new InvalidOperationException("The selected campaign is not one of this Steam account's campaigns.");
         if (HostedLobby() is null) throw new InvalidOperationException("Host a lobby before starting the campaign.");
@@ -48,12 +44,7 @@ public sealed partial class LauncherController
         // Saves an interrupted session left behind are published before another session starts.
         if (store.HasPendingCampaignSaveRecovery || store.HasPendingOwnedPublication)
             Log.Write($"[campaign] Recovered an earlier session first: {(store.RecoverCampaignSaves(owner) ? "its saves were published" : "nothing to publish")}.");
-        store.FinishMigrationRouting();
-        using (store.AcquireLaunchLease())
-        {
-            var coop = CoopToggle.SetEnabled(paths, true, payload);
-            if (!coop.Ok) throw new InvalidOperationException(coop.Message);
-        }
+        EnableCoop(store, paths, payload);
         token.ThrowIfCancellationRequested();
 
         Report("preparing_sources");
@@ -91,7 +82,7 @@ public sealed partial class LauncherController
 
             Report("starting_game");
             runtime = store.ActivateLiveOwnedCampaign(sessionId, publisher, Authorize, process, started.Routing).Runtime;
-            permit = new CampaignHeartbeat(() => publisher.Write(Authorize()));
+            permit = new CampaignHeartbeat(() => publisher.Write(Authorize()), publisher.Revoke);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -100,16 +91,12 @@ public sealed partial class LauncherController
         }
         Log.Write($"[campaign] Hosting session {sessionId} of {campaignName} in lobby {lobby}.");
 
-        var hosted = new HostedCampaign(store, owner, characterId, campaignId, campaignName, lobby, sessionId, process.Nonce,
+        var hosted = new HostedCampaign(store, owner, characterId, campaignId, lobby, sessionId, process.Nonce,
             binding.Revision, runtime, process);
-        bool stopped = false;
         // Whatever ends the session, guests lose it and the owner's permit is revoked, once.
         void StopHosting()
         {
-            if (stopped) return;
-            stopped = true;
             permit.Dispose();
-            publisher.Revoke();
             StopServingHostedGuests(hosted);
         }
         string? error;
@@ -132,11 +119,7 @@ public sealed partial class LauncherController
         finally { StopHosting(); }
 
         Report("closed");
-        await runtime.RecordClosedAsync(process, error);
-        runtime.RestoreRouting();
-        bool published = runtime.HasSavedCheckpoint;
-        if (published) store.PublishOwnedCampaignCheckpoint(sessionId, owner);
-        store.CompleteCampaignSaveRecovery(sessionId);
+        bool published = await CloseSessionAsync(store, sessionId, runtime, process, error, () => store.PublishOwnedCampaignCheckpoint(sessionId, owner));
         Log.Write($"[campaign] Hosting session {sessionId} closed; {(published ? "a new campaign checkpoint was published" : "no new checkpoint")}.");
         return new SelectedCampaignHostResult(published);
     }
@@ -148,7 +131,12 @@ public sealed partial class LauncherController
     {
         string directory = store.GetProfileDirectory(candidate);
         var capturePermit = store.CreateCampaignCapturePermitWriter(candidate);
-        using var heartbeat = new CampaignHeartbeat(() => capturePermit.Write(true, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 5));
+        // The capture is over either way when the composition ends; its permit is revoked for good.
+        using var heartbeat = new CampaignHeartbeat(() => capturePermit.Write(true, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 5), () =>
+        {
+            try { capturePermit.Write(false, 0); }
+            catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException) { Log.Write("[campaign] Capture permit revocation failed: " + ex.Message); }
+        });
         // Waits for the game's next receipt; a failure the game records, a lost permit or a closed
         // game ends the composition.
         async Task<T> Await<T>(Func<T> read)
@@ -192,13 +180,6 @@ public sealed partial class LauncherController
             report(new("failed", ex.Message));
             throw;
         }
-        finally
-        {
-            heartbeat.Dispose();
-            // The capture is over either way; its permit is revoked for good.
-            try { capturePermit.Write(false, 0); }
-            catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException) { Log.Write("[campaign] Capture permit revocation failed: " + ex.Message); }
-        }
     }
 
     /// <summary>
@@ -220,12 +201,8 @@ public sealed partial class LauncherController
                 Log.Write("[campaign] The host's play authority ended: " + lapsed.Message);
                 return null;
             }
-            try { hosted.Observation = hosted.Runtime.Observe(); }
-            catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or JsonException)
-            {
-                if (hosted.Process.HasExited) return null;
-                return ex.Message;
-            }
+            if (ObserveSession(hosted.Runtime, hosted.Process) is not { } native) return null;
+            hosted.Observation = native;
             if (hosted.Observation.State == "failed") return hosted.Observation.Error ?? "The game reported a failure.";
             ServeHostedGuests(hosted);
             var status = new CampaignHostingStatus(hosted.Observation, hosted.Export);
@@ -242,10 +219,60 @@ public sealed partial class LauncherController
     partial void StopServingHostedGuests(HostedCampaign hosted);
 
     static bool SameHosting(CampaignHostingStatus left, CampaignHostingStatus right) =>
-        left.Export == right.Export && (left.Native, right.Native) is ({ } a, { } b) &&
+        left.Export == right.Export && (left.Native, right.Native) is ({ } a, { } b) && SameNative(a, b);
+
+    // The same reading of the session, as far as a report shows it.
+    static bool SameNative(ManagedCampaignObservation a, ManagedCampaignObservation b) =>
         (a.State, a.Error, a.GameLoadId, a.GameLoading, a.Reason) == (b.State, b.Error, b.GameLoadId, b.GameLoading, b.Reason);
 
     static ManagedCampaignObservation Failed(string error) => new("failed", error, null, 0, true, null);
+
+    // The session's observation now: a reading that fails counts as the session failing, unless the
+    // game has closed meanwhile (null).
+    static ManagedCampaignObservation? ObserveSession(ManagedCampaignRuntime runtime, CampaignWorkerProcess process)
+    {
+        try { return runtime.Observe(); }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or JsonException)
+        {
+            return process.HasExited ? null : Failed(ex.Message);
+        }
+    }
+
+    // Steam is running, the game folder is known and the character may play co-op: the save store,
+    // and the signed-in account.
+    SaveProfiles CampaignStore(InstallPaths paths, string characterId, out ulong self)
+    {
+        self = SelfSteamId;
+        if (self == 0) throw new InvalidOperationException("Steam is not running. Start Steam, then try again.");
+        if (paths.Dd2Root is null) throw new InvalidOperationException("Game folder not found — set it on the Files tab first.");
+        var store = new SaveProfiles(paths.Dd2Root);
+        if (store.Get(characterId).CoopRequirement is { } requirement) throw new InvalidOperationException(requirement);
+        return store;
+    }
+
+    // Before the capture starts: the migration's routing is finished and the co-op mod enabled.
+    static void EnableCoop(SaveProfiles store, InstallPaths paths, PayloadManifest? payload)
+    {
+        store.FinishMigrationRouting();
+        using (store.AcquireLaunchLease())
+        {
+            var coop = CoopToggle.SetEnabled(paths, true, payload);
+            if (!coop.Ok) throw new InvalidOperationException(coop.Message);
+        }
+    }
+
+    // The session's game has closed: the closure is recorded, the save routing restored, the saved
+    // checkpoint (if any) published and the recovery record completed. True when one was published.
+    static async Task<bool> CloseSessionAsync(SaveProfiles store, string id, ManagedCampaignRuntime runtime,
+        CampaignWorkerProcess process, string? error, Action publish)
+    {
+        await runtime.RecordClosedAsync(process, error);
+        runtime.RestoreRouting();
+        bool published = runtime.HasSavedCheckpoint;
+        if (published) publish();
+        store.CompleteCampaignSaveRecovery(id);
+        return published;
+    }
 
     // The lobby this player owns now, or null.
     ulong? HostedLobby()
@@ -278,14 +305,13 @@ public sealed partial class LauncherController
 /// session and its game, the campaign revision it started from, the last observation, and the
 /// campaign download being prepared for a guest (Export, null while none is).
 /// </summary>
-sealed class HostedCampaign(SaveProfiles store, string ownerSteamId, string characterId, string campaignId, string campaignName,
+sealed class HostedCampaign(SaveProfiles store, string ownerSteamId, string characterId, string campaignId,
     ulong lobbyId, string sessionId, string nonce, long revision, ManagedCampaignRuntime runtime, CampaignWorkerProcess process)
 {
     public SaveProfiles Store { get; } = store;
     public string OwnerSteamId { get; } = ownerSteamId;
     public string CharacterId { get; } = characterId;
     public string CampaignId { get; } = campaignId;
-    public string CampaignName { get; } = campaignName;
     public ulong LobbyId { get; } = lobbyId;
     public string SessionId { get; } = sessionId;
     public string Nonce { get; } = nonce;
@@ -296,14 +322,17 @@ sealed class HostedCampaign(SaveProfiles store, string ownerSteamId, string char
     public CampaignExportStatus? Export { get; set; }
 }
 
-/// <summary>Writes a permit about every second until disposed; the first failure ends it and is kept.</summary>
+/// <summary>Writes a permit about every second until disposed, which revokes it, once; the first
+/// failure ends the writes and is kept.</summary>
 sealed class CampaignHeartbeat : IDisposable
 {
     readonly CancellationTokenSource _stop = new();
+    readonly Action _revoke;
     volatile Exception? _failure;
 
-    public CampaignHeartbeat(Action write)
+    public CampaignHeartbeat(Action write, Action revoke)
     {
+        _revoke = revoke;
         _ = Task.Run(async () =>
         {
             try
@@ -321,5 +350,10 @@ sealed class CampaignHeartbeat : IDisposable
 
     public Exception? Failure => _failure;
 
-    public void Dispose() => _stop.Cancel();
+    public void Dispose()
+    {
+        if (_stop.IsCancellationRequested) return;
+        _stop.Cancel();
+        _revoke();
+    }
 }
