@@ -26,7 +26,7 @@ public sealed partial class Game
     private void Campaign()
     {
         _frame++;
-        var routing = Read(Path.Combine(_dataRoot, "save_session.json"));
+        var routing = _session;
         try
         {
             switch (routing?["mode"]?.GetValue<string>())
@@ -47,7 +47,7 @@ public sealed partial class Game
     // Control input of the campaign modes; false leaves the line to the ordinary game.
     private bool CampaignAct(string line)
     {
-        var routing = Read(Path.Combine(_dataRoot, "save_session.json"));
+        var routing = _session;
         string? mode = routing?["mode"]?.GetValue<string>();
         if (mode is not ("capture" or "owned_campaign" or "campaign")) return false;
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -315,14 +315,11 @@ public sealed partial class Game
         catch (Exception error) when (error is IOException or JsonException) { return null; }
     }
 
-    // Written beside the target and moved over it, so a reader never sees a partial file.
     private static byte[] Put(string path, JsonNode document)
     {
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(document);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        string temporary = path + ".tmp";
-        File.WriteAllBytes(temporary, bytes);
-        File.Move(temporary, path, true);
+        SaveWriter.WriteFile(path, bytes);
         return bytes;
     }
 }

@@ -15,7 +15,7 @@ public sealed partial class Game
     {
         try
         {
-            var routing = Read(Path.Combine(_dataRoot, "save_session.json"));
+            var routing = _session;
             if (routing?["mode"]?.GetValue<string>() != "campaign" || _runtimeState != "playing") return;
             string session = Path.GetDirectoryName(Mount(routing))!;
             var request = Read(Path.Combine(session, "story-request.json"));

@@ -99,19 +99,13 @@ public sealed partial class Game
         foreach (string name in UnitZero) File.Copy(Path.Combine(save, name), Path.Combine(copy, name), true);
         var identity = SessionIdentity(routing, session);
         long frame = _frame;
-        var steps = new JsonArray();
-        foreach (var (slot, returned) in new[] { (4, frame + 1), (-1, frame + 2) })
-            steps.Add(new JsonObject
-            {
-                ["Slot"] = slot, ["Requests"] = 1, ["Entries"] = 1, ["Returns"] = 1, ["Serialized"] = 1, ["Result"] = 2, ["ReturnFrame"] = returned
-            });
         var files = new JsonArray();
         foreach (string name in UnitZero) files.Add(new JsonObject { ["File"] = name, ["Bytes"] = new FileInfo(Path.Combine(copy, name)).Length });
         var native = new JsonObject
         {
             ["Schema"] = 1, ["State"] = "captured", ["Id"] = Text(routing, "session_id"), ["Nonce"] = Text(routing, "nonce"),
             ["ProfileId"] = Text(routing, "profile_id"), ["Unit"] = 0, ["Checkpoint"] = 4, ["CaptureFrame"] = frame + 4,
-            ["Frame"] = frame + 4, ["CopySeconds"] = 0.01, ["Steps"] = steps, ["Files"] = files
+            ["Frame"] = frame + 4, ["CopySeconds"] = 0.01, ["Steps"] = SaveSteps(frame), ["Files"] = files
         };
         _frame += 4;
         Put(Path.Combine(session, owned ? "checkpoint" : "personal", "checkpoint.json"),
@@ -123,6 +117,18 @@ public sealed partial class Game
         Runtime(routing, session, "at_title");
         (_folder, _slot) = (null, 0);
         Log("at the title screen; the session's checkpoint is saved");
+    }
+
+    // The native saves of slot 4 and then the system save, returning in the frames after frame.
+    private static JsonArray SaveSteps(long frame)
+    {
+        var steps = new JsonArray();
+        foreach (var (slot, returned) in new[] { (4, frame + 1), (-1, frame + 2) })
+            steps.Add(new JsonObject
+            {
+                ["Slot"] = slot, ["Requests"] = 1, ["Entries"] = 1, ["Returns"] = 1, ["Serialized"] = 1, ["Result"] = 2, ["ReturnFrame"] = returned
+            });
+        return steps;
     }
 
     private void Runtime(JsonObject routing, string session, string state)

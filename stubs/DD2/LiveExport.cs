@@ -35,7 +35,7 @@ public sealed partial class Game
         try
         {
             var marker = Read(Path.Combine(_dataRoot, "live_host_export.json"));
-            var routing = Read(Path.Combine(_dataRoot, "save_session.json"));
+            var routing = _session;
             if (marker is null || routing is null || routing["mode"]?.GetValue<string>() != "owned_campaign" ||
                 Text(marker, "ProfileId") != Text(routing, "profile_id") || Text(marker, "Nonce") != Text(routing, "nonce")) return;
             string id = Text(marker, "Id");
@@ -47,7 +47,7 @@ public sealed partial class Game
             var request = JsonNode.Parse(requestBytes)!;
             string mount = Mount(routing);
             if (Text(request, "Mount") != Text(routing, "mount")) return;
-            var receipt = new JsonObject { ["Schema"] = 1, ["Id"] = id };
+            JsonObject Receipt() => new() { ["Schema"] = 1, ["Id"] = id, ["RequestSha256"] = Hash(requestBytes) };
             if (!File.Exists(Path.Combine(export, "claim.json")))
             {
                 // The export starts only while the launcher's permit is active and the host is in the world.
@@ -56,14 +56,14 @@ public sealed partial class Game
                     permit["ExpiresAtUnixUtc"]!.GetValue<long>() <= DateTimeOffset.UtcNow.ToUnixTimeSeconds() || _slot == 0) return;
                 _exportId = id;
                 _exportFrame = _frame;
-                byte[] claim = Put(Path.Combine(export, "claim.json"), With(Clone(receipt), "State", "claimed", "RequestSha256", Hash(requestBytes)));
+                byte[] claim = Put(Path.Combine(export, "claim.json"), With(Receipt(), "State", "claimed"));
                 SaveOne(mount, 4);
                 SaveOne(mount, -1);
                 long before = _exportFrame, ready = _exportFrame + 3;
                 if (_exportFailure == "drift-export")
                 {
                     _exportFailure = null;
-                    Put(Path.Combine(export, "failure.json"), With(Clone(receipt), "State", "failed", "RequestSha256", Hash(requestBytes),
+                    Put(Path.Combine(export, "failure.json"), With(Receipt(), "State", "failed",
                         "Error", "The quest story changed while the checkpoint was saved.", "StoryDrift", new JsonObject
                         {
                             ["BeforeFrame"] = before, ["AfterFrame"] = ready, ["ChangedSurfaces"] = new JsonArray("quests")
@@ -71,9 +71,9 @@ public sealed partial class Game
                     Log("host export failed: the story changed");
                     return;
                 }
-                Put(Path.Combine(export, "story.json"), With(Clone(receipt), "Kind", "dd2gether.quest-story", "RequestSha256", Hash(requestBytes),
+                Put(Path.Combine(export, "story.json"), With(Receipt(), "Kind", "dd2gether.quest-story",
                     "GameLoadId", request["GameLoadId"]!.GetValue<long>(), "BeforeFrame", before, "AfterFrame", ready, "Canonical", Story()));
-                Put(Path.Combine(export, "copy-ready.json"), With(Clone(receipt), "State", "copy_ready", "RequestSha256", Hash(requestBytes),
+                Put(Path.Combine(export, "copy-ready.json"), With(Receipt(), "State", "copy_ready",
                     "ClaimSha256", Hash(claim), "GameLoadId", request["GameLoadId"]!.GetValue<long>(), "Trace", new JsonObject { ["Frame"] = ready }));
                 Log("host export saved; waiting for the launcher's copy");
                 return;
@@ -83,7 +83,7 @@ public sealed partial class Game
             {
                 _exportFailure = null;
                 SaveOne(mount, 4);
-                Put(Path.Combine(export, "failure.json"), With(Clone(receipt), "State", "failed", "RequestSha256", Hash(requestBytes),
+                Put(Path.Combine(export, "failure.json"), With(Receipt(), "State", "failed",
                     "Error", "A save interrupted the checkpoint copy.", "CopyInterrupted", true));
                 Log("host export failed: a save interrupted the copy");
                 return;
@@ -91,14 +91,8 @@ public sealed partial class Game
             if (!File.Exists(Path.Combine(export, "copied.json"))) return;
             byte[] copiedBytes = File.ReadAllBytes(Path.Combine(export, "copied.json"));
             byte[] storyBytes = File.ReadAllBytes(Path.Combine(export, "story.json"));
-            var steps = new JsonArray();
-            foreach (var (slot, returned) in new[] { (4, _exportFrame + 1), (-1, _exportFrame + 2) })
-                steps.Add(new JsonObject
-                {
-                    ["Slot"] = slot, ["Requests"] = 1, ["Entries"] = 1, ["Returns"] = 1, ["Serialized"] = 1, ["Result"] = 2, ["ReturnFrame"] = returned
-                });
             long capture = _exportFrame + 5;
-            Put(Path.Combine(export, "completion.json"), With(Clone(receipt), "State", "captured", "RequestSha256", Hash(requestBytes),
+            Put(Path.Combine(export, "completion.json"), With(Receipt(), "State", "captured",
                 "GameLoadId", request["GameLoadId"]!.GetValue<long>(), "ClaimSha256", Hash(File.ReadAllBytes(Path.Combine(export, "claim.json"))),
                 "CopyReceiptSha256", Hash(copiedBytes), "Files", JsonNode.Parse(copiedBytes)!["Files"]!.DeepClone(),
                 "Story", new JsonObject { ["Bytes"] = storyBytes.Length, ["Sha256"] = Hash(storyBytes) },
@@ -106,7 +100,7 @@ public sealed partial class Game
                 {
                     ["State"] = "captured", ["Id"] = id, ["ProfileId"] = Text(routing, "profile_id"), ["Nonce"] = Text(routing, "nonce"),
                     ["Unit"] = 0, ["Checkpoint"] = 4, ["CaptureFrame"] = capture, ["Frame"] = capture, ["ReadyFrame"] = _exportFrame + 3,
-                    ["CopyWorker"] = "launcher", ["Steps"] = steps
+                    ["CopyWorker"] = "launcher", ["Steps"] = SaveSteps(_exportFrame)
                 }));
             _frame = Math.Max(_frame, capture + 1);
             _exportId = null;
@@ -143,6 +137,4 @@ public sealed partial class Game
 
     // The quest story as the game's canonical text: the character's progress in this world.
     private string Story() => $"{{\"quests\":{{\"character\":\"{_character?.Name}\",\"loads\":{_gameLoadId}}}}}";
-
-    private static JsonObject Clone(JsonObject value) => (JsonObject)value.DeepClone();
 }

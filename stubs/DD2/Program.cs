@@ -10,7 +10,9 @@
 //   title                                        return to the title screen
 //   quit                                         close the game
 using System.Globalization;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace DD2;
 
@@ -47,6 +49,8 @@ public sealed partial class Game(string gameRoot, ulong steamId)
     private readonly string _control = Path.Combine(gameRoot, "control.txt");
     private readonly string _log = Path.Combine(gameRoot, "DD2.log");
     private Routing _routing = new(null, null, null, null);
+    // save_session.json as last read, for the campaign modes' own fields.
+    private JsonObject? _session;
     private string? _status, _error;
     // The save folder, slot and character of the game in play; a slot of 0 is the title screen.
     private string? _folder;
@@ -185,16 +189,15 @@ public sealed partial class Game(string gameRoot, ulong steamId)
         {
             if (!File.Exists(path))
             {
-                _routing = new(null, null, null, null);
+                (_routing, _session) = (new(null, null, null, null), null);
                 return;
             }
-            using var document = JsonDocument.Parse(File.ReadAllBytes(path));
-            var root = document.RootElement;
-            string? Text(params string[] names) => names.Select(name => root.TryGetProperty(name, out var value) &&
-                value.ValueKind == JsonValueKind.String ? value.GetString() : null).FirstOrDefault(value => value != null);
+            var root = JsonNode.Parse(File.ReadAllBytes(path))!.AsObject();
+            string? Text(params string[] names) => names.Select(name => root[name] is JsonValue value &&
+                value.GetValueKind() == JsonValueKind.String ? value.GetValue<string>() : null).FirstOrDefault(value => value != null);
             var routing = new Routing(Text("mode", "Kind"), Text("profile_id", "GuestProfileId", "CharacterId"), Text("nonce", "Nonce"), Text("mount", "Mount"));
             if (routing != _routing) Log($"routing: {routing.Mode ?? "solo"} {routing.ProfileId} {routing.Mount}");
-            _routing = routing;
+            (_routing, _session) = (routing, root);
         }
         catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException) { }
     }
@@ -218,9 +221,7 @@ public sealed partial class Game(string gameRoot, ulong steamId)
         string text = JsonSerializer.Serialize(status);
         if (text == _status) return;
         Directory.CreateDirectory(_dataRoot);
-        string path = Path.Combine(_dataRoot, "save_status.json");
-        File.WriteAllText(path + ".tmp", text);
-        File.Move(path + ".tmp", path, true);
+        SaveWriter.WriteFile(Path.Combine(_dataRoot, "save_status.json"), Encoding.UTF8.GetBytes(text));
         _status = text;
     }
 

@@ -231,8 +231,9 @@ public static class SaveWriter
         return plaintext;
     }
 
-    // Written beside the target and moved over it, as the game replaces a save.
-    private static void WriteFile(string path, byte[] bytes)
+    // Written beside the target and moved over it, as the game replaces a save, so a reader never
+    // sees a partial file.
+    internal static void WriteFile(string path, byte[] bytes)
     {
         string temporary = path + ".tmp";
         File.WriteAllBytes(temporary, bytes);
