@@ -50,11 +50,7 @@ public sealed class CampaignGuestTests : IDisposable
     (string Root, string Character, string? Campaign) Install(ulong account, string name, bool campaign)
     {
         string home = Path.Combine(_home, name), root = Path.Combine(home, "steamapps", "common", "Dragons Dogma 2");
-        Directory.CreateDirectory(Path.Combine(root, "reframework", "autorun"));
-        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "DD2.*").Append(Path.Combine(AppContext.BaseDirectory, "MandarinJuiceCore.dll")))
-            File.Copy(file, Path.Combine(root, Path.GetFileName(file)));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DD2.exe" : "DD2"), Path.Combine(root, "DD2.exe"), true);
-        foreach (var script in PayloadBuilder.TopLevelScripts) File.WriteAllText(Path.Combine(root, "reframework", "autorun", script), "-- co-op");
+        GameStandIn.Install(root, true);
         var saves = Path.Combine(home, "saves");
         SaveWriter.NewGame(saves, account, 1, new SaveCharacter(name, "Pawn"));
         foreach (var file in Directory.GetFiles(saves)) File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
@@ -105,13 +101,7 @@ public sealed class CampaignGuestTests : IDisposable
         throw new TimeoutException("Last report: " + _reports.LastOrDefault());
     }
 
-    static async Task Control(string root, string line)
-    {
-        string control = Path.Combine(root, "control.txt");
-        for (int i = 0; i < 100 && File.Exists(control); i++) await Task.Delay(50);
-        File.WriteAllText(control + ".tmp", line + "\n");
-        File.Move(control + ".tmp", control);
-    }
+    static Task Control(string root, string line) => GameStandIn.Control(root, line);
 
     // The host as the guest meets it: a lobby, the offer of a checkpoint bundle of the host's
     // campaign (its manifest hash named in the session, or tampered), its artifacts (all, or the

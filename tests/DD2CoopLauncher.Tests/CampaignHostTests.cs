@@ -26,11 +26,7 @@ public sealed class CampaignHostTests : IDisposable
     public CampaignHostTests()
     {
         _root = Path.Combine(_home, "steamapps", "common", "Dragons Dogma 2");
-        Directory.CreateDirectory(Path.Combine(_root, "reframework", "autorun"));
-        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "DD2.*").Append(Path.Combine(AppContext.BaseDirectory, "MandarinJuiceCore.dll")))
-            File.Copy(file, Path.Combine(_root, Path.GetFileName(file)));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DD2.exe" : "DD2"), Path.Combine(_root, "DD2.exe"), true);
-        foreach (var script in PayloadBuilder.TopLevelScripts) File.WriteAllText(Path.Combine(_root, "reframework", "autorun", script), "-- co-op");
+        GameStandIn.Install(_root, true);
         var saves = Path.Combine(_home, "userdata", "5151", "2054970", "remote", "win64_save");
         SaveWriter.NewGame(saves, Host, 1, new SaveCharacter("Arisen", "Rook"));
         foreach (var file in Directory.GetFiles(saves)) File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
@@ -87,13 +83,7 @@ public sealed class CampaignHostTests : IDisposable
     }
 
     // A player's action in the game, once the last one was read.
-    async Task Control(string line)
-    {
-        string control = Path.Combine(_root, "control.txt");
-        for (int i = 0; i < 100 && File.Exists(control); i++) await Task.Delay(50);
-        File.WriteAllText(control + ".tmp", line + "\n");
-        File.Move(control + ".tmp", control);
-    }
+    Task Control(string line) => GameStandIn.Control(_root, line);
 
     async Task Hosting()
     {

@@ -23,11 +23,7 @@ public sealed class SaveManagerTests : IDisposable
     {
         _root = Path.Combine(_home, "steamapps", "common", "Dragons Dogma 2");
         _saves = Path.Combine(_home, "userdata", "4343", "2054970", "remote", "win64_save");
-        Directory.CreateDirectory(_root);
-        // The stand-in's apphost runs DD2.dll beside it whatever its own name is.
-        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "DD2.*").Append(Path.Combine(AppContext.BaseDirectory, "MandarinJuiceCore.dll")))
-            File.Copy(file, Path.Combine(_root, Path.GetFileName(file)));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DD2.exe" : "DD2"), Path.Combine(_root, "DD2.exe"), true);
+        GameStandIn.Install(_root, false);
         Environment.SetEnvironmentVariable("STEAM_STUB_ID", Account.ToString());
         SaveWriter.NewGame(_saves, Account, 1, new SaveCharacter("Arisen", "Rook"));
         foreach (var file in Directory.GetFiles(_saves)) File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
