@@ -96,7 +96,7 @@ public sealed class SaveManagerViewModel : ViewModelBase
     public bool Busy
     {
         get => _busy;
-        set { if (SetField(ref _busy, value)) { OnPropertyChanged(nameof(CanManage)); RaiseCommands(); } }
+        set { if (SetField(ref _busy, value)) RaiseCanManageChanged(); }
     }
 
     private string _status = "";
@@ -112,8 +112,7 @@ public sealed class SaveManagerViewModel : ViewModelBase
         set
         {
             if (!SetField(ref _gameRunning, value)) return;
-            OnPropertyChanged(nameof(CanManage));
-            RaiseCommands();
+            RaiseCanManageChanged();
             // A storage update waits for the game to close, and nothing else retries it then.
             if (!value && MigrationRequired) Refresh(false);
         }
@@ -124,10 +123,11 @@ public sealed class SaveManagerViewModel : ViewModelBase
     public bool MigrationRequired
     {
         get => _migrationRequired;
-        private set { if (SetField(ref _migrationRequired, value)) { OnPropertyChanged(nameof(CanManage)); RaiseCommands(); } }
+        private set { if (SetField(ref _migrationRequired, value)) RaiseCanManageChanged(); }
     }
 
     public bool CanManage => !Busy && !GameRunning && !MigrationRequired;
+    void RaiseCanManageChanged() { OnPropertyChanged(nameof(CanManage)); RaiseCommands(); }
 
     /// <summary>The latest refresh; it never faults.</summary>
     public Task RefreshTask { get; private set; } = Task.CompletedTask;
