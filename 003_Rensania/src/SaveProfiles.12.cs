@@ -28,8 +28,6 @@ public sealed class CampaignAdoptionJob
     public string? GuestProfileId { get; set; }
     public string? HostCampaignId { get; set; }
     public string? HostSteamId { get; set; }
-    /// <summary>Profile holding the host's checkpoint when the host is a local profile.</summary>
-    public string? HostProfileId { get; set; }
     [JsonRequired] public int Checkpoint { get; set; }
     /// <summary>
     /// New jobs start in "staged".
@@ -47,9 +45,4 @@ public sealed class CampaignAdoptionJob
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? GuestPersonalCheckpointId { get; set; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? GuestPersonalCheckpointSha256 { get; set; }
-    /// <summary>
-    /// SHA-256 of this job's JSON form, which evidence records to name the exact job it came from.
-    /// It is computed, never stored.
-    /// </summary>
-    [JsonIgnore] public string Sha256 => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(this)));
 }

@@ -31,10 +31,7 @@ public sealed partial class SaveProfiles
             RequireHash(CaptureJson.String(receipt, "ClaimSha256"), LiveHostHash(claimBytes));
             CaptureJson.Number(receipt, "GameLoadId", CaptureJson.Integer(request, "GameLoadId"));
         }
-        // The game's mount is the owned session's save folder, or the host profile's own.
-        var mount = request.TryGetProperty("OwnedSessionId", out var owned)
-            ? Path.Combine(OwnedCampaignSessionDirectory(owned.GetString()!), "save")
-            : Path.Combine(ProfileDirectory(CaptureJson.String(request, "ProfileId")), "save");
+        var mount = LiveHostMount(request);
         CaptureJson.Text(request, "Mount", GameMount.ForGame(mount));
         var save = Path.Combine(directory, "save");
         var hashes = CopyVerifiedSet(mount, save);

@@ -142,19 +142,7 @@ public sealed partial class SaveProfiles
     // Writing and copying
 
     /// <summary>Replaces a file whole: the bytes go to a flushed temporary beside it, then move over it.</summary>
-    internal static void WriteAtomic(string path, byte[] bytes)
-    {
-        RejectLinks(path);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-        {
-            output.Write(bytes);
-            output.Flush(true);
-        }
-        RejectLinks(path);
-        File.Move(temporary, path, true);
-    }
+    internal static void WriteAtomic(string path, byte[] bytes) => WritePublicationBytes(path, bytes);
 
     internal static void WriteAtomic<T>(string path, T value) => WriteAtomic(path, JsonSerializer.SerializeToUtf8Bytes(value, Json));
 
@@ -471,6 +459,8 @@ public sealed partial class SaveProfiles
         RejectLinks(path);
         var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         handles.Add(stream);
+        // Two bytes is the smallest complete JSON object, "{}". Every maximum is below
+        // int.MaxValue, so the checked cast cannot overflow.
         if (stream.Length < 2 || stream.Length > maximumBytes)
             throw new InvalidDataException("Campaign arrival input exceeds supported bounds.");
         var bytes = new byte[checked((int)stream.Length)];
@@ -541,14 +531,15 @@ public sealed partial class SaveProfiles
 
     // Live host
 
+    /// <summary>A live export's native mount: the owned session's save folder, or the host profile's own.</summary>
+    string LiveHostMount(JsonElement request) => request.TryGetProperty("OwnedSessionId", out var owned)
+        ? Path.Combine(OwnedCampaignSessionDirectory(owned.GetString()!), "save")
+        : Path.Combine(ProfileDirectory(CaptureJson.String(request, "ProfileId")), "save");
+
     /// <summary>The native mount's file times, read twice; any change since the capture is a checkpoint change.</summary>
     JsonElement GetLiveCheckpointFileTimes(string id, JsonElement captured)
     {
-        var request = GetLiveHostCheckpointRequest(id);
-        var save = request.TryGetProperty("OwnedSessionId", out var owned)
-            ? Path.Combine(OwnedCampaignSessionDirectory(owned.GetString()!), "save")
-            : Path.Combine(ProfileDirectory(CaptureJson.String(request, "ProfileId")), "save");
-        var times = ReadLiveCheckpointFileTimes(save, captured.GetProperty("Files"), id);
+        var times = ReadLiveCheckpointFileTimes(LiveHostMount(GetLiveHostCheckpointRequest(id)), captured.GetProperty("Files"), id);
         return JsonSerializer.SerializeToElement(times.ToDictionary(pair => pair.Key, pair => pair.Value.ToString("O")));
     }
 
@@ -593,6 +584,6 @@ public sealed partial class SaveProfiles
             throw new InvalidDataException("Host story observation fields or bounds differ.");
         affinity?.ValidateAffinity(reply);
         return new CampaignHostStoryObservation(source, challenge, sequence, canonical,
-            Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(canonical))), hasAffinity ? reply.Clone() : null);
+            Sha256Hex(Encoding.UTF8.GetBytes(canonical)), hasAffinity ? reply.Clone() : null);
     }
 }

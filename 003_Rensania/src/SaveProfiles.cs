@@ -393,19 +393,7 @@ public sealed partial class SaveProfiles
         }
 
         var handles = new List<FileStream>();
-        byte[] Read(string path, int maximum)
-        {
-            RejectLinks(path);
-            var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-            handles.Add(stream);
-            // Two bytes is the smallest complete JSON object, "{}". Every maximum is below
-            // int.MaxValue, so the checked cast cannot overflow.
-            if (stream.Length < 2 || stream.Length > maximum)
-                throw new InvalidDataException("Campaign arrival input exceeds supported bounds.");
-            var bytes = new byte[checked((int)stream.Length)];
-            stream.ReadExactly(bytes);
-            return bytes;
-        }
+        byte[] Read(string path, int maximum) => ReadArrivalInput(path, maximum, handles);
 
         try
         {
