@@ -34,65 +34,74 @@ public sealed partial class SaveProfiles
         var temp = Path.Combine(parent, ".live-export-" + id + "-" + Guid.NewGuid().ToString("N"));
         RejectLinks(temp);
         Directory.CreateDirectory(temp);
-        var saveExport = Path.Combine(LiveHostExportDirectory(id), "save");
-        var saveTemp = Path.Combine(temp, "save");
-        // CopyVerifiedSet returns the hashes of the copied files. Each Unit 0 file below must then
-        // match the hash the worker recorded at capture time.
-        var hashes = CopyVerifiedSet(saveExport, saveTemp);
-        var files = new Dictionary<string, object>();
-        foreach (var name in UnitZeroFiles)
+        try
         {
-            var artifact = captured.GetProperty("Files").GetProperty(name);
-            RequireHash(hashes[name], CaptureJson.String(artifact, "Sha256"));
-            var output = Path.Combine(temp, "save", name);
-            // The native last-write time is stamped onto the copy before its metadata is recorded.
-            // CheckPublishedLiveHostCheckpoint later compares this value with the native source
-            // and throws on any difference.
-            File.SetLastWriteTimeUtc(output, CampaignCheckpointBundle.Timestamp(CaptureJson.String(times, name)));
-            files.Add(name, new
+            var saveExport = Path.Combine(LiveHostExportDirectory(id), "save");
+            var saveTemp = Path.Combine(temp, "save");
+            // CopyVerifiedSet returns the hashes of the copied files. Each Unit 0 file below must then
+            // match the hash the worker recorded at capture time.
+            var hashes = CopyVerifiedSet(saveExport, saveTemp);
+            var files = new Dictionary<string, object>();
+            foreach (var name in UnitZeroFiles)
             {
-                Sha256 = hashes[name],
-                Bytes = new FileInfo(output).Length,
-                LastWriteUtc = File.GetLastWriteTimeUtc(output).ToString("O")
-            });
+                var artifact = captured.GetProperty("Files").GetProperty(name);
+                RequireHash(hashes[name], CaptureJson.String(artifact, "Sha256"));
+                var output = Path.Combine(temp, "save", name);
+                // The native last-write time is stamped onto the copy before its metadata is recorded.
+                // CheckPublishedLiveHostCheckpoint later compares this value with the native source
+                // and throws on any difference.
+                File.SetLastWriteTimeUtc(output, CampaignCheckpointBundle.Timestamp(CaptureJson.String(times, name)));
+                files.Add(name, new
+                {
+                    Sha256 = hashes[name],
+                    Bytes = new FileInfo(output).Length,
+                    LastWriteUtc = File.GetLastWriteTimeUtc(output).ToString("O")
+                });
+            }
+            // A StorySchema member in the request decides whether a story is published. It also sets
+            // manifest Schema 2 rather than 1, and the same test is repeated on verification.
+            var storyAvailable = request.TryGetProperty("StorySchema", out _);
+            if (storyAvailable)
+            {
+                var storyPath = Path.Combine(LiveHostExportDirectory(id), "story.json");
+                // Story artifacts may reach 16 MiB, while other live host artifacts keep the 8192-byte
+                // default.
+                var story = ReadLiveHostArtifact(storyPath, 16_777_216);
+                RequireHash(LiveHostHash(story), CaptureJson.String(captured.GetProperty("Story"), "Sha256"));
+                File.WriteAllBytes(Path.Combine(temp, "story.json"), story);
+            }
+            var manifest = JsonSerializer.SerializeToNode(new
+            {
+                Schema = storyAvailable ? 2 : 1,
+                Kind = "dd2gether.campaign-checkpoint",
+                Id = id,
+                CampaignId = CaptureJson.String(authority, "CampaignId"),
+                SourceProfileId = CaptureJson.String(request, "ProfileId"),
+                HostSteamId = CaptureJson.String(authority, "HostSteamId"),
+                Revision = CaptureJson.Integer(authority, "Revision"),
+                Checkpoint = 4,
+                CreatedUtc = DateTime.UtcNow.ToString("O"),
+                Files = files
+            })!;
+            if (storyAvailable)
+            {
+                manifest["Story"] = JsonSerializer.SerializeToNode(captured.GetProperty("Story"));
+            }
+            WriteAtomic(Path.Combine(temp, "manifest.json"), manifest);
+            // Reading the staged bundle validates the manifest before anything becomes visible at the
+            // final path.
+            CampaignCheckpointBundle.Read(temp);
+            // The capture is read again just before the move, so an export whose capture became
+            // invalid during staging is never published.
+            GetCapturedLiveHostCheckpoint(id);
+            MovePreparedDirectory(temp, root);
         }
-        // A StorySchema member in the request decides whether a story is published. It also sets
-        // manifest Schema 2 rather than 1, and the same test is repeated on verification.
-        var storyAvailable = request.TryGetProperty("StorySchema", out _);
-        if (storyAvailable)
+        catch
         {
-            var storyPath = Path.Combine(LiveHostExportDirectory(id), "story.json");
-            // Story artifacts may reach 16 MiB, while other live host artifacts keep the 8192-byte
-            // default.
-            var story = ReadLiveHostArtifact(storyPath, 16_777_216);
-            RequireHash(LiveHostHash(story), CaptureJson.String(captured.GetProperty("Story"), "Sha256"));
-            File.WriteAllBytes(Path.Combine(temp, "story.json"), story);
+            // A failed export removes its staging copy; a retry stages under a fresh name.
+            if (Directory.Exists(temp)) Directory.Delete(temp, true);
+            throw;
         }
-        var manifest = JsonSerializer.SerializeToNode(new
-        {
-            Schema = storyAvailable ? 2 : 1,
-            Kind = "dd2gether.campaign-checkpoint",
-            Id = id,
-            CampaignId = CaptureJson.String(authority, "CampaignId"),
-            SourceProfileId = CaptureJson.String(request, "ProfileId"),
-            HostSteamId = CaptureJson.String(authority, "HostSteamId"),
-            Revision = CaptureJson.Integer(authority, "Revision"),
-            Checkpoint = 4,
-            CreatedUtc = DateTime.UtcNow.ToString("O"),
-            Files = files
-        })!;
-        if (storyAvailable)
-        {
-            manifest["Story"] = JsonSerializer.SerializeToNode(captured.GetProperty("Story"));
-        }
-        WriteAtomic(Path.Combine(temp, "manifest.json"), manifest);
-        // Reading the staged bundle validates the manifest before anything becomes visible at the
-        // final path.
-        CampaignCheckpointBundle.Read(temp);
-        // The capture is read again just before the move, so an export whose capture became
-        // invalid during staging is never published.
-        GetCapturedLiveHostCheckpoint(id);
-        MovePreparedDirectory(temp, root);
         // The result is verified after the move as well, because another call may have placed the
         // root first.
         return CheckPublishedLiveHostCheckpoint(request, captured, times, CampaignCheckpointBundle.Read(root));

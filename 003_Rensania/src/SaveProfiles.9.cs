@@ -335,7 +335,7 @@ public sealed partial class SaveProfiles
                         HostArmed = active,
                         IssuedAtUnixUtc = issued,
                         ExpiresAtUnixUtc = expires,
-                        PublisherSha256 = CaptureJson.String(current.Value, "CandidateId"),
+                        PublisherSha256 = Convert.ToHexString(SHA256.HashData(publisher)),
                         OriginalUnitSha256 = captureBinding.SnapshotSha256
                     });
                 }

@@ -1186,8 +1186,10 @@ public sealed partial class SaveProfiles
                 {
                     continue;
                 }
-                // A file missing from the record yields false. A hash mismatch throws.
-                if (!ReadStorageRelocation(destinationLegacy)
+                // A missing record, or a file missing from the record, yields false. A hash
+                // mismatch throws.
+                if (!File.Exists(StorageRelocationPath(destinationLegacy))
+                    || !ReadStorageRelocation(destinationLegacy)
                     .Hashes.TryGetValue(relative, out string? expectedHash))
                 {
                     return false;

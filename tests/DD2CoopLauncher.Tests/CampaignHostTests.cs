@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text.Json;
 using DD2;
 using DD2CoopLauncher.Core;
@@ -110,6 +111,11 @@ public sealed class CampaignHostTests : IDisposable
             for (int i = 0; i < 40 && !probe.IsPlaying(); i++) await Task.Delay(50);
             Assert.True(probe.IsPlaying() && probe.GameLoadId > 0, probe.FailureReason);
         }
+        // The play evidence names the hash of the session's publisher record.
+        var session = Assert.Single(Directory.GetDirectories(store.OwnedCampaignSessionsDirectory));
+        using (var evidence = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(session, "play-evidence.json"))))
+            Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(session, "play-publisher.json")))),
+                evidence.RootElement.GetProperty("PublisherSha256").GetString());
         await Control("title");
         await Reported(status => status.Hosting?.Native?.State == "at_title");
         await Control("quit");
@@ -125,6 +131,8 @@ public sealed class CampaignHostTests : IDisposable
         Assert.Single(store.GetCampaignBackups(_campaign));
         Assert.False(store.HasPendingCampaignSaveRecovery);
         Assert.False(File.Exists(store.SessionFile));
+        // The character's latest checkpoint is the published one, read back through its completion.
+        Assert.NotNull(store.GetLatestCharacterCheckpoint(_character));
     }
 
     [Fact]
