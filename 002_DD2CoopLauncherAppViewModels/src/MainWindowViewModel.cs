@@ -812,21 +812,29 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public void RunIntegrityCheck()
     {
         // Detection, manifest load and scans run on a worker thread, and their results are applied
-        // together on the UI thread. _paths is replaced by fresh detection each time.
+        // together on the UI thread; a failure is logged. _paths is replaced by fresh detection each
+        // time.
         Task.Run(() =>
         {
-            _paths = InstallPaths.Detect();
-            _manifest = IntegrityChecker.LoadManifest(_paths.ManifestPath);
-            var report = IntegrityChecker.Run(_paths, _manifest);
-            var foreign = ModQuarantine.ScanForeign(_paths, report.Payload);
-            int quarantined = ModQuarantine.QuarantinedCount();
-            var build = ModVersion.ResolveLocal(_paths, report);
-            Dispatcher.UIThread.Post(() =>
+            try
             {
-                ApplyReport(report);
-                ApplyModScan(foreign, quarantined, IntegrityChecker.IsDevInstall(report.Paths), report.Dd2RootFound);
-                ApplyLocalBuild(build);
-            });
+                _paths = InstallPaths.Detect();
+                _manifest = IntegrityChecker.LoadManifest(_paths.ManifestPath);
+                var report = IntegrityChecker.Run(_paths, _manifest);
+                var foreign = ModQuarantine.ScanForeign(_paths, report.Payload);
+                int quarantined = ModQuarantine.QuarantinedCount();
+                var build = ModVersion.ResolveLocal(_paths, report);
+                Dispatcher.UIThread.Post(() =>
+                {
+                    ApplyReport(report);
+                    ApplyModScan(foreign, quarantined, IntegrityChecker.IsDevInstall(report.Paths), report.Dd2RootFound);
+                    ApplyLocalBuild(build);
+                });
+            }
+            catch (Exception ex)
+            {
+                Log.Write("[integrity] check failed: " + ex.Message);
+            }
         });
     }
 
