@@ -2,7 +2,7 @@
 // SaveWriter writes the native save set the game writes when a player starts a new game or saves:
 // the system save (data00-1.bin) with each slot's main-character and main-pawn preview, and the
 // gameplay saves (data000.bin, data001Slot.bin, ...) ending in their description table, each in
-// the account-bound container 003_Rensania/src/SaveAccountCodec.cs reads. The encryption comes from
+// the account-bound container Rensania/src/SaveAccountCodec.cs reads. The encryption comes from
 // the MandarinJuiceCore replacement in stubs/, so these saves open only with that replacement.
 using System.Buffers.Binary;
 using System.IO.Compression;

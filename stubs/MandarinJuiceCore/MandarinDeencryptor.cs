@@ -1,5 +1,5 @@
 // Replacement for the outside MandarinJuiceCore library, written for this project from the calls
-// in 003_Rensania/src/SaveAccountCodec.cs. It is not the original cipher: saves written through it
+// in Rensania/src/SaveAccountCodec.cs. It is not the original cipher: saves written through it
 // open only with this replacement.
 using System.Buffers.Binary;
 using System.Security.Cryptography;
