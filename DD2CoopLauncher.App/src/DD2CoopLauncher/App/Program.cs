@@ -6,7 +6,7 @@ using DD2CoopLauncher.App.Views;
 
 namespace DD2CoopLauncher.App;
 
-public class App : Avalonia.Application
+public class App : Application
 {
     public override void Initialize()
     {
@@ -40,7 +40,7 @@ public class App : Avalonia.Application
 
 internal static class Program
 {
-    private static System.Threading.Mutex? _single;
+    private static Mutex? _single;
 
     public static LauncherController? Controller { get; private set; }
     public static string? InitialArg { get; private set; }
@@ -53,10 +53,10 @@ internal static class Program
         if (args.Length >= 1 && args[0] == "--gen-manifest")
         {
             // With no window in this mode, log lines go to the console.
-            Log.OnLine += System.Console.WriteLine;
+            Log.OnLine += Console.WriteLine;
             var version = args.Length >= 2 ? args[1] : "unknown";
             var path = ManifestGenerator.Generate(InstallPaths.Detect(), version);
-            System.Console.WriteLine($"Wrote {path}");
+            Console.WriteLine($"Wrote {path}");
             return 0;
         }
 
@@ -65,19 +65,19 @@ internal static class Program
         //   The version defaults to today's date.
         if (args.Length >= 1 && args[0] == "--gen-payload")
         {
-            Log.OnLine += System.Console.WriteLine;
+            Log.OnLine += Console.WriteLine;
             var version = args.Length >= 2
                 ? args[1]
-                : System.DateTime.Now.ToString("yyyy-MM-dd");
+                : DateTime.Now.ToString("yyyy-MM-dd");
             try
             {
                 var path = PayloadBuilder.Build(InstallPaths.Detect(), version);
-                System.Console.WriteLine($"Payload written to {path}");
+                Console.WriteLine($"Payload written to {path}");
                 return 0;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                System.Console.WriteLine($"Payload build FAILED: {ex.Message}");
+                Console.WriteLine($"Payload build FAILED: {ex.Message}");
                 return 1;
             }
         }
@@ -87,11 +87,11 @@ internal static class Program
         // name is keyed to the per-user folder and machine-wide (a plain name is per terminal session
         // on Linux, and one session for every process namespace).
         string user = Platform.UserDir(Environment.SpecialFolder.LocalApplicationData, ".local", "share") ?? "";
-        _single = new System.Threading.Mutex(true, @"Global\DD2CoopLauncher_SingleInstance_"
+        _single = new Mutex(true, @"Global\DD2CoopLauncher_SingleInstance_"
             + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(user)))[..16], out var createdNew);
         if (!createdNew)
         {
-            System.Console.WriteLine("DD2gether is already running on this machine.");
+            Console.WriteLine("DD2gether is already running on this machine.");
             return 3;
         }
 
