@@ -94,9 +94,9 @@ public sealed partial class MainWindowViewModel
     public string? CampaignCharacterRequirement => CoopOff ? null : SelectedProfile?.CoopRequirement;
     public bool GuestCampaignPending => !CoopOff && InLobby && _mySlot != 0;
     public string CampaignLaunchLabel => CoopOff ? "Play Character Profile in singleplayer" : ShowHostCampaign ? "Start hosting" : "Join campaign";
-    private Rensania.SaveProfile? _campaignSourceProfile;
+    private SaveProfile? _campaignSourceProfile;
 
-    public Rensania.SaveProfile? CampaignSourceProfile
+    public SaveProfile? CampaignSourceProfile
     {
         get => _campaignSourceProfile;
         // Null is ignored, so a binding can't clear the source. RefreshCampaignSourceProfile

@@ -37,12 +37,12 @@ public sealed partial class MainWindowViewModel
             // Uses the live Steam id when connected, otherwise the id derived from the save
             // folder. 0 counts as no id.
             if (ulong.TryParse(SelfSteamIdText, out ulong steamId) && steamId != 0) return steamId;
-            return Rensania.SteamDiscovery.SaveFolderSteamId(Rensania.SteamDiscovery.FindSaveFolder((_paths ??= InstallPaths.Detect()).Dd2Root)?.DirectoryPath);
+            return SteamDiscovery.SaveFolderSteamId(SteamDiscovery.FindSaveFolder((_paths ??= InstallPaths.Detect()).Dd2Root)?.DirectoryPath);
         };
         // Recovery only runs against a live Steam id and gets null otherwise.
         SaveManager.RecoveryAccount = () => ulong.TryParse(SelfSteamIdText, out ulong steamId) && steamId != 0 ? steamId : null;
         SaveManager.StorageMigrationCompleted += () => _ = RefreshCampaignsAsync();
-        SaveManager.FindOriginalSaves = () => Rensania.SteamDiscovery.FindSaveFolder((_paths ??= InstallPaths.Detect()).Dd2Root, SelfSteamIdText);
+        SaveManager.FindOriginalSaves = () => SteamDiscovery.FindSaveFolder((_paths ??= InstallPaths.Detect()).Dd2Root, SelfSteamIdText);
         SaveManager.LaunchProfileAsync = async id =>
         {
             var paths = _paths ??= InstallPaths.Detect();

@@ -46,12 +46,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private int _mySlot = -1;
     private IReadOnlyList<LobbyMemberInfo> _lastMembers = new List<LobbyMemberInfo>();
 
-    public System.Action<string>? CopyToClipboard;
+    public Action<string>? CopyToClipboard;
     public Func<Task<string?>>? PickFolderAsync;
 
     /// <summary>Reveal the saved bug report (its folder) in the OS file manager. Set by the
     /// view; the view model stays UI-agnostic otherwise.</summary>
-    public System.Action<string>? RevealReport { get; set; } = Platform.RevealInFileManager;
+    public Action<string>? RevealReport { get; set; } = Platform.RevealInFileManager;
 
     /// <summary>Lets the user pick the folder to save the bug report in (a "Save as" dialog).
     /// Set by the view; the view model stays UI-agnostic otherwise.</summary>
@@ -676,7 +676,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Failures are only logged. finished runs before ProfileBusy is cleared, and the file check
     /// always runs again.
     /// </summary>
-    private async void RunFileChange(System.Action change, System.Action? finished = null)
+    private async void RunFileChange(Action change, Action? finished = null)
     {
         // A second change while one runs is ignored, and finished is not called then.
         if (ProfileBusy) return;
@@ -855,7 +855,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         _foreignMods = foreign;
         var names = new List<string>();
-        foreach (var path in foreign) names.Add(System.IO.Path.GetFileName(path));
+        foreach (var path in foreign) names.Add(Path.GetFileName(path));
         HasForeignMods = names.Count > 0;
         HasQuarantined = quarantined > 0;
         // The dev-install warning shows only when there are other mods or parked ones.
@@ -918,7 +918,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         AutoSyncVisible = report.Payload is not null && !IntegrityChecker.IsDevInstall(report.Paths);
         // Logged only when the payload version changes.
         if (report.PayloadVersion != PayloadVersion)
-            Log.Write($"[launcher] Payload {report.PayloadVersion ?? "(none)"} from {System.IO.Path.Combine(report.Paths?.ExeDir ?? AppContext.BaseDirectory, "payload")}.");
+            Log.Write($"[launcher] Payload {report.PayloadVersion ?? "(none)"} from {Path.Combine(report.Paths?.ExeDir ?? AppContext.BaseDirectory, "payload")}.");
         PayloadVersion = report.PayloadVersion;
         ApplyCoopState(report.CoopState);
         HasIssues = report.HasIssues;
@@ -945,7 +945,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         VersionIsError = rep.Verdict == VersionVerdict.Mismatch;
         VersionHeadline = rep.Headline;
         VersionDetail = rep.Detail;
-        VersionLines = string.Join("\n", rep.Lines.ToArray());
+        VersionLines = string.Join("\n", rep.Lines);
         VersionOkText = rep.Verdict == VersionVerdict.Match ? rep.Headline : "";
         VersionOkVisible = rep.Verdict == VersionVerdict.Match;
         OnPropertyChanged(nameof(VersionBannerBackground));
@@ -1028,5 +1028,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// Creates a new brush on every call. Color.Parse accepts both #RRGGBB and #AARRGGBB.
     /// </summary>
-    private static Avalonia.Media.IBrush Brush(string hex) => new SolidColorBrush(Color.Parse(hex));
+    private static IBrush Brush(string hex) => new SolidColorBrush(Color.Parse(hex));
 }
