@@ -174,13 +174,13 @@ internal sealed class NativeSystemSave
             throw new ArgumentOutOfRangeException(nameof(sourceCheckpoint));
         // Arrays of 15 entries hold 3 slots of 5 checkpoints each. Each entry is copied according
         // to how it is stored.
-        foreach (var strings in System.Field(0x9074A186).Objects!.Single(static record => record.Layout == 0x0488EA02).Fields.Where(static field => field.IsArray && field.Count == 15))
+        foreach (var array in System.Field(0x9074A186).Objects!.Single(static record => record.Layout == 0x0488EA02).Fields.Where(static field => field.IsArray && field.Count == 15))
         {
             // The target takes the same Record or byte[] instance as the source, so a later edit
             // to one also changes the other.
-            if (strings.Objects != null) strings.Objects[targetCheckpoint] = strings.Objects[sourceCheckpoint];
-            else if (strings.Strings != null) strings.Strings[targetCheckpoint] = strings.Strings[sourceCheckpoint];
-            else strings.Data.AsSpan(sourceCheckpoint * (int)strings.Width, (int)strings.Width).CopyTo(strings.Data.AsSpan(targetCheckpoint * (int)strings.Width));
+            if (array.Objects != null) array.Objects[targetCheckpoint] = array.Objects[sourceCheckpoint];
+            else if (array.Strings != null) array.Strings[targetCheckpoint] = array.Strings[sourceCheckpoint];
+            else array.Data.AsSpan(sourceCheckpoint * (int)array.Width, (int)array.Width).CopyTo(array.Data.AsSpan(targetCheckpoint * (int)array.Width));
         }
     }
 
