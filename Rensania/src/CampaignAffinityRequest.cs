@@ -88,12 +88,12 @@ public sealed class CampaignAffinityRequest
             var item = rows[row];
             Fields(item, "ActorId", "Flags", "Value", "TemporaryValue");
             uint actor = item.GetProperty("ActorId").GetUInt32();
-            int flags = item.GetProperty("Flags").GetInt32(), value16 = item.GetProperty("Value").GetInt32(), temporary = item.GetProperty("TemporaryValue").GetInt32();
+            int flags = item.GetProperty("Flags").GetInt32(), rowValue = item.GetProperty("Value").GetInt32(), temporary = item.GetProperty("TemporaryValue").GetInt32();
             // Value and TemporaryValue are read as Int32 but must fit a 16-bit signed range, e.g.
             // 40000 fails; Flags allows only 0 to 3.
-            if (actor != ActorIds[row] || flags is < 0 or > 3 || value16 is < short.MinValue or > short.MaxValue || temporary is < short.MinValue or > short.MaxValue)
+            if (actor != ActorIds[row] || flags is < 0 or > 3 || rowValue is < short.MinValue or > short.MaxValue || temporary is < short.MinValue or > short.MaxValue)
                 throw new InvalidDataException("NPC affinity row differs from the requested scope or native bounds.");
-            normalized.Add(new { ActorId = actor, Flags = flags, Value = value16, TemporaryValue = temporary });
+            normalized.Add(new { ActorId = actor, Flags = flags, Value = rowValue, TemporaryValue = temporary });
         }
         return JsonSerializer.Serialize(new { Kind = "npc_player_affinity", PlayerId = 2891076981U,
             Rows = normalized, CompleteCampaignState = false, ExecutionAuthorized = false });
