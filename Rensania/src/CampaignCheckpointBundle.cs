@@ -107,8 +107,8 @@ public sealed class CampaignCheckpointBundle
         foreach (var name in Names)
         {
             var container = bundle.ReadFile(name);
-            var saveslot = (uint)(name == "data00-1.bin" ? 16 : 24);
-            if (BinaryPrimitives.ReadUInt32LittleEndian(container.AsSpan(8)) != saveslot)
+            var flavor = (uint)(name == "data00-1.bin" ? 16 : 24);
+            if (BinaryPrimitives.ReadUInt32LittleEndian(container.AsSpan(8)) != flavor)
                 throw new InvalidDataException("Campaign save container does not match its declared slot.");
             SaveAccountCodec.ReadValidatedPayload(container, steamId);
         }
