@@ -174,7 +174,7 @@ public sealed class ManagedCampaignRuntime
             return null;
         }
         catch (IOException exception) when (
-            (((int)exception.HResult) & 0xffff) is 2 or 3 or 32 or 33)
+            (exception.HResult & 0xffff) is 2 or 3 or 32 or 33)
         {
             return null;
         }
@@ -292,7 +292,7 @@ public sealed class ManagedCampaignRuntime
         }
         return new ManagedCampaignObservation(
             state,
-            runtimeValue.TryGetProperty("Error", out var message1) ? message1.GetString() : null,
+            runtimeValue.TryGetProperty("Error", out var runtimeError) ? runtimeError.GetString() : null,
             state == "at_title" ? runtimeValue : null,
             runtimeValue.TryGetProperty("GameLoadId", out var load) ? load.GetInt64() : 0,
             !runtimeValue.TryGetProperty("GameLoading", out var gameLoading) || gameLoading.GetBoolean(),
