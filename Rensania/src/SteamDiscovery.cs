@@ -64,8 +64,8 @@ public static class SteamDiscovery
             // Files over 1 MiB are ignored, and the regex has a one-second timeout; any failure
             // yields no values.
             if (!File.Exists(file) || new FileInfo(file).Length > 1_048_576) return [];
-            var String = "\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"\\s*\"((?:\\\\.|[^\"\\\\])*)\"";
-            return [.. System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), String,
+            var pattern = "\"" + System.Text.RegularExpressions.Regex.Escape(key) + "\"\\s*\"((?:\\\\.|[^\"\\\\])*)\"";
+            return [.. System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), pattern,
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1))
                 .Select(match => match.Groups[1].Value.Replace(@"\\", @"\").Replace("\\\"", "\""))];
         }
