@@ -133,7 +133,7 @@ public sealed class CampaignAffinityRequest
         // The reply sequence must be strictly newer than the request's, yet the story must hash
         // identically, so any story change between request and reply fails.
         if (sequence <= StorySequence || sequence > int.MaxValue || story is null || story.Length < 3 ||
-            Utf8.GetByteCount(story) > 16777216)
+            Utf8.GetByteCount(story) > CampaignCheckpointBundle.MaximumStoryBytes)
             throw new InvalidDataException("NPC affinity needs a newer observation of its original story.");
         // Utf8 throws on invalid surrogates, so a malformed string fails instead of hashing
         // replacement characters.

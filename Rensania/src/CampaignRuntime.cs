@@ -406,7 +406,7 @@ public sealed class ManagedCampaignRuntime
             // Each input must be at least 3 characters and at most 16 MiB of UTF-8. Two such
             // inputs plus JSON escaping stay within the 40 MiB request cap.
             if (value is null || value.Length < 3 ||
-                Encoding.UTF8.GetByteCount(value) > 16 * 1024 * 1024)
+                Encoding.UTF8.GetByteCount(value) > CampaignCheckpointBundle.MaximumStoryBytes)
             {
                 throw new InvalidDataException("Guest story input exceeds bounds.");
             }
@@ -498,7 +498,7 @@ public sealed class ManagedCampaignRuntime
             // Exactly nine top-level members are allowed, so a response with extra or missing
             // fields is rejected.
             if (root.EnumerateObject().Count() != 9 ||
-                guest.Length < 3 || Encoding.UTF8.GetByteCount(guest) > 16 * 1024 * 1024)
+                guest.Length < 3 || Encoding.UTF8.GetByteCount(guest) > CampaignCheckpointBundle.MaximumStoryBytes)
             {
                 throw new InvalidDataException("Invalid guest story response.");
             }
