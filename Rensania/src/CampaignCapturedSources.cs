@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Rensania;
 
@@ -94,18 +93,4 @@ internal static class CaptureJson
     {
         if (Integer(owner, name) != expected) throw new InvalidDataException("Capture field differs from its source: " + name);
     }
-}
-
-public sealed class CampaignCaptureLaunch
-{
-    public string Nonce { get; set; }
-    public CampaignCapturePlan Plan { get; set; }
-    /// <summary>
-    /// Optional parts are omitted when null so serialized launches stay minimal; Schema and State
-    /// must be present when read back.
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public CampaignHostSession? HostSession { get; set; }
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public OwnedCampaignCaptureBinding? LocalOwner { get; set; }
-    [JsonRequired] public int Schema { get; set; } = 1;
-    [JsonRequired] public string State { get; set; } = "armed";
 }
