@@ -877,7 +877,7 @@ public sealed partial class SaveProfiles
     public static string InternalStorageRelativePath(string legacy)
     {
         // Single throws unless exactly one layout entry has this legacy name.
-        return InternalStorageLayout.Single(entry => entry.Item1 == legacy).Item2;
+        return InternalStorageLayout.Single(entry => entry.Legacy == legacy).Relative;
     }
 
     private string InternalStorageTarget(string legacy)

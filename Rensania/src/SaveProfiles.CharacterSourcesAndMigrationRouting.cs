@@ -16,14 +16,14 @@ public sealed partial class SaveProfiles
     private void RequireCurrentCharacterSource(CampaignAdoptionJob job)
     {
         var source = CurrentCharacterSource(job.GuestProfileId, null);
-        if (!SameHashes(source.Item2, job.GuestHashes)
-            || (source.Item3 is { } checkpoint ? CaptureJson.String(checkpoint, "Id") : null) != job.GuestPersonalCheckpointId)
+        if (!SameHashes(source.Hashes, job.GuestHashes)
+            || (source.Campaign is { } checkpoint ? CaptureJson.String(checkpoint, "Id") : null) != job.GuestPersonalCheckpointId)
             throw new InvalidOperationException("This campaign was composed from older character data; prepare a fresh host join.");
         // With no personal checkpoint there is no file to hash. Otherwise the checkpoint bytes on
         // disk must still hash to the value recorded at adoption.
         if (job.GuestPersonalCheckpointId is not null)
             RequireHash(job.GuestPersonalCheckpointSha256, Convert.ToHexString(SHA256.HashData(
-                ReadManagedArtifact(CharacterCheckpointPath(job.GuestProfileId, job.GuestPersonalCheckpointId)).Item1)));
+                ReadManagedArtifact(CharacterCheckpointPath(job.GuestProfileId, job.GuestPersonalCheckpointId)).Bytes)));
     }
 
     public JsonElement PublishManagedCharacterCheckpoint(string id)
@@ -35,29 +35,29 @@ public sealed partial class SaveProfiles
         var source = CurrentCharacterSource(profileId, null);
         // Publishing is idempotent. If this id is already the profile's current checkpoint, it is
         // returned unchanged and nothing is rewritten.
-        if (source.Item3 is { } published && CaptureJson.String(published, "Id") == id) return published;
-        var campaign = ReadManagedArtifact(Path.Combine(ManagedSessionDirectory(id), "campaign.json")).Item2;
+        if (source.Campaign is { } published && CaptureJson.String(published, "Id") == id) return published;
+        var campaign = ReadManagedArtifact(Path.Combine(ManagedSessionDirectory(id), "campaign.json")).Value;
         var job = GetCampaignAdoption(CaptureJson.String(campaign, "CandidateId"));
         // An older session may publish only when the character has not moved on since adoption.
         // Otherwise it would overwrite newer progression.
-        if (!SameHashes(source.Item2, job.GuestHashes)
-            || (source.Item3 is { } current ? CaptureJson.String(current, "Id") : null) != job.GuestPersonalCheckpointId)
+        if (!SameHashes(source.Hashes, job.GuestHashes)
+            || (source.Campaign is { } current ? CaptureJson.String(current, "Id") : null) != job.GuestPersonalCheckpointId)
             throw new InvalidOperationException("Newer character progression already exists; this older session cannot replace it.");
         if (job.GuestPersonalCheckpointId is not null)
             RequireHash(job.GuestPersonalCheckpointSha256, Convert.ToHexString(SHA256.HashData(
-                ReadManagedArtifact(CharacterCheckpointPath(profileId, job.GuestPersonalCheckpointId)).Item1)));
+                ReadManagedArtifact(CharacterCheckpointPath(profileId, job.GuestPersonalCheckpointId)).Bytes)));
         // Each checkpoint links to its predecessor by id and SHA-256. The first checkpoint of a
         // profile has both set to null.
-        string? previousId = source.Item3 is { } previous ? CaptureJson.String(previous, "Id") : null;
+        string? previousId = source.Campaign is { } previous ? CaptureJson.String(previous, "Id") : null;
         string? previousSha256 = previousId is null ? null : Convert.ToHexString(SHA256.HashData(
-            ReadManagedArtifact(CharacterCheckpointPath(profileId, previousId)).Item1));
+            ReadManagedArtifact(CharacterCheckpointPath(profileId, previousId)).Bytes));
         var path = CharacterCheckpointPath(profileId, id);
         JsonElement checkpoint;
         // A checkpoint file with no updated latest.json means an earlier publish was interrupted.
         // It is reused only if it names the same predecessor, so the chain cannot fork.
         if (File.Exists(path))
         {
-            checkpoint = ReadManagedArtifact(path).Item2;
+            checkpoint = ReadManagedArtifact(path).Value;
             CheckCharacterCheckpoint(checkpoint, profileId, id, true, null);
             if (checkpoint.GetProperty("PreviousId").GetString() != previousId
                 || checkpoint.GetProperty("PreviousSha256").GetString() != previousSha256)
@@ -96,7 +96,7 @@ public sealed partial class SaveProfiles
             Schema = 1,
             GuestProfileId = profileId,
             Id = id,
-            ManifestSha256 = Convert.ToHexString(SHA256.HashData(ReadManagedArtifact(path).Item1)),
+            ManifestSha256 = Convert.ToHexString(SHA256.HashData(ReadManagedArtifact(path).Bytes)),
         });
         return checkpoint;
     }
@@ -499,17 +499,17 @@ public sealed partial class SaveProfiles
         var ownership = ReadManagedArtifact(Path.Combine(OwnedCampaignDirectory(job.HostCampaignId), "campaign.json"));
         // The ownership file must match the owned campaign, so the hash in the binding covers
         // current ownership.
-        CampaignColdComparison.Same(ownership.Item2, campaign, "current local campaign ownership");
+        CampaignColdComparison.Same(ownership.Value, campaign, "current local campaign ownership");
         return new OwnedCampaignCaptureBinding("local_owner", ownerSteamId, job.HostCampaignId,
             job.HostRevision!.Value, job.HostSnapshotSha256,
-            Convert.ToHexString(SHA256.HashData(ownership.Item1)), capture.Id);
+            Convert.ToHexString(SHA256.HashData(ownership.Bytes)), capture.Id);
     }
 
     private void BindOwnedCampaignCapture(string candidateId, OwnedCampaignCaptureBinding binding)
     {
         if (CurrentOwnedCampaignCaptureBinding(candidateId, binding.OwnerSteamId) != binding)
             throw new InvalidOperationException("The selected local world or character changed before capture.");
-        var ownership = ReadManagedArtifact(Path.Combine(OwnedCampaignDirectory(binding.CampaignId), "campaign.json")).Item1;
+        var ownership = ReadManagedArtifact(Path.Combine(OwnedCampaignDirectory(binding.CampaignId), "campaign.json")).Bytes;
         RequireHash(binding.OwnershipSha256, Convert.ToHexString(SHA256.HashData(ownership)));
         var path = Path.Combine(ProfileDirectory(candidateId), "capture", "owned-campaign.json");
         RejectLinks(path);

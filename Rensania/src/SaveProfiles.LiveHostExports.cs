@@ -326,9 +326,9 @@ public sealed partial class SaveProfiles
             request["Schema"] = 3;
             request["OwnedSessionId"] = presence.OwnedSessionId;
             request["OwnedSessionSha256"] = LiveHostHash(
-                ReadManagedArtifact(Path.Combine(session, "session.json")).Item1);
+                ReadManagedArtifact(Path.Combine(session, "session.json")).Bytes);
             request["OwnedLaunchSha256"] = LiveHostHash(
-                ReadManagedArtifact(Path.Combine(session, "launch.json")).Item1);
+                ReadManagedArtifact(Path.Combine(session, "launch.json")).Bytes);
             CheckOwnedLiveHostSource(JsonSerializer.SerializeToElement(request));
         }
         // Presence is checked again before and after the request is written, so an export is never
