@@ -182,7 +182,7 @@ public sealed partial class SaveProfiles
     {
         // Backups come newest first, so skipping five keeps the five newest. With 7 backups, the
         // oldest 2 are deleted.
-        foreach (CampaignBackup backup in GetCampaignBackups(campaignId).Skip(5))
+        foreach (CampaignBackup backup in GetCampaignBackups(campaignId).Skip(CampaignBackupLimit))
         {
             string directory = CampaignBackupDirectory(campaignId, backup.Id);
             _requireClosed();

@@ -154,7 +154,7 @@ public sealed partial class SaveProfiles {
         CaptureJson.Number(manifest, "Schema", 2);
         // The story may be up to 16 MiB, far larger than the 16 KiB manifest cap.
         byte[] story = ReadLiveHostArtifact(Path.Combine(directory, "sources", "host-story.json"),
-            16 * 1024 * 1024);
+            CampaignCheckpointBundle.MaximumStoryBytes);
         CampaignCheckpointBundle.InspectStory(story, manifest);
         return story;
     }

@@ -66,7 +66,7 @@ public sealed partial class SaveProfiles
                 var storyPath = Path.Combine(LiveHostExportDirectory(id), "story.json");
                 // Story artifacts may reach 16 MiB, while other live host artifacts keep the 8192-byte
                 // default.
-                var story = ReadLiveHostArtifact(storyPath, 16_777_216);
+                var story = ReadLiveHostArtifact(storyPath, CampaignCheckpointBundle.MaximumStoryBytes);
                 RequireHash(LiveHostHash(story), CaptureJson.String(captured.GetProperty("Story"), "Sha256"));
                 File.WriteAllBytes(Path.Combine(temp, "story.json"), story);
             }
@@ -207,7 +207,7 @@ public sealed partial class SaveProfiles
         {
             throw new InvalidDataException("Host story fingerprint fields differ.");
         }
-        var story = ReadLiveHostArtifact(Path.Combine(LiveHostExportDirectory(id), "story.json"), 16_777_216);
+        var story = ReadLiveHostArtifact(Path.Combine(LiveHostExportDirectory(id), "story.json"), CampaignCheckpointBundle.MaximumStoryBytes);
         CaptureJson.Number(fingerprint, "Bytes", story.Length);
         RequireHash(CaptureJson.String(fingerprint, "Sha256"), LiveHostHash(story));
         using var document = CaptureJson.Parse(story);
@@ -235,7 +235,7 @@ public sealed partial class SaveProfiles
         var captured = CaptureJson.String(value, "Canonical");
         // The canonical text must be at least 3 characters and at most 16 MiB in UTF-8. The
         // observation must contain exactly 8 members.
-        if (captured.Length < 3 || Encoding.UTF8.GetByteCount(captured) > 16_777_216 || value.EnumerateObject().Count() != 8)
+        if (captured.Length < 3 || Encoding.UTF8.GetByteCount(captured) > CampaignCheckpointBundle.MaximumStoryBytes || value.EnumerateObject().Count() != 8)
         {
             throw new InvalidDataException("Host story observation fields or bounds differ.");
         }

@@ -579,7 +579,7 @@ public sealed partial class SaveProfiles
         var sequence = CaptureJson.Integer(value, "Sequence");
         var canonical = CaptureJson.String(value, "Canonical");
         var hasAffinity = value.TryGetProperty("Affinity", out var reply);
-        if (sequence is < 1 or > int.MaxValue || canonical.Length < 3 || Encoding.UTF8.GetByteCount(canonical) > 16 * 1024 * 1024 ||
+        if (sequence is < 1 or > int.MaxValue || canonical.Length < 3 || Encoding.UTF8.GetByteCount(canonical) > CampaignCheckpointBundle.MaximumStoryBytes ||
             hasAffinity != affinity is not null || value.EnumerateObject().Count() != (hasAffinity ? 8 : 7))
             throw new InvalidDataException("Host story observation fields or bounds differ.");
         affinity?.ValidateAffinity(reply);

@@ -44,7 +44,7 @@ public sealed partial class SaveProfiles
             var artifact = CampaignCheckpointBundle.ArtifactFingerprint(manifest, name);
             // The limit is 16 MiB (16,777,216 bytes) for story.json and 64 MiB (67,108,864 bytes)
             // for each save file.
-            var maximum = story ? 16 * 1024 * 1024 : 64 * 1024 * 1024;
+            var maximum = story ? CampaignCheckpointBundle.MaximumStoryBytes : 64 * 1024 * 1024;
             if (bytes == null || bytes.Length > maximum) throw new InvalidDataException("Received campaign file exceeds bounds.");
             CaptureJson.Number(artifact, "Bytes", bytes.Length);
             RequireHash(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)), CaptureJson.String(artifact, "Sha256"));
