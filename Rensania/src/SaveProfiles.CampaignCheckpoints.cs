@@ -30,19 +30,19 @@ public sealed partial class SaveProfiles
             new(StringComparer.Ordinal);
         // Every JSON artifact goes through Artifact, which also adds its hash to the artifacts map
         // for the final recheck.
-        JsonElement headerBytes = Artifact(
+        JsonElement header = Artifact(
             "session.json",
             directory,
             artifacts);
         // The session header must match the request the caller expected, member for member.
         CampaignColdComparison.Same(
-            headerBytes,
+            header,
             expectedRequest,
             "closed session source");
         string sessionId =
-            CaptureJson.String(headerBytes, "Id");
+            CaptureJson.String(header, "Id");
         string sessionNonce =
-            CaptureJson.String(headerBytes, "Nonce");
+            CaptureJson.String(header, "Nonce");
         // Hosts are identified by CharacterId and guests by GuestProfileId. The same choice picks
         // the native subfolder and the departure flag below.
         string profileMember = owned
@@ -55,55 +55,55 @@ public sealed partial class SaveProfiles
             ? "WorldAndCharacterCaptured"
             : "PersonalCaptured";
         string profileId =
-            CaptureJson.String(headerBytes, profileMember);
+            CaptureJson.String(header, profileMember);
         if (owned)
         {
             CaptureJson.Text(
-                headerBytes,
+                header,
                 "Kind",
                 "dd2gether.owned-session");
             CaptureJson.Text(
-                headerBytes.GetProperty("Binding"),
+                header.GetProperty("Binding"),
                 "Kind",
                 "local_owner");
             // An owned header must carry neither guest members nor a Host binding, so one folder
             // cannot claim both roles.
-            if (headerBytes.TryGetProperty(
+            if (header.TryGetProperty(
                 "GuestProfileId",
                 out _)
-                || headerBytes.GetProperty("Binding")
+                || header.GetProperty("Binding")
                     .TryGetProperty("Host", out _))
             {
                 throw new InvalidDataException(
                     "Owned checkpoint contains guest-session authority.");
             }
         }
-        else if (headerBytes.TryGetProperty(
+        else if (header.TryGetProperty(
             "Kind",
             out _)
-            || headerBytes.TryGetProperty(
+            || header.TryGetProperty(
                 "CharacterId",
                 out _))
         {
             throw new InvalidDataException(
                 "Guest checkpoint contains owned-session identity.");
         }
-        JsonElement launchBytes = Artifact(
+        JsonElement launch = Artifact(
             "launch.json",
             directory,
             artifacts);
-        CaptureJson.Number(launchBytes, "Schema", 1);
-        CaptureJson.Text(launchBytes, "State", "armed");
-        CaptureJson.Text(launchBytes, "Nonce", sessionNonce);
-        JsonElement nativeSession = launchBytes.GetProperty("Session");
+        CaptureJson.Number(launch, "Schema", 1);
+        CaptureJson.Text(launch, "State", "armed");
+        CaptureJson.Text(launch, "Nonce", sessionNonce);
+        JsonElement nativeSession = launch.GetProperty("Session");
         CampaignColdComparison.Same(
             nativeSession,
-            headerBytes,
+            header,
             "closed launch session");
         // Schema, State, Nonce and Session are each required above, so a count of exactly four
         // rules out any extra member.
         int launchMemberCount = 0;
-        foreach (JsonProperty unused in launchBytes.EnumerateObject())
+        foreach (JsonProperty unused in launch.EnumerateObject())
         {
             launchMemberCount++;
         }
@@ -117,29 +117,29 @@ public sealed partial class SaveProfiles
         RequireExactMembers(
             Artifact("play-publisher.json", directory, artifacts),
             false);
-        JsonElement claimBytes = Artifact(
+        JsonElement claim = Artifact(
             "claim.json",
             directory,
             artifacts);
-        RequireExactMembers(claimBytes);
-        CaptureJson.Text(claimBytes, "State", "claimed");
-        JsonElement closedBytes = Artifact(
+        RequireExactMembers(claim);
+        CaptureJson.Text(claim, "State", "claimed");
+        JsonElement closure = Artifact(
             "closed.json",
             directory,
             artifacts);
-        RequireExactMembers(closedBytes);
-        CaptureJson.Text(closedBytes, "State", "closed");
+        RequireExactMembers(closure);
+        CaptureJson.Text(closure, "State", "closed");
         CaptureJson.Text(
-            closedBytes,
+            closure,
             profileMember,
             profileId);
         if (owned)
         {
             CaptureJson.Text(
-                closedBytes,
+                closure,
                 "Kind",
                 "dd2gether.owned-session-closure");
-            if (closedBytes.TryGetProperty(
+            if (closure.TryGetProperty(
                 "GuestProfileId",
                 out _))
             {
@@ -147,19 +147,19 @@ public sealed partial class SaveProfiles
                     "Owned closure contains guest identity.");
             }
         }
-        else if (closedBytes.TryGetProperty("Kind", out _)
-            || closedBytes.TryGetProperty("CharacterId", out _))
+        else if (closure.TryGetProperty("Kind", out _)
+            || closure.TryGetProperty("CharacterId", out _))
         {
             throw new InvalidDataException(
                 "Guest closure contains owned-session identity.");
         }
         CaptureJson.Member(
-            closedBytes,
+            closure,
             "ContractsUnchanged",
             JsonValueKind.True);
         // The exit observation is optional. When present, it must hold exactly Code,
         // CloseAttempted and KillAttempted.
-        if (closedBytes.TryGetProperty(
+        if (closure.TryGetProperty(
             "NativeProcessExit",
             out JsonElement process))
         {
@@ -189,19 +189,19 @@ public sealed partial class SaveProfiles
         }
         DateTime closedAt = CampaignCheckpointBundle.Timestamp(
             CaptureJson.String(
-                closedBytes,
+                closure,
                 "ClosedUtc"));
         DateTime sessionCreated =
             CampaignCheckpointBundle.Timestamp(
                 CaptureJson.String(
-                    headerBytes,
+                    header,
                     "CreatedUtc"));
         // When an identity was retained from the live session, the closure must report that same
         // identity.
         if (retainedProcessIdentity is not null)
         {
             CaptureJson.Text(
-                closedBytes,
+                closure,
                 "ProcessIdentity",
                 retainedProcessIdentity);
         }
@@ -209,7 +209,7 @@ public sealed partial class SaveProfiles
         // NumberStyles.None admits digits only, so signs, spaces and separators fail. Both parts
         // must be positive, and the start must not be later than ClosedUtc.
         string[] identityParts = CaptureJson.String(
-            closedBytes,
+            closure,
             "ProcessIdentity").Split(':');
         // Without a retained identity, the process must have started at or after the session was
         // created. With one, it must have started at or before creation, because it already
@@ -241,21 +241,21 @@ public sealed partial class SaveProfiles
         // the folder must hold a native capture.
         if (File.Exists(marker))
         {
-            JsonElement exportBytes = Artifact(
+            JsonElement savedFilesReceipt = Artifact(
                 "saved-files.json",
                 directory,
                 artifacts);
-            RequireExactMembers(exportBytes);
+            RequireExactMembers(savedFilesReceipt);
             CaptureJson.Text(
-                exportBytes,
+                savedFilesReceipt,
                 "Kind",
                 "dd2gether.saved-files");
             CaptureJson.Text(
-                exportBytes,
+                savedFilesReceipt,
                 "State",
                 "saved");
             JsonElement savedFiles = CaptureJson.Member(
-                exportBytes,
+                savedFilesReceipt,
                 "Files",
                 JsonValueKind.Object);
             Dictionary<string, string> hashes =
@@ -267,16 +267,16 @@ public sealed partial class SaveProfiles
                 RetainedCampaignSaveDirectory(
                     directory,
                     owned,
-                    exportBytes);
+                    savedFilesReceipt);
             string custodyMember = owned
                 ? "OwnerSteamId"
                 : "GuestSteamId";
             string custodySteamId = owned
                 ? CaptureJson.String(
-                    headerBytes.GetProperty("Binding"),
+                    header.GetProperty("Binding"),
                     custodyMember)
                 : CaptureJson.String(
-                    headerBytes.GetProperty("Binding")
+                    header.GetProperty("Binding")
                         .GetProperty("Host"),
                     "GuestSteamId");
             // The custody Steam ID is parsed before the hashes are compared, so a malformed ID
@@ -321,11 +321,11 @@ public sealed partial class SaveProfiles
                         "Retained private save has the wrong container type.");
                 }
             }
-            JsonElement checkpoint = exportBytes.GetProperty("Checkpoint");
+            JsonElement checkpoint = savedFilesReceipt.GetProperty("Checkpoint");
             int prepared = checkpoint.GetInt32();
             CaptureCheckpointFile(prepared);
             return new ClosedCampaignCheckpoint(
-                headerBytes,
+                header,
                 savedFiles,
                 artifacts,
                 retainedCoopSave,
@@ -335,7 +335,7 @@ public sealed partial class SaveProfiles
         // The capture path applies only to sessions that closed with a null Error and left no
         // failure.json.
         CaptureJson.Member(
-            closedBytes,
+            closure,
             "Error",
             JsonValueKind.Null);
         string absence = Path.Combine(
@@ -352,14 +352,14 @@ public sealed partial class SaveProfiles
         // This gives "checkpoint/checkpoint.json" for hosts and "personal/checkpoint.json" for
         // guests.
         string checkpointPath = nativeRole + "/checkpoint.json";
-        JsonElement checkpointBytes = Artifact(
+        JsonElement checkpointRecord = Artifact(
             checkpointPath,
             directory,
             artifacts);
-        RequireExactMembers(checkpointBytes);
-        CaptureJson.Text(checkpointBytes, "State", "captured");
+        RequireExactMembers(checkpointRecord);
+        CaptureJson.Text(checkpointRecord, "State", "captured");
         JsonElement native = CaptureJson.Member(
-            checkpointBytes,
+            checkpointRecord,
             "Native",
             JsonValueKind.Object);
         CaptureJson.Number(native, "Schema", 1);
@@ -450,12 +450,12 @@ public sealed partial class SaveProfiles
             }
             latestSettlement = returned;
         }
-        JsonElement departureBytes = Artifact(
+        JsonElement departure = Artifact(
             "departure.json",
             directory,
             artifacts);
-        RequireExactMembers(departureBytes);
-        CaptureJson.Text(departureBytes, "State", "at_title");
+        RequireExactMembers(departure);
+        CaptureJson.Text(departure, "State", "at_title");
         foreach (string member in new[]
         {
             "EnteredGameplay",
@@ -464,7 +464,7 @@ public sealed partial class SaveProfiles
         })
         {
             CaptureJson.Member(
-                departureBytes,
+                departure,
                 member,
                 JsonValueKind.True);
         }
@@ -473,7 +473,7 @@ public sealed partial class SaveProfiles
             owned
                 ? "PersonalCaptured"
                 : "WorldAndCharacterCaptured";
-        if (departureBytes.TryGetProperty(
+        if (departure.TryGetProperty(
             completedRole,
             out _))
         {
@@ -481,7 +481,7 @@ public sealed partial class SaveProfiles
                 "Private departure combines owner and guest checkpoint roles.");
         }
         CaptureJson.Text(
-            departureBytes.GetProperty("Departure"),
+            departure.GetProperty("Departure"),
             "phase",
             "title");
         foreach (string member in new[]
@@ -492,18 +492,18 @@ public sealed partial class SaveProfiles
         })
         {
             CaptureJson.Number(
-                departureBytes,
+                departure,
                 member,
                 1);
         }
         // The departure must record the same native checkpoint that was captured.
         CampaignColdComparison.Same(
-            departureBytes.GetProperty("Checkpoint"),
+            departure.GetProperty("Checkpoint"),
             native,
             "departed personal checkpoint");
 
         JsonElement outputFiles = CaptureJson.Member(
-            checkpointBytes,
+            checkpointRecord,
             "Files",
             JsonValueKind.Object);
         JsonElement nativeFiles = CaptureJson.Member(
@@ -551,10 +551,10 @@ public sealed partial class SaveProfiles
         string expectedProfileCustodySteamId =
             owned
                 ? CaptureJson.String(
-                    headerBytes.GetProperty("Binding"),
+                    header.GetProperty("Binding"),
                     expectedProfileCustodyMember)
                 : CaptureJson.String(
-                    headerBytes.GetProperty("Binding")
+                    header.GetProperty("Binding")
                         .GetProperty("Host"),
                     "GuestSteamId");
         ulong expectedCustodySteamId =
@@ -658,7 +658,7 @@ public sealed partial class SaveProfiles
                                 .Bytes)));
         }
         return new ClosedCampaignCheckpoint(
-            headerBytes,
+            header,
             outputFiles,
             artifacts,
             Path.Combine(directory, "save"),
