@@ -408,13 +408,13 @@ public sealed partial class SaveProfiles
                 "Personal checkpoint lacks both native saves.");
         }
         long latestSettlement = 0;
-        for (int calls = 0; calls < 2; calls++)
+        for (int index = 0; index < 2; index++)
         {
-            JsonElement step = steps[calls];
+            JsonElement step = steps[index];
             CaptureJson.Number(
                 step,
                 "Slot",
-                calls == 0
+                index == 0
                     ? 4
                     : -1);
             string[] settlementMembers =
@@ -510,7 +510,6 @@ public sealed partial class SaveProfiles
             native,
             "Files",
             JsonValueKind.Array);
-        string[] unit = UnitZeroFiles;
         int fileCount = 0;
         foreach (JsonProperty unused in
             outputFiles.EnumerateObject())
@@ -531,7 +530,7 @@ public sealed partial class SaveProfiles
             nativeFiles.EnumerateArray())
         {
             string file = CaptureJson.String(item, "File");
-            if (!unit.Contains(file) || !seen.Add(file))
+            if (!UnitZeroFiles.Contains(file) || !seen.Add(file))
             {
                 throw new InvalidDataException(
                     "Invalid native checkpoint file set.");
@@ -580,13 +579,13 @@ public sealed partial class SaveProfiles
                     .Select(Path.GetFileName)
                     .Order(StringComparer.Ordinal)
                     .SequenceEqual(
-                        unit.Order(StringComparer.Ordinal),
+                        UnitZeroFiles.Order(StringComparer.Ordinal),
                         StringComparer.Ordinal))
             {
                 throw new InvalidDataException(
                     "Personal checkpoint directory contains an unexpected file set.");
             }
-            foreach (string file in unit)
+            foreach (string file in UnitZeroFiles)
             {
                 string path = Path.Combine(
                     candidate,
