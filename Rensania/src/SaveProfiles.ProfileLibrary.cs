@@ -10,7 +10,7 @@ public sealed partial class SaveProfiles
     public CampaignCheckpointBundle PublishReceivedCampaignCheckpoint(byte[] manifestBytes, string expectedHash,
         IReadOnlyDictionary<string, byte[]> files)
     {
-        using var ___ = AcquireLaunchLease();
+        using var lease = AcquireLaunchLease();
         if (manifestBytes == null) throw new ArgumentNullException(nameof(manifestBytes));
         var manifest = CampaignCheckpointBundle.InspectManifest(manifestBytes, expectedHash);
         var names = CampaignCheckpointBundle.ArtifactNames(manifest);
@@ -103,7 +103,7 @@ public sealed partial class SaveProfiles
     /// </summary>
     public SaveBackup CreateBackup(string profileId)
     {
-        using var ___ = AcquireLaunchLease();
+        using var lease = AcquireLaunchLease();
         var profile = Get(profileId);
         // Profiles that never reached a gameplay save cannot be backed up.
         if (profile.IsUnfinished) throw new InvalidOperationException("Finish the first gameplay save before creating a backup.");
@@ -129,7 +129,7 @@ public sealed partial class SaveProfiles
 
     public SaveProfile RestoreBackup(string backupId, string name)
     {
-        using var ___ = AcquireLaunchLease();
+        using var lease = AcquireLaunchLease();
         var backup = ReadBackup(backupId);
         // A restore always creates a new ready profile, taking the slot and Steam ID from the
         // backup rather than from the save files.
@@ -146,7 +146,7 @@ public sealed partial class SaveProfiles
 
     public void Rename(string profileId, string name)
     {
-        using var ___ = AcquireLaunchLease();
+        using var lease = AcquireLaunchLease();
         name = name?.Trim();
         // The 1 to 64 limit applies after trimming and counts UTF-16 code units. Null input also
         // fails here.
@@ -285,7 +285,7 @@ public sealed partial class SaveProfiles
 
     public void DeleteProfile(string profileId)
     {
-        using var ___ = AcquireLaunchLease();
+        using var lease = AcquireLaunchLease();
         RequireNoOwnedPublication();
         Get(profileId);
         // The backup list is taken while the profile still exists, because Backups calls Get and
@@ -308,7 +308,7 @@ public sealed partial class SaveProfiles
     /// <summary>Deletes a recovered campaign only while its daemon is quiescent and recovery was inactive.</summary>
     public void DeleteOwnedCampaign(string campaignId, string ownerSteamId)
     {
-        using var ___ = AcquireLaunchLease();
+        using var lease = AcquireLaunchLease();
         RequireNoOwnedPublication();
         GetOwnedCampaign(campaignId, ownerSteamId);
         var root = OwnedCampaignDirectory(campaignId);
@@ -582,7 +582,7 @@ public sealed partial class SaveProfiles
     /// </summary>
     public SaveProfile Import(string sourceDirectory, string name, int sourceSlot = 1, ulong? sourceSteamId = null, bool requireMainPawn = true)
     {
-        using var ___ = AcquireLaunchLease();
+        using var lease = AcquireLaunchLease();
         var originalDirectory = sourceDirectory;
         sourceDirectory = GamePaths.ResolveDirectory(sourceDirectory, 40);
         // This preflight reads the live folder. The same checkpoint check is repeated on the
