@@ -177,11 +177,11 @@ public sealed partial class SaveProfiles {
         string directory = ProfileDirectory(candidateId);
         string capture = Path.Combine(directory, "capture");
         string published = Path.Combine(directory, "handoff");
-        string flock = Path.Combine(capture, "handoff.lock");
-        RejectLinks(flock);
+        string lockPath = Path.Combine(capture, "handoff.lock");
+        RejectLinks(lockPath);
         // The exclusive handoff.lock serialises activate and prepare for one profile; a second
         // opener fails while this stream is open.
-        using var operationLock = new FileStream(flock, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using var operationLock = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         // The planning session is checked once before the preexisting-file scan and again just
         // before the write, so a session that changed during the checks is not armed.
         RequireCapturePlanningSession(captured, capture);
@@ -217,9 +217,9 @@ public sealed partial class SaveProfiles {
         string profile = ProfileDirectory(candidateId);
         string capture = Path.Combine(profile, "capture");
         string published = Path.Combine(profile, "handoff");
-        string flock = Path.Combine(capture, "handoff.lock");
-        RejectLinks(flock);
-        using var operationLock = new FileStream(flock, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        string lockPath = Path.Combine(capture, "handoff.lock");
+        RejectLinks(lockPath);
+        using var operationLock = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         RequireCapturePlanningSession(captured, capture);
         RejectLinks(published);
         // A leftover .handoff-* staging directory also counts as an earlier attempt, so a crash
@@ -321,16 +321,16 @@ public sealed partial class SaveProfiles {
         if (working != null) RequireUnitZero(working);
         for (int i = 0; i < UnitZeroFiles.Length; ++i) {
             string name = UnitZeroFiles[i];
-            var report = plan.Files[name == "data00-1.bin" ? 2 : 0];
+            var planFile = plan.Files[name == "data00-1.bin" ? 2 : 0];
             var item = files[i];
             CaptureJson.Text(item, "File", name);
-            CaptureJson.Text(item, "SourceRole", report.Role);
-            CaptureJson.Text(item, "SourceKind", report.Kind);
-            CaptureJson.Text(item, "SourceFile", report.CaptureFile);
-            RequireHash(CaptureJson.String(item, "Sha256"), report.ReadableHash);
-            if (working != null) RequireHash(working[name], report.ReadableHash);
+            CaptureJson.Text(item, "SourceRole", planFile.Role);
+            CaptureJson.Text(item, "SourceKind", planFile.Kind);
+            CaptureJson.Text(item, "SourceFile", planFile.CaptureFile);
+            RequireHash(CaptureJson.String(item, "Sha256"), planFile.ReadableHash);
+            if (working != null) RequireHash(working[name], planFile.ReadableHash);
             // Byte counts are checked against the current capture file, not the staged copy.
-            string source = Path.Combine(ProfileDirectory(captured.CandidateId), "capture", "save", report.CaptureFile);
+            string source = Path.Combine(ProfileDirectory(captured.CandidateId), "capture", "save", planFile.CaptureFile);
             RejectLinks(source);
             CaptureJson.Number(item, "Bytes", new FileInfo(source).Length);
         }

@@ -232,10 +232,10 @@ public sealed partial class SaveProfiles
         {
             throw new InvalidDataException("Host story observations do not bracket its checkpoint capture.");
         }
-        var captured = CaptureJson.String(value, "Canonical");
+        var canonical = CaptureJson.String(value, "Canonical");
         // The canonical text must be at least 3 characters and at most 16 MiB in UTF-8. The
         // observation must contain exactly 8 members.
-        if (captured.Length < 3 || Encoding.UTF8.GetByteCount(captured) > CampaignCheckpointBundle.MaximumStoryBytes || value.EnumerateObject().Count() != 8)
+        if (canonical.Length < 3 || Encoding.UTF8.GetByteCount(canonical) > CampaignCheckpointBundle.MaximumStoryBytes || value.EnumerateObject().Count() != 8)
         {
             throw new InvalidDataException("Host story observation fields or bounds differ.");
         }

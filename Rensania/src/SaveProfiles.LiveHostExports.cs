@@ -594,7 +594,7 @@ public sealed partial class SaveProfiles
         JsonElement steps = CaptureJson.Member(trace, "Steps", JsonValueKind.Array);
         if (steps.GetArrayLength() != 2) throw new InvalidDataException(
             "Host export requires two save completions.");
-        long previousResult = 0L;
+        long previousReturnFrame = 0L;
         // Step 0 must report slot 4 and step 1 slot -1. Return frames must strictly increase and
         // stay at least two frames before the capture frame. For example, with CaptureFrame 10 the
         // returns 3 and 8 pass, while 3 and 9 fail.
@@ -606,9 +606,9 @@ public sealed partial class SaveProfiles
                 CaptureJson.Number(step, counter, 1L);
             CaptureJson.Number(step, "Result", 2L);
             long returnFrame = CaptureJson.Integer(step, "ReturnFrame");
-            if (returnFrame <= previousResult || returnFrame > captureFrame - 2L)
+            if (returnFrame <= previousReturnFrame || returnFrame > captureFrame - 2L)
                 throw new InvalidDataException("Host save completion frames differ.");
-            previousResult = returnFrame;
+            previousReturnFrame = returnFrame;
         }
         JsonElement entries = CaptureJson.Member(completion, "Files", JsonValueKind.Object);
         var actual = ReadVerifiedHashes(Path.Combine(directory, "save"));

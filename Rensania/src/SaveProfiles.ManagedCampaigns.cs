@@ -158,8 +158,8 @@ public sealed partial class SaveProfiles
         }
         else
         {
-            foreach (var name2 in new[] { "VerificationId", "ArrivalId" })
-                CaptureJson.Text(campaign, name2, CaptureJson.String(composed, name2));
+            foreach (var field in new[] { "VerificationId", "ArrivalId" })
+                CaptureJson.Text(campaign, field, CaptureJson.String(composed, field));
         }
         var completion = ReadManagedArtifact(Path.Combine(directory, "completion.json"));
         RequireHash(CaptureJson.String(campaign, "CompletionSha256"),

@@ -121,7 +121,7 @@ public sealed partial class SaveProfiles
     {
         var request = checkpoint.Request;
         var character = CaptureJson.String(request, "CharacterId");
-        var candidate = GetCampaignAdoption(CaptureJson.String(request, "CandidateId"));
+        var adoption = GetCampaignAdoption(CaptureJson.String(request, "CandidateId"));
         var path = CharacterCheckpointPath(character, id);
         // An existing checkpoint file is reused instead of rewritten; the owned-kind check below
         // rejects a guest checkpoint that happens to sit at the same path.
@@ -133,9 +133,9 @@ public sealed partial class SaveProfiles
                 CampaignId = CaptureJson.String(request.GetProperty("Binding"), "CampaignId"),
                 GuestSteamId = CaptureJson.String(request.GetProperty("Binding"), "OwnerSteamId"),
                 CreatedUtc = DateTime.UtcNow.ToString("O"),
-                PreviousId = candidate.GuestPersonalCheckpointId,
-                PreviousSha256 = candidate.GuestPersonalCheckpointSha256,
-                SourceHashes = candidate.GuestHashes,
+                PreviousId = adoption.GuestPersonalCheckpointId,
+                PreviousSha256 = adoption.GuestPersonalCheckpointSha256,
+                SourceHashes = adoption.GuestHashes,
                 Files = checkpoint.Files, Artifacts = checkpoint.Artifacts
             });
         var manifest = ReadManagedArtifact(path).Value;
@@ -200,11 +200,11 @@ public sealed partial class SaveProfiles
             JsonSerializer.Deserialize<JsonElement>(DecodePublicationBytes(plan, "NextCharacter")!),
             JsonSerializer.SerializeToElement(new { Schema = 1, GuestProfileId = character, Id = id, ManifestSha256 = PublicationHash(nextCharacter.Bytes) }),
             "owned publication character pointer");
-        var candidate = GetCampaignAdoption(CaptureJson.String(request, "CandidateId"));
+        var adoption = GetCampaignAdoption(CaptureJson.String(request, "CandidateId"));
         var previousCharacter = DecodePublicationBytes(plan, "PreviousCharacter", true);
         // A guest without a personal checkpoint must have had no prior pointer; a guest with one
         // must record a predecessor pointer naming exactly that checkpoint and hash.
-        if (candidate.GuestPersonalCheckpointId is null)
+        if (adoption.GuestPersonalCheckpointId is null)
         {
             if (previousCharacter is not null) throw new InvalidDataException("Publication invented a previous character pointer.");
         }
@@ -213,7 +213,7 @@ public sealed partial class SaveProfiles
             if (previousCharacter is null) throw new InvalidDataException("Publication omitted its previous character pointer.");
             CampaignColdComparison.Same(JsonSerializer.Deserialize<JsonElement>(previousCharacter),
                 JsonSerializer.SerializeToElement(new { Schema = 1, GuestProfileId = character,
-                    Id = candidate.GuestPersonalCheckpointId, ManifestSha256 = candidate.GuestPersonalCheckpointSha256 }),
+                    Id = adoption.GuestPersonalCheckpointId, ManifestSha256 = adoption.GuestPersonalCheckpointSha256 }),
                 "owned publication predecessor pointer");
         }
         return (plan, artifact.Bytes);
@@ -355,22 +355,22 @@ public sealed partial class SaveProfiles
         {
             return CheckOwnedPublicationCompletion(directory, id, bytes);
         }
-        var candidate = GetCampaignAdoption(CaptureJson.String(checkpoint.Request, "CandidateId"));
+        var adoption = GetCampaignAdoption(CaptureJson.String(checkpoint.Request, "CandidateId"));
         string characterSource;
-        if (candidate.GuestPersonalCheckpointId is not null)
+        if (adoption.GuestPersonalCheckpointId is not null)
         {
             var artifact = ReadManagedArtifact(CharacterCheckpointPath(
-                candidate.GuestProfileId, candidate.GuestPersonalCheckpointId));
-            RequireHash(candidate.GuestPersonalCheckpointSha256, PublicationHash(artifact.Bytes));
-            CheckCharacterCheckpoint(artifact.Value, candidate.GuestProfileId,
-                candidate.GuestPersonalCheckpointId, true, null);
+                adoption.GuestProfileId, adoption.GuestPersonalCheckpointId));
+            RequireHash(adoption.GuestPersonalCheckpointSha256, PublicationHash(artifact.Bytes));
+            CheckCharacterCheckpoint(artifact.Value, adoption.GuestProfileId,
+                adoption.GuestPersonalCheckpointId, true, null);
             characterSource = CharacterSaveDirectory(artifact.Value);
         }
         else
         {
-            characterSource = CoopSourceDirectory(candidate.GuestProfileId, null);
+            characterSource = CoopSourceDirectory(adoption.GuestProfileId, null);
         }
-        if (!SameHashes(ReadVerifiedHashes(characterSource), candidate.GuestHashes))
+        if (!SameHashes(ReadVerifiedHashes(characterSource), adoption.GuestHashes))
             throw new InvalidOperationException(
                 "The character source changed while its owned publication was pending.");
         var worldPath = Path.Combine(OwnedCampaignDirectory(CaptureJson.String(plan, "CampaignId")), "campaign.json");
