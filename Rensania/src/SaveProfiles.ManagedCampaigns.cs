@@ -495,7 +495,6 @@ public sealed partial class SaveProfiles
 
     private void RequireCurrentCharacterSource(JsonElement campaign)
     {
-        var adoption = GetCampaignAdoption(CaptureJson.String(campaign, "CandidateId"));
-        RequireCurrentCharacterSource(adoption);
+        RequireCurrentCharacterSource(GetCampaignAdoption(CaptureJson.String(campaign, "CandidateId")));
     }
 }
