@@ -326,7 +326,7 @@ public sealed partial class SaveProfiles
             PrepareSolo();
     }
 
-    /// <summary>Rejects traversal/links before destructive deletion (Hard Rule 8 path-safe containment).</summary>
+    /// <summary>Rejects traversal/links before destructive deletion.</summary>
     void ValidateDeletionTree(string directory)
     {
         var full = Path.GetFullPath(directory);
