@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text.Json;
+
 namespace Rensania;
 
 public sealed partial class SaveProfiles
@@ -19,7 +23,7 @@ public sealed partial class SaveProfiles
         if (files == null || files.Count != names.Length || names.Any(name => !files.ContainsKey(name)))
             throw new InvalidDataException("Received campaign file set is incomplete.");
         // The upper-case hex SHA-256 of the manifest bytes names the published directory.
-        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(manifestBytes));
+        var hash = Convert.ToHexString(SHA256.HashData(manifestBytes));
         // Concurrent announcements of one generation are complete writers of
         // the same manifest hash, so they must share one content address.
         var parent = CampaignIncomingDirectory;
@@ -47,7 +51,7 @@ public sealed partial class SaveProfiles
             var maximum = story ? CampaignCheckpointBundle.MaximumStoryBytes : 64 * 1024 * 1024;
             if (bytes == null || bytes.Length > maximum) throw new InvalidDataException("Received campaign file exceeds bounds.");
             CaptureJson.Number(artifact, "Bytes", bytes.Length);
-            RequireHash(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)), CaptureJson.String(artifact, "Sha256"));
+            RequireHash(Convert.ToHexString(SHA256.HashData(bytes)), CaptureJson.String(artifact, "Sha256"));
             // story.json sits at the staging root, and every other artifact goes under save.
             var target = story ? Path.Combine(prepared, name) : Path.Combine(prepared, "save", name);
             WriteAtomic(target, bytes);
@@ -89,7 +93,7 @@ public sealed partial class SaveProfiles
     {
         var path = Path.Combine(BackupDirectory(id), "backup.json");
         RejectLinks(path);
-        var backup = System.Text.Json.JsonSerializer.Deserialize<SaveBackup>(File.ReadAllText(path));
+        var backup = JsonSerializer.Deserialize<SaveBackup>(File.ReadAllText(path));
         // Id must equal the folder name, so a copied backup.json cannot claim another backup.
         if (backup == null || backup.Schema != 1 || backup.Id != id || backup.ProfileId == null || !IdPattern.IsMatch(backup.ProfileId) || string.IsNullOrWhiteSpace(backup.Name) ||
             backup.SourceSlot is < 1 or > 3 || backup.Hashes == null || backup.Hashes.Count < 2)
@@ -167,11 +171,11 @@ public sealed partial class SaveProfiles
         // Identical messages are kept once, so repeated listings do not pile up duplicates.
         // Distinct messages accumulate for the life of this instance.
         if (!_catalogWarnings.Contains(warning)) _catalogWarnings.Add(warning);
-        System.Diagnostics.Trace.TraceWarning(warning);
+        Trace.TraceWarning(warning);
     }
 
     static bool CatalogReadFailure(Exception error) => error is IOException or InvalidDataException or UnauthorizedAccessException
-        or System.Text.Json.JsonException or InvalidOperationException or ArgumentException or KeyNotFoundException;
+        or JsonException or InvalidOperationException or ArgumentException or KeyNotFoundException;
 
     /// <summary>
     /// This is a lazy iterator. The link and existence checks run on first enumeration, not when it
@@ -200,7 +204,7 @@ public sealed partial class SaveProfiles
     /// </summary>
     internal async Task WaitUntilGameClosedAsync(TimeSpan timeout)
     {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         while (true)
         {
             try { _requireClosed(); return; }
@@ -222,7 +226,7 @@ public sealed partial class SaveProfiles
         var closed = ReadManagedArtifact(Path.Combine(directory, "closed.json")).Value;
         // The closed record must report ContractsUnchanged as true, and its Id and Nonce must
         // match the session.
-        CaptureJson.Member(closed, "ContractsUnchanged", System.Text.Json.JsonValueKind.True);
+        CaptureJson.Member(closed, "ContractsUnchanged", JsonValueKind.True);
         var id = CaptureJson.String(session.Value, "Id");
         CaptureJson.Text(closed, "Id", id);
         CaptureJson.Text(closed, "Nonce", CaptureJson.String(session.Value, "Nonce"));
@@ -230,7 +234,7 @@ public sealed partial class SaveProfiles
         CaptureJson.Text(runtime, "Id", id);
         // Returning here writes no receipt, so every later call repeats the closed and runtime
         // checks and returns here again.
-        if (!runtime.TryGetProperty("EnteredGameplay", out var entered) || entered.ValueKind != System.Text.Json.JsonValueKind.True) return;
+        if (!runtime.TryGetProperty("EnteredGameplay", out var entered) || entered.ValueKind != JsonValueKind.True) return;
         // Without a recorded Checkpoint, kind 4 is the starting pick.
         var checkpoint = runtime.TryGetProperty("Checkpoint", out var checkpointProperty) ? checkpointProperty.GetInt32() : 4;
         CaptureCheckpointFile(checkpoint);
@@ -265,13 +269,13 @@ public sealed partial class SaveProfiles
             Schema = 1, Kind = "dd2gether.saved-files", State = "saved",
             Id = id, Checkpoint = checkpoint, RetainedId = retainedId,
             Nonce = CaptureJson.String(session.Value, "Nonce"),
-            SessionSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(session.Bytes)),
-            LaunchSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(ReadManagedArtifact(Path.Combine(directory, "launch.json")).Bytes)),
+            SessionSha256 = Convert.ToHexString(SHA256.HashData(session.Bytes)),
+            LaunchSha256 = Convert.ToHexString(SHA256.HashData(ReadManagedArtifact(Path.Combine(directory, "launch.json")).Bytes)),
             Files = retainedFiles
         });
     }
 
-    internal static string RetainedCampaignSaveDirectory(string directory, bool owned, System.Text.Json.JsonElement receipt)
+    internal static string RetainedCampaignSaveDirectory(string directory, bool owned, JsonElement receipt)
     {
         // A receipt without RetainedId falls back to the checkpoint or personal folder, depending
         // on owned.
@@ -321,7 +325,7 @@ public sealed partial class SaveProfiles
     {
         RejectLinks(SessionFile);
         if (!File.Exists(SessionFile)) return;
-        using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(SessionFile));
+        using var document = JsonDocument.Parse(File.ReadAllText(SessionFile));
         if (document.RootElement.TryGetProperty("profile_id", out var chosen) && chosen.GetString() == profileId)
             PrepareSolo();
     }
@@ -357,7 +361,7 @@ public sealed partial class SaveProfiles
         // were denied or changed under us must not blank every other profile
         // out of existence. Note that its timestamp is unknown instead.
         catch (Exception error) when (error is IOException or UnauthorizedAccessException
-            or System.Text.Json.JsonException or InvalidOperationException or ArgumentException or FormatException) { return null; }
+            or JsonException or InvalidOperationException or ArgumentException or FormatException) { return null; }
     }
     static DateTime? GameplaySaveTime(string directory, int slot)
     {
@@ -397,7 +401,7 @@ public sealed partial class SaveProfiles
         });
     }
     /// <summary>Newest in-game save for a campaign's active Character profile.</summary>
-    public DateTime? CampaignLastSavedUtc(System.Text.Json.JsonElement campaign)
+    public DateTime? CampaignLastSavedUtc(JsonElement campaign)
         => ReadDisplayTime(() => GameplaySaveTime(Path.Combine(
             HostCheckpointDirectory(CaptureJson.String(campaign, "Id"), CaptureJson.Integer(campaign, "Revision")), "save"), 1));
 
@@ -425,19 +429,19 @@ public sealed partial class SaveProfiles
     // Two-target sweep (mod-manager/StatusModel.cs GameProcesses discipline): the
     // name comparison is case-preserving under Linux mono, and a launch under a
     // .exe-suffixed name must not broadcast an edit-block-false window.
-    internal static System.Diagnostics.Process[] GameProcesses()
+    internal static Process[] GameProcesses()
     {
-        var list = new List<System.Diagnostics.Process>();
+        var list = new List<Process>();
         var seen = new HashSet<int>();
         // Both names are queried. A process found under both is kept once, and the extra handle is
         // disposed.
         foreach (var name in new[] { "DD2", "DD2.exe" })
-            foreach (var process in System.Diagnostics.Process.GetProcessesByName(name))
+            foreach (var process in Process.GetProcessesByName(name))
                 if (seen.Add(process.Id)) list.Add(process);
                 else process.Dispose();
         return list.ToArray();
     }
-    internal static bool AnyProcessRunning(IEnumerable<System.Diagnostics.Process> processes)
+    internal static bool AnyProcessRunning(IEnumerable<Process> processes)
     {
         foreach (var process in processes)
         {
@@ -523,7 +527,7 @@ public sealed partial class SaveProfiles
     {
         var path = Path.Combine(ProfileDirectory(id), "profile.json");
         RejectLinks(path);
-        var profile = System.Text.Json.JsonSerializer.Deserialize<SaveProfile>(File.ReadAllText(path));
+        var profile = JsonSerializer.Deserialize<SaveProfile>(File.ReadAllText(path));
         if (profile == null || profile.Schema != 1 || profile.Id != id || string.IsNullOrWhiteSpace(profile.Name) ||
             profile.SourceSlot is < 1 or > 3 || profile.CharacterLayout is < 0 or > 1 ||
             profile.State is not "ready" and not "pending_adoption" and not "unfinished_character")
@@ -542,7 +546,7 @@ public sealed partial class SaveProfiles
                 {
                     var source = Path.Combine(ProfileDirectory(profile.ExtractedFromId), "profile.json");
                     RejectLinks(source);
-                    using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(source));
+                    using var document = JsonDocument.Parse(File.ReadAllText(source));
                     profile.ExtractedFromName = document.RootElement.GetProperty("Name").GetString();
                 }
                 catch (Exception error) when (CatalogReadFailure(error)) { /* the source name is display-only */ }
