@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -467,8 +468,8 @@ public sealed partial class SaveProfiles {
             if (processes.Length != 1) return null;
             var process = processes[0];
             if (process.HasExited) return null;
-            return process.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" +
-                process.StartTime.ToUniversalTime().Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            return process.Id.ToString(CultureInfo.InvariantCulture) + ":" +
+                process.StartTime.ToUniversalTime().Ticks.ToString(CultureInfo.InvariantCulture);
         } finally { foreach (var process in processes) process.Dispose(); }
     }
 
@@ -513,8 +514,8 @@ public sealed partial class SaveProfiles {
         // ulong range. The host and guest must differ, and every binding field must equal the
         // adoption job and prepared sources.
         if (session.LobbyId == null || session.LobbyId.Length > 20 ||
-            !ulong.TryParse(session.LobbyId, System.Globalization.NumberStyles.None,
-                System.Globalization.CultureInfo.InvariantCulture, out ulong parsedLobby) || parsedLobby == 0 ||
+            !ulong.TryParse(session.LobbyId, NumberStyles.None,
+                CultureInfo.InvariantCulture, out ulong parsedLobby) || parsedLobby == 0 ||
             session.SessionId == null || !IdPattern.IsMatch(session.SessionId) ||
             session.JoinId == null || !IdPattern.IsMatch(session.JoinId) ||
             session.HostSteamId == session.GuestSteamId ||
