@@ -10,8 +10,8 @@ public sealed partial class SaveProfiles
     private static void CheckGuestPersonalCheckpoint(CampaignAdoptionJob job, byte[] bytes)
     {
         RequireHash(job.GuestPersonalCheckpointSha256, Convert.ToHexString(SHA256.HashData(bytes)));
-        using var item = CaptureJson.Parse(bytes);
-        var checkpoint = item.RootElement;
+        using var document = CaptureJson.Parse(bytes);
+        var checkpoint = document.RootElement;
         IsOwnedCharacterCheckpoint(checkpoint);
         CaptureJson.Text(checkpoint, "State", "personal_checkpoint");
         CaptureJson.Text(checkpoint, "Id", job.GuestPersonalCheckpointId!);
@@ -26,8 +26,8 @@ public sealed partial class SaveProfiles
     /// </summary>
     private static void BindGuestPersonalCheckpoint(string stage, CampaignAdoptionJob job, byte[] bytes)
     {
-        using var item = CaptureJson.Parse(bytes);
-        job.GuestPersonalCheckpointId = CaptureJson.String(item.RootElement, "Id");
+        using var document = CaptureJson.Parse(bytes);
+        job.GuestPersonalCheckpointId = CaptureJson.String(document.RootElement, "Id");
         job.GuestPersonalCheckpointSha256 = Convert.ToHexString(SHA256.HashData(bytes));
         CheckGuestPersonalCheckpoint(job, bytes);
         string path = Path.Combine(stage, "sources", "guest-personal.json");
@@ -168,9 +168,9 @@ public sealed partial class SaveProfiles
         foreach (string name in new[] { "request-command.json", "adoption-request.json",
             "adoption-review.json", "request-completion.json", "request-failure.json" })
         {
-            string item = Path.Combine(directory, name);
-            RejectLinks(item);
-            if (File.Exists(item) || Directory.Exists(item))
+            string path = Path.Combine(directory, name);
+            RejectLinks(path);
+            if (File.Exists(path) || Directory.Exists(path))
                 throw new InvalidOperationException(
                     "Campaign planning already has an attempt. Recover a fresh job before retrying.");
         }

@@ -502,9 +502,9 @@ public sealed partial class SaveProfiles
         string directory = LiveHostExportDirectory(id);
         // Activation is allowed only before any claim, completion or failure entry exists. An
         // export can be attempted only once.
-        foreach (string suffix in new[] { "claim.json", "completion.json", "failure.json" })
-            if (File.Exists(Path.Combine(directory, suffix)) ||
-                Directory.Exists(Path.Combine(directory, suffix)))
+        foreach (string name in new[] { "claim.json", "completion.json", "failure.json" })
+            if (File.Exists(Path.Combine(directory, name)) ||
+                Directory.Exists(Path.Combine(directory, name)))
                 throw new InvalidOperationException("This live export was already attempted.");
         if (CaptureJson.String(request, "ProcessIdentity") != HostProcessIdentity())
             throw new InvalidOperationException("The prepared host game is no longer running.");

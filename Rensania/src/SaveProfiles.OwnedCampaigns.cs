@@ -738,18 +738,18 @@ public sealed partial class SaveProfiles
         var state = CaptureJson.String(completed, "State");
         if (state != "verified_pending_promotion" && state != "live_composed")
             throw new InvalidDataException("Unsupported owned composition evidence.");
-        var local = GetCampaignCaptureLaunch(candidateId);
+        var launch = GetCampaignCaptureLaunch(candidateId);
         var binding = CaptureJson.Member(
             session, "Binding", JsonValueKind.Object);
         var authority = JsonSerializer.Deserialize<OwnedCampaignCaptureBinding>(binding);
         // An owned session has only a local-owner authority and never a Host session.
-        if (authority is null || local.LocalOwner != authority ||
-            local.HostSession is not null)
+        if (authority is null || launch.LocalOwner != authority ||
+            launch.HostSession is not null)
             throw new InvalidDataException(
                 "Owned session differs from its verified local composition authority.");
         CampaignColdComparison.Same(
             binding, JsonSerializer.SerializeToElement(authority), "owned session binding");
-        CaptureJson.Text(session, "CharacterId", local.Plan.GuestProfileId);
+        CaptureJson.Text(session, "CharacterId", launch.Plan.GuestProfileId);
         var read = ReadManagedArtifact(Path.Combine(directory, "composition.json"));
         RequireHash(CaptureJson.String(session, "CompletionSha256"),
             Convert.ToHexString(SHA256.HashData(read.Bytes)));
