@@ -17,7 +17,7 @@ public sealed partial class SaveProfiles
     {
         var source = CurrentCharacterSource(job.GuestProfileId, null);
         if (!SameHashes(source.Hashes, job.GuestHashes)
-            || (source.Campaign is { } checkpoint ? CaptureJson.String(checkpoint, "Id") : null) != job.GuestPersonalCheckpointId)
+            || (source.Checkpoint is { } checkpoint ? CaptureJson.String(checkpoint, "Id") : null) != job.GuestPersonalCheckpointId)
             throw new InvalidOperationException("This campaign was composed from older character data; prepare a fresh host join.");
         // With no personal checkpoint there is no file to hash. Otherwise the checkpoint bytes on
         // disk must still hash to the value recorded at adoption.
@@ -35,20 +35,20 @@ public sealed partial class SaveProfiles
         var source = CurrentCharacterSource(profileId, null);
         // Publishing is idempotent. If this id is already the profile's current checkpoint, it is
         // returned unchanged and nothing is rewritten.
-        if (source.Campaign is { } published && CaptureJson.String(published, "Id") == id) return published;
+        if (source.Checkpoint is { } published && CaptureJson.String(published, "Id") == id) return published;
         var campaign = ReadManagedArtifact(Path.Combine(ManagedSessionDirectory(id), "campaign.json")).Value;
         var job = GetCampaignAdoption(CaptureJson.String(campaign, "CandidateId"));
         // An older session may publish only when the character has not moved on since adoption.
         // Otherwise it would overwrite newer progression.
         if (!SameHashes(source.Hashes, job.GuestHashes)
-            || (source.Campaign is { } current ? CaptureJson.String(current, "Id") : null) != job.GuestPersonalCheckpointId)
+            || (source.Checkpoint is { } current ? CaptureJson.String(current, "Id") : null) != job.GuestPersonalCheckpointId)
             throw new InvalidOperationException("Newer character progression already exists; this older session cannot replace it.");
         if (job.GuestPersonalCheckpointId is not null)
             RequireHash(job.GuestPersonalCheckpointSha256, Convert.ToHexString(SHA256.HashData(
                 ReadManagedArtifact(CharacterCheckpointPath(profileId, job.GuestPersonalCheckpointId)).Bytes)));
         // Each checkpoint links to its predecessor by id and SHA-256. The first checkpoint of a
         // profile has both set to null.
-        string? previousId = source.Campaign is { } previous ? CaptureJson.String(previous, "Id") : null;
+        string? previousId = source.Checkpoint is { } previous ? CaptureJson.String(previous, "Id") : null;
         string? previousSha256 = previousId is null ? null : Convert.ToHexString(SHA256.HashData(
             ReadManagedArtifact(CharacterCheckpointPath(profileId, previousId)).Bytes));
         var path = CharacterCheckpointPath(profileId, id);

@@ -27,7 +27,7 @@ public sealed partial class SaveProfiles {
             ValidateOwnedCampaignAccount(source.Root, source.Hashes, requiredCharacterAccount);
         // A character checkpoint is carried along only when the source has a selected character;
         // otherwise null is passed and the copy proceeds without one.
-        byte[] character = source.Campaign is { } selected
+        byte[] character = source.Checkpoint is { } selected
             ? ReadManagedArtifact(CharacterCheckpointPath(guestProfileId, CaptureJson.String(selected, "Id"))).Bytes
             : null;
         var manifest = verified.Manifest;

@@ -476,21 +476,21 @@ public sealed partial class SaveProfiles
             throw new InvalidDataException("Personal checkpoint did not originate from its predecessor.");
     }
 
-    private (string Root, Dictionary<string, string> Hashes, JsonElement? Campaign)
+    private (string Root, Dictionary<string, string> Hashes, JsonElement? Checkpoint)
         CurrentCharacterSource(string guestId, string? steamId = null)
     {
         Get(guestId);
-        var campaign = GetLatestCharacterCheckpoint(guestId);
+        var checkpoint = GetLatestCharacterCheckpoint(guestId);
         // Without a campaign predecessor, the legacy source must name the Steam account being stored.
-        var root = campaign is null
+        var root = checkpoint is null
             ? CoopSourceDirectory(guestId, steamId)
-            : CharacterSaveDirectory(campaign.Value);
+            : CharacterSaveDirectory(checkpoint.Value);
         var hashes = ReadVerifiedHashes(root);
         RequireUnitZero(hashes);
-        if (campaign is not null && !SameHashes(hashes, CheckpointHashes(
-            campaign.Value.GetProperty("Files"))))
+        if (checkpoint is not null && !SameHashes(hashes, CheckpointHashes(
+            checkpoint.Value.GetProperty("Files"))))
             throw new InvalidDataException("Latest character source changed while being read.");
-        return (root, hashes, campaign);
+        return (root, hashes, checkpoint);
     }
 
     private void RequireCurrentCharacterSource(JsonElement campaign)
