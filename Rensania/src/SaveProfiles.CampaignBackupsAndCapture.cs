@@ -150,20 +150,20 @@ public sealed partial class SaveProfiles
         }
         // A fresh GUID folder per restore, so two restores never stage into the same place.
         string temporaryRoot = Path.Combine(Root, "backup_restores", Guid.NewGuid().ToString("N"));
-        SaveProfile RestoreProfile(string folder, int editorSlot, string profileName)
+        SaveProfile RestoreProfile(string folder, int checkpoint, string profileName)
         {
             string staging = Path.Combine(temporaryRoot, folder);
             using (AcquireLaunchLease())
             {
                 CopyVerifiedSet(Path.Combine(directory, folder), staging);
-                string fileName = CaptureCheckpointFile(editorSlot);
+                string fileName = CaptureCheckpointFile(checkpoint);
                 // The new campaign is created on slot 4, so any other recorded checkpoint is
                 // remapped into data004Slot.bin. For example, checkpoint 1 reads data001Slot.bin
                 // and writes the remapped bytes as data004Slot.bin, keeping the original file in
                 // staging.
-                if (editorSlot != 4)
+                if (checkpoint != 4)
                 {
-                    File.WriteAllBytes(Path.Combine(staging, "data004Slot.bin"), SaveAccountCodec.RemapGameplaySlot(File.ReadAllBytes(Path.Combine(staging, fileName)), ReadCampaignSteamId(account), editorSlot, 4));
+                    File.WriteAllBytes(Path.Combine(staging, "data004Slot.bin"), SaveAccountCodec.RemapGameplaySlot(File.ReadAllBytes(Path.Combine(staging, fileName)), ReadCampaignSteamId(account), checkpoint, 4));
                 }
                 // Runs after the remap, so the rewritten slot 4 file is the one checked against
                 // the account.
