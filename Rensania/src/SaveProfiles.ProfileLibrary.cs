@@ -161,7 +161,7 @@ public sealed partial class SaveProfiles
         WriteAtomic(Path.Combine(ProfileDirectory(profileId), "profile.json"), profile);
     }
 
-    /// <summary>Warnings for unreadable profiles, backups, or campaigns (dual-catalog contract).</summary>
+    /// <summary>Warnings for unreadable profiles, backups, or campaigns.</summary>
     public IReadOnlyList<string> CatalogWarnings => _catalogWarnings;
 
     readonly List<string> _catalogWarnings = new();
@@ -415,7 +415,7 @@ public sealed partial class SaveProfiles
         _requireClosed = requireClosed ?? RequireGameClosed;
         RejectLinks(Root);
     }
-    // Product selection and Steam-account binding, separately (docs/save-profiles-spec.md).
+    // Product selection and Steam-account binding, separately.
     // The first listed process may be the Steam launcher; every DD2 executable
     // must be closed before local player files change.
     public string SessionFile => Path.Combine(Root, "save_session.json");
@@ -426,7 +426,7 @@ public sealed partial class SaveProfiles
         try { return AnyProcessRunning(processes); }
         finally { foreach (var process in processes) process.Dispose(); }
     }
-    // Two-target sweep (mod-manager/StatusModel.cs GameProcesses discipline): the
+    // Two-target sweep: the
     // name comparison is case-preserving under Linux mono, and a launch under a
     // .exe-suffixed name must not broadcast an edit-block-false window.
     internal static Process[] GameProcesses()
