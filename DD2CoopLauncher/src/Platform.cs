@@ -20,20 +20,20 @@ public static class Platform
     // unixFallback segments are appended to it. Null when no rooted base can be found.
     public static string? UserDir(Environment.SpecialFolder folder, params string[] unixFallback)
     {
-        string? datum = SafeFolder(folder);
+        string? baseDir = SafeFolder(folder);
         // An empty or relative result counts as unusable, not only a thrown query.
-        if (string.IsNullOrEmpty(datum) || !Path.IsPathRooted(datum))
+        if (string.IsNullOrEmpty(baseDir) || !Path.IsPathRooted(baseDir))
         {
             string? home = Environment.GetEnvironmentVariable("HOME");
             if (string.IsNullOrEmpty(home) || !Path.IsPathRooted(home))
                 home = SafeFolder(Environment.SpecialFolder.UserProfile);
             if (string.IsNullOrEmpty(home) || !Path.IsPathRooted(home)) return null;
-            datum = home;
-            foreach (string child in unixFallback) datum = Path.Combine(datum, child);
+            baseDir = home;
+            foreach (string child in unixFallback) baseDir = Path.Combine(baseDir, child);
         }
         // "DD2gether" is appended on both paths. For example, HOME=/home/u with fallback
         // ".local","share" gives /home/u/.local/share/DD2gether.
-        return Path.Combine(datum, "DD2gether");
+        return Path.Combine(baseDir, "DD2gether");
     }
 
     private static string? SafeFolder(Environment.SpecialFolder folder)
