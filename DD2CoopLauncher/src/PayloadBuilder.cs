@@ -89,17 +89,17 @@ public static class PayloadBuilder
                     "socket files folder not found in the checkout.");
             // Socket file paths are used as they stand: they are relative to the payload root, not
             // to reframework/autorun.
-            foreach (string rel2 in IntegrityChecker.SocketFiles)
+            foreach (string socketFile in IntegrityChecker.SocketFiles)
             {
-                string src = Path.Combine(paths.SocketFilesDir, rel2.Replace('/', Path.DirectorySeparatorChar));
+                string src = Path.Combine(paths.SocketFilesDir, socketFile.Replace('/', Path.DirectorySeparatorChar));
                 if (!File.Exists(src)) throw new FileNotFoundException("socket file missing", src);
-                if (rel2.EndsWith(".lua", StringComparison.OrdinalIgnoreCase))
-                    AddStrippedLua(src, rel2, outDir, manifest);
+                if (socketFile.EndsWith(".lua", StringComparison.OrdinalIgnoreCase))
+                    AddStrippedLua(src, socketFile, outDir, manifest);
                 else
                 {
-                    string raw = DestPath(outDir, rel2);
+                    string raw = DestPath(outDir, socketFile);
                     File.Copy(src, raw);
-                    manifest.Files.Add(Describe(rel2, raw));
+                    manifest.Files.Add(Describe(socketFile, raw));
                 }
             }
         }
