@@ -77,13 +77,13 @@ public static class VersionCheck
                         behind.Add(m.Name + (m.IsSelf ? " (you)" : ""));
 
                 report.Detail = "Co-op will desync or crash. Newest is " + report.NewestVersion
-                    + " — " + string.Join(", ", behind.ToArray())
+                    + " — " + string.Join(", ", behind)
                     + (behind.Count == 1 ? " needs" : " need") + " to update, then rejoin.";
             }
             else
             {
                 report.Detail = "Co-op will desync or crash. Everyone must run the same build ("
-                    + string.Join(" / ", known.ToArray()) + "). Update, then rejoin.";
+                    + string.Join(" / ", known) + "). Update, then rejoin.";
             }
             return report;
         }
@@ -102,7 +102,7 @@ public static class VersionCheck
         if (stale.Count > 0)
         {
             report.Verdict  = VersionVerdict.OutOfSync;
-            report.Headline = "Game files not updated yet: " + string.Join(", ", stale.ToArray()) + ".";
+            report.Headline = "Game files not updated yet: " + string.Join(", ", stale) + ".";
             report.Detail   = "Everyone is on " + report.MajorityVersion + ", but those game folders still "
                             + "hold older files. The launcher updates them on Launch when "
                             + "\"Keep co-op files up to date\" is on — otherwise use Fix in the Files tab.";
@@ -112,7 +112,7 @@ public static class VersionCheck
         report.Verdict  = VersionVerdict.Match;
         // At least two members and none unknown means known holds exactly one entry.
         report.Headline = "All players on " + known[0] + ".";
-        report.Detail   = known[0].StartsWith("dev-", System.StringComparison.Ordinal)
+        report.Detail   = known[0].StartsWith(ModVersion.DevPrefix, StringComparison.Ordinal)
             ? "Development builds — the co-op scripts are byte-identical on both machines."
             : "";
         return report;
