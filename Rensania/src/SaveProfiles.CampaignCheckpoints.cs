@@ -322,14 +322,14 @@ public sealed partial class SaveProfiles
                 }
             }
             JsonElement checkpoint = savedFilesReceipt.GetProperty("Checkpoint");
-            int prepared = checkpoint.GetInt32();
-            CaptureCheckpointFile(prepared);
+            int savedCheckpoint = checkpoint.GetInt32();
+            CaptureCheckpointFile(savedCheckpoint);
             return new ClosedCampaignCheckpoint(
                 header,
                 savedFiles,
                 artifacts,
                 retainedCoopSave,
-                prepared);
+                savedCheckpoint);
         }
 
         // The capture path applies only to sessions that closed with a null Error and left no
@@ -338,13 +338,13 @@ public sealed partial class SaveProfiles
             closure,
             "Error",
             JsonValueKind.Null);
-        string absence = Path.Combine(
+        string failure = Path.Combine(
             directory,
             "failure.json");
         // failure.json is checked as both a file and a directory, so either form blocks
         // publication.
-        RejectLinks(absence);
-        if (File.Exists(absence) || Directory.Exists(absence))
+        RejectLinks(failure);
+        if (File.Exists(failure) || Directory.Exists(failure))
         {
             throw new InvalidDataException(
                 "Failed private sessions cannot publish personal progression.");
