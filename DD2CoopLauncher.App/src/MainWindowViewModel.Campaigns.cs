@@ -1,9 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Text.Json;
 using System.Linq;
-using System.Threading.Tasks;
 using Rensania;
 using DD2CoopLauncher.App.Services;
 using Rensania.UI;
@@ -12,103 +9,103 @@ namespace DD2CoopLauncher.App.ViewModels;
 
 public sealed partial class MainWindowViewModel
 {
-    public ObservableCollection<CampaignBackup> CampaignBackups { get; } = new();
-
-    private CampaignBackup? _selectedCampaignBackup;
+    private bool _characterSetupExpanded = true;
+    private bool _setupGuideExpanded = true;
+    private bool _setupGuideNeeded = true;
     /// <summary>
-    /// Each backup refresh takes the next number. A refresh whose number is no longer current
-    /// discards its results and leaves the loading state to the newer one.
+    /// Starts in host mode.
     /// </summary>
-    private int _backupListGeneration;
-    private bool _loadingCampaignBackups;
-    private string? _campaignBackupsError;
-    /// <summary>
-    /// The first matching condition wins, so a management blocker hides every other hint, and the
-    /// lobby check comes before any backup state.
-    /// </summary>
-    public string RestoreCampaignBackupHint =>
-        CampaignManagementBlocker.Length > 0 ? CampaignManagementBlocker :
-        InLobby ? "Leave your lobby in the Play tab before restoring a campaign backup." :
-        SelectedCampaign is null ? "Select a campaign to see its backups." :
-        _loadingCampaignBackups ? "Loading campaign backups..." :
-        _campaignBackupsError is not null ? _campaignBackupsError :
-        CampaignBackups.Count == 0 ? "No previous saves yet. Backups appear as newer campaign saves are kept." :
-        SelectedCampaignBackup is null ? "Choose a backup to restore." :
-        "Creates a new campaign and character from this backup. Your current progress stays untouched.";
+    private bool _hostMode = true;
 
-    public CampaignBackup? SelectedCampaignBackup
+    private string _newCampaignName = "New campaign";
+    public ObservableCollection<OwnedCampaignChoice> OwnedCampaigns { get; } = new();
+    private OwnedCampaignChoice? _selectedCampaign;
+
+    // Changing host/join mode changes which campaign/character are relevant; keep the visible
+    // character/campaign panels in sync whenever the mode flips (radio group binds to both).
+    public bool HostMode { get => _hostMode; set => SetPlayMode(value); }
+    /// <summary>
+    /// Both properties bind to one radio group and write the same flag.
+    /// </summary>
+    public bool JoinMode { get => !_hostMode; set => SetPlayMode(!value); }
+
+    private void SetPlayMode(bool host)
     {
-        get => _selectedCampaignBackup;
+        // The mode is fixed while in a lobby, where the slot decides the role.
+        if (InLobby || _hostMode == host) return;
+        _hostMode = host; OnPropertyChanged(nameof(HostMode)); OnPropertyChanged(nameof(JoinMode));
+        NotifyCampaignAvailability();
+    }
+
+    /// <summary>
+    /// In a lobby the slot decides; outside one, the chosen mode does.
+    /// </summary>
+    public bool ShowHostCampaign => InLobby ? _mySlot == 0 : HostMode;
+    public bool ShowHostSetup => NotInLobby && HostMode;
+    public bool ShowJoinSetup => NotInLobby && JoinMode;
+    public bool HasCampaigns => OwnedCampaigns.Count > 0;
+    public bool HasCharacters => Profiles.Count > 0;
+    public bool CharacterSetupExpanded { get => _characterSetupExpanded; set => SetField(ref _characterSetupExpanded, value); }
+    public string CharacterSetupTitle => SelectedProfile is { } p ? "Character: " + p.Name : "Your character";
+    public string CharacterSetupCampaign => "Campaign: " + (SelectedCampaign?.Name ?? "Choose a campaign");
+    /// <summary>
+    /// A profile's co-op save time is shown when it has one, otherwise its normal save time.
+    /// </summary>
+    public string CharacterSavedText => "Last saved (character): " + SaveTimeLabel.Format(SelectedProfile?.HasCoopSave is true
+        ? SelectedProfile.CoopLastSavedUtc : SelectedProfile?.LastSavedUtc);
+    public string CampaignSavedText => "Last saved (campaign): " + SaveTimeLabel.Format(SelectedCampaign?.LastSavedUtc);
+    public string CampaignSavedTimeNotice => CampaignBusy || SaveManager.GameRunning
+        ? "This is the last loaded campaign save. The current session may have newer progress."
+        : "Save-file date in your local time. Refresh campaigns to reload saved progress.";
+    public bool ShowSetupGuide => NotInLobby && !CampaignBusy && !CoopOff;
+    public bool SetupGuideExpanded { get => _setupGuideExpanded; set => SetField(ref _setupGuideExpanded, value); }
+    public string SetupGuideSteps => ShowHostCampaign
+        ? "1. Import a Character Profile.\n2. Create or select a campaign, then create a lobby.\n3. Start hosting and select Continue DD2gether in the game."
+        : "1. Import a Character Profile.\n2. Join a lobby from the browser or with a code.\n3. Select Join campaign, then Continue DD2gether in the game.";
+    public string SetupGuideNextStep => SelectedProfile is null ? "Next: add or select your character in Save Management." :
+        SelectedProfile.CoopRequirement is { } requirement ? requirement :
+        ShowHostCampaign && SelectedCampaign is null ? "Next: create or select a campaign in Save Management." :
+        ShowHostCampaign ? "Ready: create your lobby below." : "Ready: choose a lobby below. The host supplies the campaign.";
+
+    /// <summary>
+    /// Previous value, so the character panel collapses once when the host's selection becomes
+    /// complete and the user can reopen it.
+    /// </summary>
+    private bool _hostSelectionComplete;
+    private void NotifyCharacterSetup()
+    {
+        bool hostSelectionComplete = ShowHostCampaign && SelectedProfile is not null &&
+            SelectedProfile.CoopRequirement is null && SelectedCampaign is not null;
+        if (hostSelectionComplete && !_hostSelectionComplete) CharacterSetupExpanded = false;
+        else if (!hostSelectionComplete) CharacterSetupExpanded = true;
+        _hostSelectionComplete = hostSelectionComplete;
+        bool setupNeeded = SelectedProfile is null || SelectedProfile.CoopRequirement is not null || ShowHostCampaign && SelectedCampaign is null;
+        // The guide opens or closes only when the need changes; otherwise the user's choice is
+        // left alone.
+        if (setupNeeded != _setupGuideNeeded) SetupGuideExpanded = setupNeeded;
+        _setupGuideNeeded = setupNeeded;
+        OnPropertyChanged(nameof(CharacterSetupTitle)); OnPropertyChanged(nameof(CharacterSetupCampaign));
+        OnPropertyChanged(nameof(CharacterSavedText)); OnPropertyChanged(nameof(CampaignSavedText)); OnPropertyChanged(nameof(CampaignSavedTimeNotice));
+        OnPropertyChanged(nameof(ShowSetupGuide)); OnPropertyChanged(nameof(SetupGuideSteps)); OnPropertyChanged(nameof(SetupGuideNextStep));
+    }
+
+    public OwnedCampaignChoice? SelectedCampaign
+    {
+        get => _selectedCampaign;
         set
         {
-            if (!SetField(ref _selectedCampaignBackup, value)) return;
-            RestoreCampaignBackupCommand?.RaiseCanExecuteChanged();
-            OnPropertyChanged(nameof(RestoreCampaignBackupHint));
+            // While choosing is blocked, a different value is ignored. Operations that must change
+            // the selection then write _selectedCampaign directly.
+            if (!CanChooseCampaign && value != _selectedCampaign) return;
+            if (!SetField(ref _selectedCampaign, value)) return;
+            // Every selection change reloads its backups without waiting.
+            _ = RefreshCampaignBackupsAsync();
+            // The host's lobby shows the newly chosen campaign name.
+            if (InLobby && _mySlot == 0) _ctrl.UpdateHostedLobby(value?.Name, false, null);
+            NotifyCampaignAvailability();
         }
     }
 
-    public RelayCommand RestoreCampaignBackupCommand { get; private set; } = null!;
-    public Func<string, string, Task<bool>>? ConfirmRestoreCampaignAsync { get; set; }
+    public string NewCampaignName { get => _newCampaignName; set { if (SetField(ref _newCampaignName, value)) NotifyCampaignAvailability(); } }
 
-    private async Task RefreshCampaignBackupsAsync()
-    {
-        int generation = ++_backupListGeneration;
-        // The list and selection are cleared before reading, so backups of the previous campaign
-        // are never shown under a new selection.
-        var campaign = SelectedCampaign; _loadingCampaignBackups = campaign is not null; _campaignBackupsError = null; CampaignBackups.Clear(); SelectedCampaignBackup = null; OnPropertyChanged(nameof(RestoreCampaignBackupHint));
-        if (campaign is null) return;
-        string gameRoot = (_paths ??= InstallPaths.Detect()).Dd2Root;
-        try
-        {
-            (IReadOnlyList<CampaignBackup> backups, string catalogWarning) = await Task.Run(() =>
-            {
-                var store = new SaveProfiles(gameRoot);
-                return (store.GetCampaignBackups(campaign.Id), string.Join(Environment.NewLine, store.CatalogWarnings));
-            });
-            // Dropped if another refresh started, or the selection moved to a different campaign,
-            // while the store was read off the UI thread.
-            if (generation != _backupListGeneration || SelectedCampaign?.Id != campaign.Id) return;
-            foreach (var backup in backups) CampaignBackups.Add(backup);
-            // The first listed backup becomes the selection. It is null when there are none.
-            SelectedCampaignBackup = CampaignBackups.FirstOrDefault();
-            if (!string.IsNullOrEmpty(catalogWarning)) { ProfileStatus = catalogWarning; Log.Write("[campaign] " + catalogWarning); }
-        }
-        catch (Exception ex) { if (generation != _backupListGeneration) return; _campaignBackupsError = "Backups could not be read. Use Refresh campaigns to retry."; ProfileStatus = "Backups could not be read: " + ex.Message; }
-        finally { if (generation == _backupListGeneration) { _loadingCampaignBackups = false; OnPropertyChanged(nameof(RestoreCampaignBackupHint)); } }
-    }
-
-    private async void RestoreCampaignBackup()
-    {
-        if (!CanChooseCampaign || InLobby || SelectedCampaignBackup is null || ConfirmRestoreCampaignAsync is null) return;
-        var campaign = SelectedCampaign!;
-        var backup = SelectedCampaignBackup;
-        bool confirmed = await ConfirmRestoreCampaignAsync("Restore campaign backup?", $"Create a new campaign and character from the backup dated {backup.Label}? Your current campaign, character and backup will be kept.");
-        // Checked again after the dialog, since a lobby or another operation may have started
-        // while it was open.
-        if (!confirmed || !CanChooseCampaign || InLobby) return;
-
-        string gameRoot = (_paths ??= InstallPaths.Detect()).Dd2Root;
-        string owner = SelfSteamIdText;
-        BeginCampaignOperation(async token =>
-        {
-            ProfileStatus = "Restoring campaign backup…";
-            RestoredCampaignBackup restored = await Task.Run(() =>
-            {
-                var store = new SaveProfiles(gameRoot);
-                var result = store.RestoreCampaignBackup(campaign.Id, backup.Id, owner);
-                // The restored character is made the selected profile before the profile list is
-                // reloaded below.
-                store.Select(result.Character.Id);
-                return result;
-            }, token);
-            RefreshProfiles(false);
-            OwnedCampaignChoice created = CampaignChoice(restored.Campaign, new SaveProfiles(gameRoot));
-            OwnedCampaigns.Add(created);
-            // Writes the field directly, skipping the setter's CanChooseCampaign check while this
-            // operation holds the busy state. The backup list is refreshed explicitly next.
-            SetField(ref _selectedCampaign, created, nameof(SelectedCampaign));
-            await RefreshCampaignBackupsAsync();
-            ProfileStatus = $"Backup restored as {created.Name}. Your previous campaign is still available.";
-        });
-    }
 }
