@@ -161,10 +161,10 @@ internal static class CampaignCapturePayload
         _ = CaptureJson.Member(character, "player_personal", JsonValueKind.Object);
     }
 
-    private static void RequireRoles(JsonElement objectValue)
+    private static void RequireRoles(JsonElement roles)
     {
         // Exactly two members are allowed, and they must be player and main_pawn.
-        if (objectValue.EnumerateObject().Count() != 2 || !objectValue.TryGetProperty("player", out _) || !objectValue.TryGetProperty("main_pawn", out _))
+        if (roles.EnumerateObject().Count() != 2 || !roles.TryGetProperty("player", out _) || !roles.TryGetProperty("main_pawn", out _))
             throw new InvalidDataException("This save must contain the player and main pawn. Load it in singleplayer, create your main pawn, save the game, then import the updated save.");
     }
 

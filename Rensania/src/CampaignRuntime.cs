@@ -29,14 +29,14 @@ public sealed class ManagedCampaignRuntime
         }
 
         var request = JsonSerializer.Deserialize<JsonElement>(_request);
-        var recoveryHost = _ownedCampaign
+        var recoveryAccount = _ownedCampaign
             ? CaptureJson.String(request.GetProperty("Binding"), "OwnerSteamId")
             : CaptureJson.String(request.GetProperty("Binding").GetProperty("Host"), "GuestSteamId");
         _store.BeginCampaignSaveRecovery(new CampaignSaveRecovery(
             SessionId,
             Nonce,
             _ownedCampaign,
-            recoveryHost,
+            recoveryAccount,
             process.ProcessIdentity,
             _requestHash,
             _launchHash,
@@ -558,9 +558,9 @@ public sealed class ManagedCampaignRuntime
             {
                 throw new InvalidDataException("Invalid guest story difference list.");
             }
-            foreach (var count in expected)
+            foreach (var tally in expected)
             {
-                if (CaptureJson.Integer(counts, count.Key) != count.Value)
+                if (CaptureJson.Integer(counts, tally.Key) != tally.Value)
                 {
                     throw new InvalidDataException("Guest story counts differ from its records.");
                 }

@@ -255,22 +255,22 @@ internal sealed class NativeSystemSave
     {
         if (sourceSlot is < 1 or > 3) throw new ArgumentOutOfRangeException(nameof(sourceSlot));
         int unit = sourceSlot - 1;
-        var save = System.Field(0x9074A186).Objects!;
+        var providers = System.Field(0x9074A186).Objects!;
         // These two layouts in the provider list mark a save format that this copy cannot handle,
         // so the user is pointed to an update instead.
-        if (save.Any(static record => record.Layout is 0x10F535E4 or 0xD97CF90D)) throw new InvalidDataException(SaveProfiles.UpdatedSaveRequired(sourceSlot));
-        if (save.Count != 6) throw new InvalidDataException("Native system provider layout changed.");
-        var game = save.Single(static record => record.Layout == 0x0488EA02);
-        var characters = save.Single(static record => record.Layout == 0x987784A1);
-        var pawns = save.Single(static record => record.Layout == 0xCCF19E24);
+        if (providers.Any(static record => record.Layout is 0x10F535E4 or 0xD97CF90D)) throw new InvalidDataException(SaveProfiles.UpdatedSaveRequired(sourceSlot));
+        if (providers.Count != 6) throw new InvalidDataException("Native system provider layout changed.");
+        var game = providers.Single(static record => record.Layout == 0x0488EA02);
+        var characters = providers.Single(static record => record.Layout == 0x987784A1);
+        var pawns = providers.Single(static record => record.Layout == 0xCCF19E24);
         // This field is written as a 4-byte zero before the arrays are reordered.
         game.Field(0x84ADB79C).Data = BitConverter.GetBytes(0);
         foreach (var field in game.Fields.Where(static field => field.IsArray))
             field.CopyUnitToFirst(unit, field.Count == 15 ? 5 : 1);
         foreach (var field in characters.Field(0x1CE9B8F2).Objects!.Single().Fields)
             field.CopyUnitToFirst(unit);
-        var indexes = new[] { (uint)0x643864CB, (uint)0x035355C5, (uint)0x3A593E40, (uint)0x1581F7EE, (uint)0x8C1875D4 };
-        var metadata = new[] { (uint)0xB1138504, (uint)0x3DEF6FD4, (uint)0xD163C2B7, (uint)0xBAF1436B, (uint)0x262BF355 };
+        var indexes = new uint[] { 0x643864CB, 0x035355C5, 0x3A593E40, 0x1581F7EE, 0x8C1875D4 };
+        var metadata = new uint[] { 0xB1138504, 0x3DEF6FD4, 0xD163C2B7, 0xBAF1436B, 0x262BF355 };
         for (int i = 0; i < indexes.Length; i++)
         {
             var values = pawns.Field(indexes[i]);

@@ -130,10 +130,10 @@ public static class SteamDiscovery
                     : [Path.Combine(userdata, account.Value.ToString(System.Globalization.CultureInfo.InvariantCulture))];
                 foreach (var accountPath in accounts)
                 {
-                    var release = Path.Combine(accountPath, "2054970", "remote");
+                    var remote = Path.Combine(accountPath, "2054970", "remote");
                     // Both save layouts are probed per account; a failure in one is swallowed so
                     // the other can still count.
-                    foreach (var save in new[] { Path.Combine(release, "win64_save"), Path.Combine(release, "win64", "_save") })
+                    foreach (var save in new[] { Path.Combine(remote, "win64_save"), Path.Combine(remote, "win64", "_save") })
                     {
                         try
                         {
