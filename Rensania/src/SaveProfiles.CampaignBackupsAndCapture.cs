@@ -65,10 +65,10 @@ public sealed partial class SaveProfiles
             string previousCharacter = CaptureJson.String(JsonSerializer.Deserialize<JsonElement>(character), "Id");
             JsonElement sourceDocument = ReadManagedArtifact(CharacterCheckpointPath(characterId, previousCharacter)).Value;
             characterSave = CharacterSaveDirectory(sourceDocument);
-            string campaignState = Path.Combine(IsOwnedCharacterCheckpoint(sourceDocument) ? OwnedCampaignSessionDirectory(previousCharacter) : ManagedSessionDirectory(previousCharacter), "saved-files.json");
-            if (File.Exists(campaignState))
+            string savedFiles = Path.Combine(IsOwnedCharacterCheckpoint(sourceDocument) ? OwnedCampaignSessionDirectory(previousCharacter) : ManagedSessionDirectory(previousCharacter), "saved-files.json");
+            if (File.Exists(savedFiles))
             {
-                (byte[] _, JsonElement state) = ReadManagedArtifact(campaignState);
+                (byte[] _, JsonElement state) = ReadManagedArtifact(savedFiles);
                 characterCheckpoint = state.GetProperty("Checkpoint").GetInt32();
             }
         }
@@ -505,13 +505,13 @@ public sealed partial class SaveProfiles
             return fallback;
         }
         JsonElement characterCheckpoint = ReadManagedArtifact(CharacterCheckpointPath(job.GuestProfileId, job.GuestPersonalCheckpointId)).Value;
-        string progression = Path.Combine(IsOwnedCharacterCheckpoint(characterCheckpoint) ? OwnedCampaignSessionDirectory(job.GuestPersonalCheckpointId) : ManagedSessionDirectory(job.GuestPersonalCheckpointId), "saved-files.json");
-        if (!File.Exists(progression))
+        string savedFiles = Path.Combine(IsOwnedCharacterCheckpoint(characterCheckpoint) ? OwnedCampaignSessionDirectory(job.GuestPersonalCheckpointId) : ManagedSessionDirectory(job.GuestPersonalCheckpointId), "saved-files.json");
+        if (!File.Exists(savedFiles))
         {
             // Without a saved-files record this returns slot 4, not the fallback.
             return 4;
         }
-        (byte[] _, JsonElement state) = ReadManagedArtifact(progression);
+        (byte[] _, JsonElement state) = ReadManagedArtifact(savedFiles);
         int checkpoint = state.GetProperty("Checkpoint").GetInt32();
         // Throws unless the recorded checkpoint is slot 0, 1 or 4.
         CaptureCheckpointFile(checkpoint);

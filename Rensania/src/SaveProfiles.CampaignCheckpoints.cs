@@ -297,22 +297,22 @@ public sealed partial class SaveProfiles
             }
             foreach (string file in UnitZeroFiles)
             {
-                string savePayloadSourcePath = Path.Combine(
+                string containerPath = Path.Combine(
                     retainedCoopSave,
                     file);
-                byte[] savePayloadBytes = File.ReadAllBytes(
-                    savePayloadSourcePath);
+                byte[] container = File.ReadAllBytes(
+                    containerPath);
                 CaptureJson.Number(
                     savedFiles.GetProperty(file),
                     "Bytes",
-                    savePayloadBytes.Length);
+                    container.Length);
                 _ = SaveAccountCodec.ReadValidatedPayload(
-                    savePayloadBytes,
+                    container,
                     steamId);
                 // The container type is read from bytes 8 to 11. data00-1.bin must be type 16 and
                 // every other file type 24.
                 uint type = BinaryPrimitives.ReadUInt32LittleEndian(
-                    savePayloadBytes.AsSpan(8, 4));
+                    container.AsSpan(8, 4));
                 if (type != (file == "data00-1.bin"
                         ? 16u
                         : 24u))
@@ -321,8 +321,7 @@ public sealed partial class SaveProfiles
                         "Retained private save has the wrong container type.");
                 }
             }
-            JsonElement checkpoint = savedFilesReceipt.GetProperty("Checkpoint");
-            int savedCheckpoint = checkpoint.GetInt32();
+            int savedCheckpoint = savedFilesReceipt.GetProperty("Checkpoint").GetInt32();
             CaptureCheckpointFile(savedCheckpoint);
             return new ClosedCampaignCheckpoint(
                 header,
@@ -570,12 +569,12 @@ public sealed partial class SaveProfiles
             save,
             Path.Combine(directory, "save")
         ];
-        foreach (string candidate in directories)
+        foreach (string folder in directories)
         {
-            RejectLinks(candidate);
-            if (Directory.GetDirectories(candidate).Length != 0
+            RejectLinks(folder);
+            if (Directory.GetDirectories(folder).Length != 0
                 || !Directory
-                    .GetFiles(candidate)
+                    .GetFiles(folder)
                     .Select(Path.GetFileName)
                     .Order(StringComparer.Ordinal)
                     .SequenceEqual(
@@ -588,7 +587,7 @@ public sealed partial class SaveProfiles
             foreach (string file in UnitZeroFiles)
             {
                 string path = Path.Combine(
-                    candidate,
+                    folder,
                     file);
                 RejectLinks(path);
                 using FileStream stream =
@@ -607,23 +606,23 @@ public sealed partial class SaveProfiles
                     throw new InvalidDataException(
                         "Personal save exceeds supported bounds.");
                 }
-                byte[] savePayloadBytes =
+                byte[] container =
                     new byte[checked((int)stream.Length)];
                 stream.ReadExactly(
-                    savePayloadBytes);
+                    container);
                 JsonElement artifact =
                     outputFiles.GetProperty(file);
                 CaptureJson.Number(
                     artifact,
                     "Bytes",
-                    savePayloadBytes.Length);
+                    container.Length);
                 // Every file must hash to the value recorded in the checkpoint.
                 RequireHash(
                     CaptureJson.String(artifact, "Sha256"),
                     Convert.ToHexString(
-                        SHA256.HashData(savePayloadBytes)));
+                        SHA256.HashData(container)));
                 if (BinaryPrimitives.ReadUInt32LittleEndian(
-                        savePayloadBytes.AsSpan(8))
+                        container.AsSpan(8))
                     != (file == "data00-1.bin"
                         ? 16u
                         : 24u))
@@ -633,10 +632,10 @@ public sealed partial class SaveProfiles
                 }
                 // Only the role's copy is decoded against the custody Steam ID. The top-level copy
                 // is checked by hash and container type.
-                if (candidate == save)
+                if (folder == save)
                 {
                     _ = SaveAccountCodec.ReadValidatedPayload(
-                        savePayloadBytes,
+                        container,
                         expectedCustodySteamId);
                 }
             }
@@ -1144,10 +1143,10 @@ public sealed partial class SaveProfiles
     {
         foreach ((string legacy, _) in InternalStorageLayout)
         {
-            string oldMount = GameMount.ForGame(
+            string targetMount = GameMount.ForGame(
                 InternalStorageTarget(legacy));
             if (!expected.StartsWith(
-                    oldMount + "/",
+                    targetMount + "/",
                     StringComparison.Ordinal))
             {
                 continue;
@@ -1160,11 +1159,11 @@ public sealed partial class SaveProfiles
                 return false;
             }
             string original = ReadStorageRelocation(legacy).OriginalMount;
-            // The field must be the original mount plus the same suffix. For example, oldMount
+            // The field must be the original mount plus the same suffix. For example, targetMount
             // "/r/storage/a", expected "/r/storage/a/f.bin" and original "/r/a" require the field
             // to be "/r/a/f.bin".
             if (CaptureJson.String(value, field)
-                != original + expected[oldMount.Length..])
+                != original + expected[targetMount.Length..])
             {
                 return false;
             }

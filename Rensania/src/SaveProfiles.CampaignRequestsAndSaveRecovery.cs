@@ -93,8 +93,8 @@ public sealed partial class SaveProfiles
             output.Write(publisherBytes);
             output.Flush(true);
         }
-        return new(directory, session, (generation, index, expected, replacement, write) =>
-            AlterManagedSession(id, generation, index, expected, replacement, write));
+        return new(directory, session, (sequence, active, issued, expires, requireCurrent) =>
+            AlterManagedSession(id, sequence, active, issued, expires, requireCurrent));
     }
 
     private CampaignCapturedSources ReuseCapturedSources(string candidateId, CampaignCapturedSources? captured)

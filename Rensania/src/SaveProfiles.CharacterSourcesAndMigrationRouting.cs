@@ -372,12 +372,12 @@ public sealed partial class SaveProfiles
             checkpoint => checkpoint,
             checkpoint => unit * 5 + (available.Contains(checkpoint) ? checkpoint : fallback));
         var cache = Path.Combine(CacheDirectory, "slot-source", profileId);
-        var account = Path.Combine(cache, "account.json");
+        var accountFile = Path.Combine(cache, "account.json");
         RejectLinks(cache);
-        RejectLinks(account);
+        RejectLinks(accountFile);
         // Without an explicit account, the one recorded by an earlier preparation is used.
-        if (steamId is null && File.Exists(account))
-            steamId = JsonSerializer.Deserialize<string>(File.ReadAllText(account));
+        if (steamId is null && File.Exists(accountFile))
+            steamId = JsonSerializer.Deserialize<string>(File.ReadAllText(accountFile));
         if (steamId is null)
             throw new InvalidOperationException("Prepare this Character Profile from the DD2gether launcher first.");
         ulong ownerSteamId = ReadCampaignSteamId(steamId);
@@ -434,7 +434,7 @@ public sealed partial class SaveProfiles
         _requireClosed();
         MovePreparedDirectory(staging, prepared);
         // The account is recorded only after the prepared copy is in place.
-        WriteAtomic(account, steamId);
+        WriteAtomic(accountFile, steamId);
         return preparedSave;
     }
 

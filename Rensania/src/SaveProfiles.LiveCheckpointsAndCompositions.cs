@@ -154,14 +154,14 @@ public sealed partial class SaveProfiles
         var captured = GetCapturedLiveHostCheckpoint(id);
         // The bundle is reopened against its manifest hash rather than trusted as passed. The
         // binding then records the reopened hash.
-        var expected = CampaignCheckpointBundle.Open(bundle.DirectoryPath, bundle.ManifestSha256);
-        CheckPublishedLiveHostCheckpoint(request, captured, GetLiveCheckpointFileTimes(id, captured), expected);
+        var verified = CampaignCheckpointBundle.Open(bundle.DirectoryPath, bundle.ManifestSha256);
+        CheckPublishedLiveHostCheckpoint(request, captured, GetLiveCheckpointFileTimes(id, captured), verified);
         var authority = request.GetProperty("Authority");
         var host = JsonSerializer.Deserialize<HostCheckpointAuthority>(authority.GetRawText())!;
         return new LiveHostCheckpointBinding(id, host,
             CaptureJson.String(request, "ProfileId"), CaptureJson.String(request, "Nonce"),
             CaptureJson.String(request, "ProcessIdentity"),
-            CaptureJson.Integer(request, "GameLoadId"), expected.ManifestSha256,
+            CaptureJson.Integer(request, "GameLoadId"), verified.ManifestSha256,
             request.TryGetProperty("StorySchema", out _)
                 ? CaptureJson.String(captured.GetProperty("Story"), "Sha256")
                 : null);
@@ -183,9 +183,9 @@ public sealed partial class SaveProfiles
         if (stream.Length < 2 || stream.Length > maximum) { throw new InvalidDataException("Live host artifact exceeds bounds."); }
         // The checked cast throws on lengths above int.MaxValue, although the maximum parameter
         // already keeps lengths below that.
-        var value = new byte[checked((int)stream.Length)];
-        stream.ReadExactly(value);
-        return value;
+        var bytes = new byte[checked((int)stream.Length)];
+        stream.ReadExactly(bytes);
+        return bytes;
     }
     /// <summary>Returns the exact managed-host observation completed before a retained checkpoint.</summary>
     public JsonElement GetCapturedLiveHostStory(string id)

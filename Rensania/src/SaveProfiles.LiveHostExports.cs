@@ -235,12 +235,12 @@ public sealed partial class SaveProfiles
     public long NextLiveHostCheckpointRevision(
         string campaignId, long currentRevision)
     {
-        string profileDirectory = Path.GetDirectoryName(
+        string campaignDirectory = Path.GetDirectoryName(
             HostCheckpointDirectory(campaignId, currentRevision))!;
         long highest = currentRevision;
-        if (Directory.Exists(profileDirectory))
-            foreach (string candidate in Directory.EnumerateFileSystemEntries(profileDirectory))
-                if (long.TryParse(Path.GetFileName(candidate),
+        if (Directory.Exists(campaignDirectory))
+            foreach (string entry in Directory.EnumerateFileSystemEntries(campaignDirectory))
+                if (long.TryParse(Path.GetFileName(entry),
                         NumberStyles.None, CultureInfo.InvariantCulture,
                         out long value))
                     highest = Math.Max(highest, value);
@@ -334,9 +334,9 @@ public sealed partial class SaveProfiles
         // Presence is checked again before and after the request is written, so an export is never
         // prepared for a host that stopped playing partway through.
         presence.RequirePlaying("Host presence ended before export preparation.");
-        string artifacts = Path.Combine(exportDirectory, "save");
+        string exportSave = Path.Combine(exportDirectory, "save");
         string requestPath = Path.Combine(exportDirectory, "request.json");
-        Directory.CreateDirectory(artifacts);
+        Directory.CreateDirectory(exportSave);
         try
         {
             WriteAtomic(requestPath, request);
@@ -350,8 +350,8 @@ public sealed partial class SaveProfiles
             {
                 RejectLinks(requestPath);
                 File.Delete(requestPath);
-                RejectLinks(artifacts);
-                Directory.Delete(artifacts);
+                RejectLinks(exportSave);
+                Directory.Delete(exportSave);
                 RejectLinks(exportDirectory);
                 Directory.Delete(exportDirectory);
             }

@@ -487,12 +487,12 @@ public sealed partial class SaveProfiles
     }
 
     /// <summary>The receipt's Files map, exactly these names, as (Sha256, Bytes).</summary>
-    Dictionary<string, (string, long)> ReadArrivalFiles(JsonElement receipt, string[] names)
+    Dictionary<string, (string Sha256, long Bytes)> ReadArrivalFiles(JsonElement receipt, string[] names)
     {
         var files = CaptureJson.Member(receipt, "Files", JsonValueKind.Object);
         if (files.EnumerateObject().Count() != names.Length)
             throw new InvalidDataException("Arrival receipt has another file set.");
-        var result = new Dictionary<string, (string, long)>(StringComparer.Ordinal);
+        var result = new Dictionary<string, (string Sha256, long Bytes)>(StringComparer.Ordinal);
         foreach (var name in names)
         {
             var file = CaptureJson.Member(files, name, JsonValueKind.Object);

@@ -61,8 +61,8 @@ public sealed partial class SaveProfiles
             throw new InvalidDataException("Invalid frozen campaign name.");
         // The receipt's SourceProfileId must agree with the one in the bound Host checkpoint,
         // tying the receipt to the save it describes.
-        using var save = CaptureJson.Parse(ReadBoundHostCheckpoint(directory, job));
-        CaptureJson.Text(record, "SourceProfileId", CaptureJson.String(save.RootElement, "SourceProfileId"));
+        using var manifest = CaptureJson.Parse(ReadBoundHostCheckpoint(directory, job));
+        CaptureJson.Text(record, "SourceProfileId", CaptureJson.String(manifest.RootElement, "SourceProfileId"));
     }
 
     /// <summary>
@@ -235,9 +235,9 @@ public sealed partial class SaveProfiles
         // second publisher is refused.
         foreach (var permit in new[] { "play-permit.json", "play-permit-backup.json" })
         {
-            var candidate = Path.Combine(directory, permit);
-            RejectLinks(candidate);
-            if (File.Exists(candidate) || Directory.Exists(candidate))
+            var path = Path.Combine(directory, permit);
+            RejectLinks(path);
+            if (File.Exists(path) || Directory.Exists(path))
                 throw new InvalidOperationException(
                     "This owned session already has play permission evidence.");
         }
@@ -691,9 +691,9 @@ public sealed partial class SaveProfiles
         foreach (var file in new[] { "launch.json", "claim.json", "completion.json",
             "failure.json", "checkpoint" })
         {
-            var candidate = Path.Combine(directory, file);
-            RejectLinks(candidate);
-            if (File.Exists(candidate) || Directory.Exists(candidate))
+            var path = Path.Combine(directory, file);
+            RejectLinks(path);
+            if (File.Exists(path) || Directory.Exists(path))
                 throw new InvalidOperationException(
                     "This owned session was already attempted; prepare a fresh session.");
         }

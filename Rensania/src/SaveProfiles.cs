@@ -283,7 +283,7 @@ public sealed partial class SaveProfiles
 
             // Baseline for the first step is the file list recorded in the preparation, keyed by
             // file name with its hash and byte length.
-            var files = new Dictionary<string, (string, long)>(StringComparer.Ordinal);
+            var files = new Dictionary<string, (string Sha256, long Bytes)>(StringComparer.Ordinal);
             foreach (var file in preparation.GetProperty("Files").EnumerateArray())
                 files.Add(CaptureJson.String(file, "File"), (CaptureJson.String(file, "Sha256"), file.GetProperty("Bytes").GetInt64()));
 
@@ -310,8 +310,8 @@ public sealed partial class SaveProfiles
                 var saved = ReadArrivalFiles(step, names);
                 foreach (var name in names)
                 {
-                    var changed = !string.Equals(files[name].Item1, saved[name].Item1, StringComparison.OrdinalIgnoreCase) ||
-                        files[name].Item2 != saved[name].Item2;
+                    var changed = !string.Equals(files[name].Sha256, saved[name].Sha256, StringComparison.OrdinalIgnoreCase) ||
+                        files[name].Bytes != saved[name].Bytes;
                     // Each step must rewrite exactly its own slot file and leave the other three
                     // byte-identical to the previous state. A step that touches a second file
                     // fails, and so does one whose own file keeps the same hash and length.
@@ -338,13 +338,13 @@ public sealed partial class SaveProfiles
             foreach (var name in names)
             {
                 // The completion must repeat the file record of the fourth step exactly.
-                if (files[name].Item1 != completed[name].Item1 || files[name].Item2 != completed[name].Item2)
+                if (files[name].Sha256 != completed[name].Sha256 || files[name].Bytes != completed[name].Bytes)
                     throw new InvalidDataException("Arrival completion changed the final receipt.");
                 // Read the final working file itself and check its hash and length against the
                 // completion record.
                 var bytes = ReadArrivalInput(Path.Combine(directory, "save", name), 67108864, handles);
-                RequireHash(Sha256Hex(bytes), completed[name].Item1);
-                if (bytes.Length != completed[name].Item2)
+                RequireHash(Sha256Hex(bytes), completed[name].Sha256);
+                if (bytes.Length != completed[name].Bytes)
                     throw new InvalidDataException("Arrival working file length changed.");
             }
             // Re-check the session and both bound inputs after all reads, so a change made while
